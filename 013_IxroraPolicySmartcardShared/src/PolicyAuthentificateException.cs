@@ -1,0 +1,13 @@
+using System;
+
+namespace Ixrora.Policy.Smartcard.Shared
+{
+    /// <summary>
+    /// Carries a fixed message and keeps the original failure as the inner exception.
+    /// </summary>
+    public class PolicyAuthentificateException : PolicyCardException
+    {
+        public PolicyAuthentificateException(Exception innerEXception) :
+            base("Ошибка аутентификации карты полиса ОМС", innerEXception) { }
+    }
+}

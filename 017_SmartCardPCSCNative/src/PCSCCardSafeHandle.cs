@@ -1,0 +1,40 @@
+using System.Runtime.InteropServices;
+
+namespace SmartCard.PCSC.Native
+{
+	public class PCSCCardSafeHandle : SafeHandle
+	{
+		/// <summary>
+		/// Unless Disposition changes before release, disconnecting powers the card off.
+		/// </summary>
+		private SCARDDISPOSITION _dispostion = SCARDDISPOSITION.SCARD_UNPOWER_CARD;
+
+		public PCSCCardSafeHandle(System.IntPtr handle, bool ownsHandle)
+			: base(handle, ownsHandle)
+		{
+			this.handle = handle;
+		}
+
+		public override bool IsInvalid
+		{
+			get { return handle == System.IntPtr.Zero; }
+		}
+
+		public SCARDDISPOSITION Disposition
+		{
+			get { return _dispostion; }
+			set { _dispostion = value; }
+		}
+
+		protected override bool ReleaseHandle()
+		{
+			// Only a zero result from SCardDisconnect counts as success.
+			return Native.SCardDisconnect(handle, (uint) _dispostion) == 0;
+		}
+
+		public System.IntPtr Handle
+		{
+			get { return handle; }
+		}
+	}
+}
