@@ -63,7 +63,7 @@ namespace SmartCard.PCSC
 		/// <param name="Le">Response Length </param> 
 		/// <param name="Data">APDU Data to be transmited</param>
 		/// <returns>APDU Response from card</returns>
-		IAPDUAnswer RunCommand(byte CLA, byte INS, byte P1, byte P2, byte Lc, short Le, byte[] Data);
+		IAPDUAnswer RunCommand(byte CLA, byte INS, byte P1, byte P2, byte Lc, short Le, byte[] Data = null);
 
 		/// <summary> Sends the extended form of the APDU command directly to the card.</summary>
 		/// <param name="CLA">APDU Class </param> 

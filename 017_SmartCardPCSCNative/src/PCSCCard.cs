@@ -14,7 +14,7 @@ namespace SmartCard.PCSC.Native
         private string _readerName;
         private PCSCReaderManagerSafeContext _context;
         private PCSCCardSafeHandle _card;
-        private SCARDSHAREMODE _shareMode = SCARDSHAREMODE.ExclusiveMode;
+        private SCARDSHAREMODE _shareMode = SCARDSHAREMODE.SHARE_EXCLUSIVE;
         private SCARDPROTOCOL _activeProtocol;
         private string _atr = "";
         private Native.SCARD_READERSTATE _state = new Native.SCARD_READERSTATE();
@@ -309,7 +309,7 @@ namespace SmartCard.PCSC.Native
         }
 
         public IAPDUAnswer RunCommand(byte CLA, byte INS, byte P1,
-            byte P2, byte Lc, short Le, byte[] Data)
+            byte P2, byte Lc, short Le, byte[] Data = null)
         {
             return Transmit(new ApduCommand(CLA, INS, P1, P2, Lc, Le, Data));
         }

@@ -7,7 +7,7 @@ namespace SmartCard.PCSC.Native
 		/// <summary>
 		/// Unless Disposition changes before release, disconnecting powers the card off.
 		/// </summary>
-		private SCARDDISPOSITION _dispostion = SCARDDISPOSITION.SCARD_UNPOWER_CARD;
+		private SCARDDISPOSITION _dispostion = SCARDDISPOSITION.UNPOWER_CARD;
 
 		public PCSCCardSafeHandle(System.IntPtr handle, bool ownsHandle)
 			: base(handle, ownsHandle)

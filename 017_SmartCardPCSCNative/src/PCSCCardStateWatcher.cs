@@ -48,7 +48,7 @@ namespace SmartCard.PCSC.Native
                 {
                     // Any failure, including the cancel from Stop, reports Empty once and then
                     // ends the thread.
-                    OnSCardReaderStateChanged(SCARDREADERSTATE.Empty);
+                    OnSCardReaderStateChanged(SCARDREADERSTATE.STATE_EMPTY);
                     break;
                 }
                 try

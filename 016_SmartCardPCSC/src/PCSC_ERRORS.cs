@@ -1,0 +1,11 @@
+namespace SmartCard.PCSC
+{
+	/// <summary>
+	/// PC/SC return codes (values of the PC/SC standard).
+	/// </summary>
+	public static class PCSC_ERRORS
+	{
+		/// <summary>No error was encountered.</summary>
+		public const int SCARD_S_SUCCESS = 0;
+	}
+}
