@@ -63,14 +63,14 @@ namespace PC_C_Lib
 							manager.ReleaseContext();
 						}
 						catch { };
-						manager.EstablishContext(SmartCard.PCSC.READERSCONTEXTSCOPE.User);
+						manager.EstablishContext(SmartCard.PCSC.READERSCONTEXTSCOPE.SCOPE_USER);
 					}
 				}
 				catch
 				{
 					// If querying the count throws, the context is assumed unusable and is
 					// re-established; an exception from this second attempt reaches the caller.
-					manager.EstablishContext(SmartCard.PCSC.READERSCONTEXTSCOPE.User);
+					manager.EstablishContext(SmartCard.PCSC.READERSCONTEXTSCOPE.SCOPE_USER);
 				}
 				return manager;
 			}
@@ -84,7 +84,7 @@ namespace PC_C_Lib
 				catch { };
 				// Release failures are swallowed so a stale or never-opened context cannot block
 				// re-establishing a fresh one.
-				manager.EstablishContext(SmartCard.PCSC.READERSCONTEXTSCOPE.User);
+				manager.EstablishContext(SmartCard.PCSC.READERSCONTEXTSCOPE.SCOPE_USER);
 			}
 		}
 

@@ -153,7 +153,7 @@ namespace Ixrora.Policy.Smartcard
           BERObject berInfo;
           addr = new byte[] { (byte)(i >> 8), (byte)i };
           SelectFile(addr, false, false);
-          berInfo = ReadObject(CardDataTags.SMO_INFORMATION, BERTagType.Constructed);
+          berInfo = ReadObject(CardDataTags.SMO_ROOT, BERTagType.Application);
           // A record that is blank or has the wrong root tag gives null and is left out, so the
           // list may be shorter than the span of addresses.
           if (berInfo != null)          

@@ -53,7 +53,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
         {
             // The card ID record is read from EF 3001, which must be selectable in the current DF.
             SelectFile((byte[])EF_CARDID, false);
-            BERObject berID = ReadObject(CardDataTags.CardIdObject, BERTagType.DataObject);
+            BERObject berID = ReadObject(CardDataTags.CardID_ROOT, BERTagType.Application);
             if (berID == null)
                 return null;
             return BERConverter.DecodeBER<CardID>(berID.RawValue);

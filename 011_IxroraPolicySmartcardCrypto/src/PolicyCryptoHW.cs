@@ -587,7 +587,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
                CalculateMAC(null, (CByte)HD.ToArray(), out chksum);
 
                //Конструируем для него результирующую BER-TLV-C последовательность
-               T8E = new BERObject(0x0E, chksum.GetRange(0, 0x06), BERTagType.Primitive);
+               T8E = new BERObject(0x0E, chksum.GetRange(0, 0x06), BERTagType.Context);
 
                //Выполнение APDU ЗОС
                TESTANS(_pcard.RunCommand(CLA, INS, P1, P2, (byte)T8E.RawValue.Length, Le, T8E.RawValue));
@@ -595,7 +595,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
             }
 
             //Пакет включает дополнительные данные для перехода к открытому режиму
-            T97 = new BERObject(0x17, Le, BERTagType.Primitive);
+            T97 = new BERObject(0x17, Le, BERTagType.Context);
             HD += T97.RawValue;
 
             //Формирование MAC
@@ -603,7 +603,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
             CalculateMAC(null, chksum, out resdata);
 
             //Конструируем смарт-сообщение для выполнения запроса
-            T8E = new BERObject(0x0E, resdata, BERTagType.Primitive);
+            T8E = new BERObject(0x0E, resdata, BERTagType.Context);
             BERSM = new BERSequence(T97, T8E);
 
             //Выполнение APDU ЗОС
@@ -618,9 +618,9 @@ namespace Ixrora.Policy.Smartcard.Crypto
 
             //Разбор и проверка ответа 
             BERSM = new BERSequence(ans.Data);
-            T87 = BERSM.FindByTagFirst(0x07, BERTagType.Primitive);
-            T8E = BERSM.FindByTagFirst(0x0E, BERTagType.Primitive);
-            SW12 = BERSM.FindByTagFirst(0x19, BERTagType.Primitive);
+            T87 = BERSM.FindByTagFirst(0x07, BERTagType.Context);
+            T8E = BERSM.FindByTagFirst(0x0E, BERTagType.Context);
+            SW12 = BERSM.FindByTagFirst(0x19, BERTagType.Context);
             if (T87 != null)
             {
                HD += T87.RawValue;
@@ -685,7 +685,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
             EncryptCBC(null, ref crypd);
 
             // Конструирование объекта T87 для посылаемых данных
-            T87 = new BERObject(0x07, new CByte(new Byte[1] { 0x01 }) + crypd, BERTagType.Primitive);
+            T87 = new BERObject(0x07, new CByte(new Byte[1] { 0x01 }) + crypd, BERTagType.Context);
 
             HD += T87.RawValue;
 
@@ -694,7 +694,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
             CalculateMAC(null, chksum, out resdata);
 
             // Продолжение построения смарт-сообщения            
-            T8E = new BERObject(0x0E, resdata, BERTagType.Primitive);
+            T8E = new BERObject(0x0E, resdata, BERTagType.Context);
 
             // Выполнение APDU ЗОС
             BERSM = new BERSequence(T87, T8E);
@@ -708,9 +708,9 @@ namespace Ixrora.Policy.Smartcard.Crypto
 
             // Разбор и проверка ответа
             BERSM = new BERSequence(ans.Data);
-            T87 = BERSM.FindByTagFirst(0x07, BERTagType.Primitive);
-            T8E = BERSM.FindByTagFirst(0x0E, BERTagType.Primitive);
-            SW12 = BERSM.FindByTagFirst(0x19, BERTagType.Primitive);
+            T87 = BERSM.FindByTagFirst(0x07, BERTagType.Context);
+            T8E = BERSM.FindByTagFirst(0x0E, BERTagType.Context);
+            SW12 = BERSM.FindByTagFirst(0x19, BERTagType.Context);
 
             if (T87 != null)
             {
@@ -772,7 +772,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
          {
             if ((T = BERTag.Parse((CByte)ans.Data, ref lp)).Identifier == 1 ||
                 T.IsConstructed ||
-                T.Type == BERTagType.Constructed)
+                T.Type == BERTagType.Application)
             {
                List<byte> buf = new List<byte>();
                buf.AddRange(ans.Data);
@@ -782,7 +782,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
                TESTANS(ans, 0x90, 0x00);
                buf.AddRange(ans.Data);
                BERSequence seq = new BERSequence((CByte)buf.ToArray());
-               BERObject ch = seq[0].Children.FindByTagFirst(0x11, BERTagType.Constructed);
+               BERObject ch = seq[0].Children.FindByTagFirst(0x11, BERTagType.Application);
                if (ch != null)
                {
                   return ch.Data;

@@ -83,8 +83,8 @@ namespace Ixrora.Policy.Smartcard.Shared
 
                 // T1 is tried first, and any exception from it is swallowed. If the T0 fallback
                 // fails, its exception reaches the caller.
-                try { _card.Connect(SCARDSHAREMODE.SHARED, SCARDPROTOCOL.T1); }
-                catch { _card.Connect(SCARDSHAREMODE.SHARED, SCARDPROTOCOL.T0); }
+                try { _card.Connect(SCARDSHAREMODE.SHARE_SHARED, SCARDPROTOCOL.PROTOCOL_T1); }
+                catch { _card.Connect(SCARDSHAREMODE.SHARE_SHARED, SCARDPROTOCOL.PROTOCOL_T0); }
             }
         }
 
@@ -95,7 +95,7 @@ namespace Ixrora.Policy.Smartcard.Shared
         {
             // UNPOWER powers the card down, so the next Connect starts from a fresh power-up.
             if (_card != null)
-                _card.Disconnect(SCARDDISPOSITION.UNPOWER);
+                _card.Disconnect(SCARDDISPOSITION.UNPOWER_CARD);
         }
 
         /// <summary>
@@ -111,9 +111,9 @@ namespace Ixrora.Policy.Smartcard.Shared
             UInt32 res = _card.GetState(false);
 
             // PRESENT is tested before EMPTY, so Present wins if both bits are set.
-            if ((res & (UInt32)READERSTATEFLAGS.PRESENT) == (UInt32)READERSTATEFLAGS.PRESENT)
+            if ((res & (UInt32)SCARDREADERSTATE.STATE_PRESENT) == (UInt32)SCARDREADERSTATE.STATE_PRESENT)
                 return PolicyDeviceState.Present;
-            else if ((res & (UInt32)READERSTATEFLAGS.EMPTY) == (UInt32)READERSTATEFLAGS.EMPTY)
+            else if ((res & (UInt32)SCARDREADERSTATE.STATE_EMPTY) == (UInt32)SCARDREADERSTATE.STATE_EMPTY)
                 return PolicyDeviceState.Empty;
 
             return PolicyDeviceState.Unknown;
@@ -133,9 +133,9 @@ namespace Ixrora.Policy.Smartcard.Shared
 
             UInt32 res = card.GetState(false);
 
-            if ((res & (UInt32)READERSTATEFLAGS.PRESENT) == (UInt32)READERSTATEFLAGS.PRESENT)
+            if ((res & (UInt32)SCARDREADERSTATE.STATE_PRESENT) == (UInt32)SCARDREADERSTATE.STATE_PRESENT)
                 return PolicyDeviceState.Present;
-            else if ((res & (UInt32)READERSTATEFLAGS.EMPTY) == (UInt32)READERSTATEFLAGS.EMPTY)
+            else if ((res & (UInt32)SCARDREADERSTATE.STATE_EMPTY) == (UInt32)SCARDREADERSTATE.STATE_EMPTY)
                 return PolicyDeviceState.Empty;
 
             return PolicyDeviceState.Unknown;

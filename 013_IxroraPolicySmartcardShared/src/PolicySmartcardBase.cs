@@ -77,14 +77,14 @@ namespace Ixrora.Policy.Smartcard.Shared
         {
             // Under T1 the FCP request carries Le 0. Otherwise -1 is passed, and the T0 branch
             // fetches the data with GET RESPONSE.
-            Int16 Le = ((int)_card.ActiveProtocol & (int)SCARDPROTOCOL.T1) > 0 ? (Int16)0x00 : (Int16)(-1);
+            Int16 Le = ((int)_card.ActiveProtocol & (int)SCARDPROTOCOL.PROTOCOL_T1) > 0 ? (Int16)0x00 : (Int16)(-1);
             // P2 0x0C asks for no response data, so without GetFCP only the status word matters.
             IAPDUAnswer ans = RunCommand(0x00, 0xA4, (Byte)(IsDF ? 0x04 : 0x02), (Byte)(GetFCP ? 0x00 : 0x0C), (Byte)Id.Length, GetFCP ? Le : (Int16)(-1), (Byte[])Id);
 
             if( GetFCP )
             {
                 int index = 0;
-                if ((_card.ActiveProtocol & SCARDPROTOCOL.T1) == 0) // T0
+                if ((_card.ActiveProtocol & SCARDPROTOCOL.PROTOCOL_T1) == 0) // T0
                 {
                     // Under T0, a reply with SW1 0x6C is not checked, and its SW2 is used as the
                     // GET RESPONSE length. Any other status besides 90 00 throws.
@@ -184,7 +184,7 @@ namespace Ixrora.Policy.Smartcard.Shared
             SelectApplication(PolicyApplication.Root);
             SelectFile(EF_CARDID, false);
 
-            BERObject obj = ReadObject(CardDataTags.CardID, BERTagType.Composition);
+            BERObject obj = ReadObject(CardDataTags.CardID_ROOT, BERTagType.Application);
             if (obj == null)
                 return null;
 
@@ -199,7 +199,7 @@ namespace Ixrora.Policy.Smartcard.Shared
             SelectApplication(PolicyApplication.Root);
             SelectFile(EF_ICCD, false);
 
-            BERObject obj = ReadObject(CardDataTags.ICCID, BERTagType.Composition);
+            BERObject obj = ReadObject(CardDataTags.ICCID_ROOT, BERTagType.Application);
             if (obj == null)
                 return null;
 
@@ -215,7 +215,7 @@ namespace Ixrora.Policy.Smartcard.Shared
             BERObject obj;
                 
             SelectFile(FOMS_OWNER, false);
-            obj = ReadObject(CardDataTags.OwnerIneformation, BERTagType.Composition);
+            obj = ReadObject(CardDataTags.OwnerInfo_ROOT, BERTagType.Application);
 
             if (obj == null)
                 return null;
@@ -236,7 +236,7 @@ namespace Ixrora.Policy.Smartcard.Shared
             {
                 BERObject obj;
                 SelectFile(insFile, false);
-                obj = ReadObject(CardDataTags.SMOInformation, BERTagType.Composition);
+                obj = ReadObject(CardDataTags.SMO_ROOT, BERTagType.Application);
 
                 if (obj == null)
                     return null;
