@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
+using Ixrora.Policy.Smartcard;
+using Ixrora.Policy.Smartcard.Crypto;
 using Ixrora.Policy.Smartcard.Data;
 using Ixrora.Policy.Smartcard.Shared;
 using Ixrora.Shared.BER;
@@ -121,6 +123,56 @@ namespace Security.Tests
             Assert.False(CryptoAPI.VerifyDetachedCMS(cms, data));
         }
 
+        [Fact]
+        public void EcbPairGivesBackInputAndMeetsMagmaVector()
+        {
+            // GOST R 34.12-2015 (RFC 8891) Magma test vector.
+            var hw = new PolicyCryptoHW2((ISCard)null, (ISCard)null);
+            CByte key = "ffeeddccbbaa99887766554433221100f0f1f2f3f4f5f6f7f8f9fafbfcfdfeff".FromHexString();
+            CByte data = "fedcba9876543210".FromHexString();
+            hw.EncryptECB(key, ref data);
+            Assert.Equal("4EE901E5C2D8CA3D", data.ToHexString());
+            CByte two = "fedcba98765432100011223344556677".FromHexString();
+            hw.EncryptECB(key, ref two);
+            hw.DecryptECB(key, ref two);
+            Assert.Equal("FEDCBA98765432100011223344556677", two.ToHexString());
+            CByte odd = new byte[7];
+            Assert.Throws<PolicyCryptoHWException>(() => hw.EncryptECB(key, ref odd));
+        }
+
+        /// <summary>
+        /// Mutual authentication of 010's PolicySmartcard through 011's PolicyCryptoHW2: what goes to
+        /// the security module and to the policy card, and the session it opens.
+        /// </summary>
+        [Fact]
+        public void MutualAuthenticationData()
+        {
+            var policy = new FakeCard();
+            policy.Files["0003"] = BERConverter.EncodeBER(new CardID { SerialNumber = new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, CardType = 1, CardVersion = 2, InstitutionID = new byte[] { 9 }, AdditionalInfo = new byte[0] }).ToArray();
+            policy.Other = (ins, p1, p2, d) => new ApduAnswer(0x90, 0, ins == 0x82 ? new byte[] { 0xC1, 0xC2, 0xC3, 0xC4, 0xC5, 0xC6 } : new byte[0]);
+            var sm = new FakeCard { ChallengeBase = 0x20 };
+            byte acardSW = 0x90;
+            sm.Other = (ins, p1, p2, d) => ins == 0x4A ? new ApduAnswer(0x90, 0, new byte[] { 0xA1, 0xA2, 0xA3, 0xA4, 0xA5, 0xA6 })
+                                          : new ApduAnswer(ins == 0x82 ? acardSW : (byte)0x90, 0, new byte[0]);
+            var crypto = new PolicyCryptoHW2(policy, sm);
+            new PolicySmartcard(policy, crypto).Authentificate_Mutual("1234");
+
+            Assert.True(crypto.IsSMEnabled);
+            string seed1 = Enumerable.Range(1, 16).Select(i => ((byte)i).ToString("X2")).Aggregate((a, b) => a + b);
+            string seed2 = Enumerable.Range(0x20, 16).Select(i => ((byte)i).ToString("X2")).Aggregate((a, b) => a + b);
+            // PIN of the module padded to 8 bytes; the key diversified by the first 4 serial bytes, reversed.
+            Assert.Contains("20 00 01 3132333400000000", sm.Log);
+            Assert.Contains("2A 05 0C 04030201", sm.Log);
+            Assert.Contains("4A 00 01 " + seed1, sm.Log);
+            Assert.Contains("82 00 00 " + seed2 + "A1A2A3A4A5A6", policy.Log);
+            Assert.Contains("82 05 01 C1C2C3C4C5C6", sm.Log);
+
+            // The module rejects the policy card's answer: no session.
+            acardSW = 0x63;
+            Assert.Throws<Ixrora.Policy.Smartcard.PolicyAuthentificateException>(() => new PolicySmartcard(policy, crypto).Authentificate_Mutual("1234"));
+            Assert.False(crypto.IsSMEnabled);
+        }
+
         internal static X509Certificate2 SelfSigned()
         {
             var kpg = new RsaKeyPairGenerator();
@@ -151,6 +203,7 @@ namespace Security.Tests
     {
         public Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
         public byte[] GetData = new byte[0];
+        public int ChallengeBase = 1;
         public Func<byte, byte, byte, byte[], IAPDUAnswer> Other = (i, p1, p2, d) => new ApduAnswer(0x6D, 0x00, new byte[0]);
         public List<string> Log = new List<string>();
         byte[] _current = new byte[0];
@@ -162,7 +215,7 @@ namespace Security.Tests
             switch (INS)
             {
                 case 0xA4:
-                    if (P1 == 4) return new ApduAnswer(0x90, 0, new byte[0]);
+                    if (P1 == 4 || P1 == 3) return new ApduAnswer(0x90, 0, new byte[0]);
                     if (!Files.TryGetValue(hex, out _current)) return new ApduAnswer(0x6A, 0x82, new byte[0]);
                     return new ApduAnswer(0x90, 0, new byte[0]);
                 case 0xB0:
@@ -171,7 +224,7 @@ namespace Security.Tests
                 case 0xCA:
                     return new ApduAnswer(0x90, 0, GetData);
                 case 0x84:
-                    return new ApduAnswer(0x90, 0, Enumerable.Range(1, Le).Select(i => (byte)i).ToArray());
+                    return new ApduAnswer(0x90, 0, Enumerable.Range(ChallengeBase, Le).Select(i => (byte)i).ToArray());
                 default:
                     return Other(INS, P1, P2, Data);
             }

@@ -5,10 +5,91 @@ using Ixrora.Shared.Utils.Collections;
 using Ixrora.Shared.Utils.Extensions;
 using SmartCard.PCSC;
 using System.Collections.Generic;
+using Ixrora.Policy.Smartcard.Shared;
 
 
 namespace Ixrora.Policy.Smartcard.Crypto
 {
+   /// <summary>
+   /// Policy card operations, with cipher and MAC done on a separate security card. Commands listed
+   /// under Crypto Commands other than ECB need an established session.
+   /// </summary>
+   public interface IPolicySmartcardCrypto
+   {
+      void ConnectSM();
+
+      void DisconnectSM();
+
+      #region Crypto Commands
+
+      void EncryptECB(CByte key, ref CByte data);
+
+      void DecryptECB(CByte key, ref CByte data);
+
+      void EncryptCBC(CByte key, ref CByte data);
+
+      void DecryptCBC(CByte key, ref CByte data);
+
+      void CalculateMAC(CByte key, CByte data, out CByte mac);
+
+      CByte RunCommandSM(byte CLS, byte INS, byte P1, byte P2, short Le, CByte Data);
+
+      #endregion
+
+      #region Authenticate Card
+
+      void ExternalAuthenticate(string smbox_password, byte KeyNum);
+
+      void InternalAuthenticate(byte KeyNum);
+
+      void MutualAuthentificate(string smbox_password, int key_num);
+
+      #endregion
+
+      #region Elementary Commands
+
+      CByte BinaryRead(short offset, short length);
+
+      void BinaryUpdate(CByte data, short offset);
+
+      /// <summary>
+      /// ISO/IEC 9797-1 method 2 padding. Returns the new length, the stripped length, or the
+      /// padded length when CalculateOnly is set.
+      /// </summary>
+      short IEC97972(ref CByte data, bool remove = false, bool CalculateOnly = false);
+
+      void PutData(CByte data, byte P1 = 0x01, byte P2 = 0xb0);
+
+      CByte GetData(byte P1, byte P2);
+
+      void VerifyPIN(string pin);
+
+      void UnblockPin(string PUK, string PIN);
+
+      #endregion
+
+      void ResetSession();
+
+      IAPDUAnswer TESTANS(IAPDUAnswer ans, byte expectedSW1 = 0x90, byte expectedSW2 = 0x00);
+
+      bool IsSMEnabled
+      {
+         get;
+      }
+
+      ISCard PolicyCardDevice
+      {
+         get;
+         set;
+      }
+
+      ISCard PolicySMCardDevice
+      {
+         get;
+         set;
+      }
+   }
+
     /// <summary>
     /// Thrown when the policy card rejects a PIN. The message and the retry count are both taken
     /// from the status words.
@@ -647,9 +728,9 @@ namespace Ixrora.Policy.Smartcard.Crypto
                     _SSC += 1;
                     KC.AddRange(_SSC.ToArray().PadLeft(8));
                     BERSequence ansDATA = new BERSequence(ans.Data, 0);
-                    BERObject ansDO87 = ansDATA.FindByTagFirst(0x07);
-                    BERObject ansDO8E = ansDATA.FindByTagFirst(0x0E);
-                    BERObject ansDO99 = ansDATA.FindByTagFirst(0x19);
+                    BERObject ansDO87 = ansDATA.FindByTagFirst(0x07, BERTagType.Context);
+                    BERObject ansDO8E = ansDATA.FindByTagFirst(0x0E, BERTagType.Context);
+                    BERObject ansDO99 = ansDATA.FindByTagFirst(0x19, BERTagType.Context);
                     if (ansDO87 != null)
                     {
                         // The response MAC covers the counter with DO87 and DO99 in that order,
@@ -719,9 +800,9 @@ namespace Ixrora.Policy.Smartcard.Crypto
                     _SSC += 1;
                     KC.AddRange(_SSC.ToArray().PadLeft(8));
                     BERSequence ansDATA = new BERSequence(ans.Data, 0);
-                    BERObject ansDO87 = ansDATA.FindByTagFirst(0x07);
-                    BERObject ansDO8E = ansDATA.FindByTagFirst(0x0E);
-                    BERObject ansDO99 = ansDATA.FindByTagFirst(0x19);
+                    BERObject ansDO87 = ansDATA.FindByTagFirst(0x07, BERTagType.Context);
+                    BERObject ansDO8E = ansDATA.FindByTagFirst(0x0E, BERTagType.Context);
+                    BERObject ansDO99 = ansDATA.FindByTagFirst(0x19, BERTagType.Context);
                     if (ansDO87 != null)
                     {
                         KC.AddRange(ansDO87.RawValue);
@@ -756,6 +837,76 @@ namespace Ixrora.Policy.Smartcard.Crypto
             return null;
         }
 
+        #region ECB and internal authentication
+
+        /// <summary>
+        /// Узлы замены id-tc26-gost-28147-param-Z: ГОСТ 28147-89 с ними - шифр «Магма» ГОСТ Р 34.12-2015.
+        /// </summary>
+        private static readonly byte[] SBOX_Z = {
+            0xC, 0x4, 0x6, 0x2, 0xA, 0x5, 0xB, 0x9, 0xE, 0x8, 0xD, 0x7, 0x0, 0x3, 0xF, 0x1,
+            0x6, 0x8, 0x2, 0x3, 0x9, 0xA, 0x5, 0xC, 0x1, 0xE, 0x4, 0x7, 0xB, 0xD, 0x0, 0xF,
+            0xB, 0x3, 0x5, 0x8, 0x2, 0xF, 0xA, 0xD, 0xE, 0x1, 0x7, 0x4, 0xC, 0x9, 0x6, 0x0,
+            0xC, 0x8, 0x2, 0x1, 0xD, 0x4, 0xF, 0x6, 0x7, 0x0, 0xA, 0x5, 0x3, 0xE, 0x9, 0xB,
+            0x7, 0xF, 0x5, 0xA, 0x8, 0x1, 0x6, 0xD, 0x0, 0x9, 0x3, 0xE, 0xB, 0x4, 0x2, 0xC,
+            0x5, 0xD, 0xF, 0x6, 0x9, 0x2, 0xC, 0xA, 0xB, 0x7, 0x8, 0x1, 0x4, 0x3, 0xE, 0x0,
+            0x8, 0xE, 0x2, 0x5, 0x6, 0x9, 0x1, 0xC, 0xF, 0x4, 0xB, 0x0, 0xD, 0xA, 0x3, 0x7,
+            0x1, 0x7, 0xE, 0xD, 0x0, 0x5, 0x8, 0x3, 0x4, 0xF, 0xA, 0x6, 0x9, 0xC, 0xB, 0x2 };
+
+        /// <summary>
+        /// Шифрует данные (кратные 8 байтам) в режиме простой замены на 32-байтовом ключе key
+        /// (ГОСТ Р 34.12-2015 «Магма», порядок байт стандарта).
+        /// </summary>
+        public void EncryptECB(CByte key, ref CByte data)
+        {
+            data = ECB(key, data, true);
+        }
+
+        /// <summary>
+        /// Расшифровывает данные, зашифрованные EncryptECB на том же ключе.
+        /// </summary>
+        public void DecryptECB(CByte key, ref CByte data)
+        {
+            data = ECB(key, data, false);
+        }
+
+        private static CByte ECB(CByte key, CByte data, Boolean encrypt)
+        {
+            if (key == null || key.Length != 32)
+                throw new PolicyCryptoHWException("Неверная длина ключа. Ожидается 32 байта.");
+            if (data == null || data.Length % 8 != 0)
+                throw new PolicyCryptoHWException("Длина данных должна быть кратна 8 байтам.");
+            // The engine takes the key as little-endian words and the block as two little-endian
+            // halves, low half first: the standard's big-endian words and block are reversed.
+            Byte[] k = new Byte[32];
+            for (int i = 0; i < 32; i++)
+                k[i] = key[(i / 4) * 4 + 3 - i % 4];
+            var engine = new Org.BouncyCastle.Crypto.Engines.Gost28147Engine();
+            engine.Init(encrypt, new Org.BouncyCastle.Crypto.Parameters.ParametersWithSBox(new Org.BouncyCastle.Crypto.Parameters.KeyParameter(k), SBOX_Z));
+            CByte res = new CByte();
+            for (int i = 0; i < data.Length; i += 8)
+            {
+                Byte[] block = data.GetRange(i, 8).Reverse().ToArray();
+                Byte[] outBlock = new Byte[8];
+                engine.ProcessBlock(block, 0, outBlock, 0);
+                res += new CByte(outBlock).Reverse();
+            }
+            return res;
+        }
+
+        /// <summary>
+        /// Внутренняя аутентификация карты полиса: карта полиса отвечает на вызов модуля безопасности
+        /// на ключе KeyNum, модуль безопасности проверяет ответ (как на последнем шаге MutualAuthentificate).
+        /// </summary>
+        public void InternalAuthenticate(Byte KeyNum)
+        {
+            CByte challenge = _acard.GetChallenge(8);
+            IAPDUAnswer ans = _pcard.RunCommand(0x00, 0x88, 0x00, KeyNum, (Byte)challenge.Length, 0x0006, challenge);
+            TESTANS(ans, 0x90, 0x00);
+            _acard.ExternalAuthenticateACARD((CByte)ans.Data);
+        }
+
+        #endregion
+
         #region Private methods
 
 
@@ -784,7 +935,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
             BERSequence tlvData = new BERSequence(dataTlv.ToArray(), 0);
             // The serial number is the value of universal tag 0x11 inside the first top-level
             // object.
-            BERObject ridTlvTag = tlvData[0].Children.FindByTagFirst(0x11, BERTagType.Universal);
+            BERObject ridTlvTag = tlvData[0].Children.FindByTagFirst(0x11, BERTagType.Application);
             if (ridTlvTag != null)
             {
                 return ridTlvTag.Data;

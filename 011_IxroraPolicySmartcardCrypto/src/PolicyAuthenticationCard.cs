@@ -6,9 +6,7 @@ using System.Linq;
 using System.Text;
 using Ixrora.Shared.Utils.Extensions;
 using SmartCard.PCSC;
-using Ixrora.Shared.CryptoAPI.Helpers;
 using Ixrora.Policy.Smartcard.Shared;
-using Ixrora.Shared.CryptoAPI.Types;
 
 namespace Ixrora.Policy.Smartcard.Crypto
 {

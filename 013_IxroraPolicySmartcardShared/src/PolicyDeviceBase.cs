@@ -154,7 +154,7 @@ namespace Ixrora.Policy.Smartcard.Shared
         /// <param name="Le">Значение Le</param>
         /// <param name="data">Дополнительные данные</param>
         /// <returns>Ответ карты</returns>
-        public virtual IAPDUAnswer RunCommand(Byte CLA, Byte INS, Byte P1, Byte P2, Byte Lc, Int16 Le, Byte[] data)
+        public virtual IAPDUAnswer RunCommand(Byte CLA, Byte INS, Byte P1, Byte P2, Byte Lc, Int16 Le, Byte[] data = null)
         {
             return _card.RunCommand(CLA, INS, P1, P2, Lc, Le, data);
         }

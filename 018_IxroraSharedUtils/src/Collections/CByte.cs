@@ -41,6 +41,8 @@ namespace Ixrora.Shared.Utils.Collections
 
         public byte[] ToArray() { return _data.ToArray(); }
 
+        public List<byte> ToList() { return new List<byte>(_data); }
+
         /// <summary>Новый буфер с байтами в обратном порядке</summary>
         public CByte Reverse() { return new CByte(Enumerable.Reverse(_data)); }
 
