@@ -187,7 +187,7 @@ namespace PC_C_Lib
                 if ((ep_er.errorCode == 1)&&(ep_er.resultCode==1)) return ep_er;
 				// Reader names are matched exactly against the current enumeration; an unknown
 				// name yields an error result instead of an exception from the indexer.
-				if (PCSCManagerHolder.getInstance().Select(s => s.ReaderName).ToList().Contains(readerName))
+				if (PCSCManagerHolder.getInstance().OfType<ISCard>().Select(s => s.ReaderName).ToList().Contains(readerName))
 				{
 					ISCard card = PCSCManagerHolder.getInstance()[readerName];
 					PolicySmartcardBase policy = new PolicySmartcardBase(card);
@@ -252,7 +252,7 @@ namespace PC_C_Lib
 			{
                 ep_er = getReadersList(ep_er);
                 if ((ep_er.errorCode == 1) && (ep_er.resultCode == 1)) return ep_er;
-				if (PCSCManagerHolder.getInstance().Select(s => s.ReaderName).ToList().Contains(readerName))
+				if (PCSCManagerHolder.getInstance().OfType<ISCard>().Select(s => s.ReaderName).ToList().Contains(readerName))
 				{
 					ISCard card = PCSCManagerHolder.getInstance()[readerName];                    
 					PolicySmartcardBase policy = new PolicySmartcardBase(card);
@@ -350,14 +350,14 @@ namespace PC_C_Lib
 			{
                 ep_er = getReadersList(ep_er);
                 if ((ep_er.errorCode == 1) && (ep_er.resultCode == 1)) return ep_er;
-				if (!PCSCManagerHolder.getInstance().Select(s=>s.ReaderName).ToList().Contains(readerNameSMO))
+				if (!PCSCManagerHolder.getInstance().OfType<ISCard>().Select(s=>s.ReaderName).ToList().Contains(readerNameSMO))
 				{
                     ep_er.resultCode = 2;
                     ep_er.errorCode = 1;
                     ep_er.errorMessage = "Устройство чтения смарт-карт с именем [" + readerNameSMO + "] не найдено в системе.";
                     return ep_er;
 				}
-				if (!PCSCManagerHolder.getInstance().Select(s => s.ReaderName).ToList().Contains(readerNameSec))
+				if (!PCSCManagerHolder.getInstance().OfType<ISCard>().Select(s => s.ReaderName).ToList().Contains(readerNameSec))
 				{
                     ep_er.resultCode = 2;
                     ep_er.errorCode = 1;
