@@ -121,6 +121,13 @@ namespace Security.Tests
             Assert.Equal(cert.Thumbprint, new X509Certificate2(CryptoAPI.GetCMSSignerCertificate(cms)).Thumbprint);
             data[10] ^= 1;
             Assert.False(CryptoAPI.VerifyDetachedCMS(cms, data));
+
+            // The insurer record's own check (011's PolicySignature) over the same signature.
+            SMOInformation smo = Smo(0);
+            smo.EDS = new SMOInformationEDS { Signature = cms, Certificate = cert.RawData };
+            Assert.True(smo.VerifyEDS());
+            smo.OKATO = "92001";
+            Assert.False(smo.VerifyEDS());
         }
 
         [Fact]
