@@ -6,6 +6,9 @@
 # card in that reader.
 set -e
 cp "$(dirname "$0")/reader.conf" /etc/reader.conf.d/vpcd2
+# The driver keeps its slots in static memory, so the second pair of readers loads its own copy
+# of it; with one shared library "Virtual PCD 2 00 0x" would share the slots of "Virtual PCD 00 0x".
+cp /usr/lib/pcsc/drivers/serial/libifdvpcd.so /usr/lib/pcsc/drivers/serial/libifdvpcd2.so
 pkill -x pcscd || true
 sleep 1
 pcscd
