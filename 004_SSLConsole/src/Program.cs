@@ -485,6 +485,10 @@ namespace SSLConsole
             store.Open(OpenFlags.ReadWrite);
             store.Add(cert);
             store.Close();
+            // Mono's X509Store.Add keeps only the certificate: Mono.Security's store of the same name takes its key.
+            if (cert.HasPrivateKey)
+                Mono.Security.X509.X509StoreManager.LocalMachine.Open(storName == StoreName.Root ? "Trust" : storName == StoreName.CertificateAuthority ? "CA" : storName.ToString(), true)
+                    .Import(new Mono.Security.X509.X509Certificate(cert.RawData) { RSA = (System.Security.Cryptography.RSA)cert.PrivateKey });
             Console.WriteLine("Сертификат " + cert.SubjectName.Name + " установлен в хранилище сертификатов " + storName.ToString() + " компьютера");
         }        
 
