@@ -101,6 +101,10 @@ namespace SSLConsole
                             // machine key container after the process exits. The HTTP binding done
                             // later needs that key.
                             collection.Import(strRun, strPassword, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+                            // Mono's Import takes only the certificate with the key: Mono.Security's PKCS12 gives the others.
+                            foreach (Mono.Security.X509.X509Certificate other in new Mono.Security.X509.PKCS12(File.ReadAllBytes(strRun), strPassword).Certificates)
+                                if (!collection.Contains(new X509Certificate2(other.RawData)))
+                                    collection.Add(new X509Certificate2(other.RawData));
                             foreach (X509Certificate2 cert in collection)
                             {
                                 Console.WriteLine("Subject is: '{0}'", cert.Subject);
