@@ -6,6 +6,10 @@
 # card in that reader.
 set -e
 cp "$(dirname "$0")/reader.conf" /etc/reader.conf.d/vpcd2
+# vpcd keeps its slots in static variables indexed by slot number, so a second reader.conf entry
+# using the same driver file takes over the first one's slots (all four readers would poll ports
+# 35965/35966). A copy of the driver under another name is loaded as a separate instance.
+cp /usr/lib/pcsc/drivers/serial/libifdvpcd.so /usr/lib/pcsc/drivers/serial/libifdvpcd2.so
 pkill -x pcscd || true
 sleep 1
 pcscd
