@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Threading;
 
@@ -242,7 +243,7 @@ namespace PolicyCard
                     using (var client = new TcpClient("127.0.0.1", port))
                     {
                         client.NoDelay = true;
-                        Serve(client.GetStream(), card);
+                        Serve(client.Client, card);
                     }
                 }
                 catch (Exception ex)
@@ -256,10 +257,15 @@ namespace PolicyCard
         /// <summary>vpcd's protocol: each message is a 2-byte big-endian length and its bytes. A
         /// 1-byte message is a control code (0 power off, 1 power on, 2 reset, 4 ATR request);
         /// anything longer is a command APDU, answered with the response APDU.</summary>
-        static void Serve(NetworkStream s, Card card)
+        static void Serve(Socket socket, Card card)
         {
+            var s = new NetworkStream(socket);
             while (true)
             {
+                // vpcd sends the length and the APDU in two writes; a quick ACK keeps Nagle on its
+                // side from holding the second one for our delayed ACK (TCP_QUICKACK = 12, Linux).
+                int on = 1;
+                setsockopt(socket.Handle, 6, 12, ref on, 4);
                 var head = ReadExactly(s, 2);
                 if (head == null) return;
                 var msg = ReadExactly(s, (head[0] << 8) | head[1]);
@@ -282,6 +288,9 @@ namespace PolicyCard
                 }
             }
         }
+
+        [DllImport("libc", SetLastError = true)]
+        static extern int setsockopt(IntPtr socket, int level, int name, ref int value, int length);
 
         static byte[] ReadExactly(Stream s, int n)
         {
