@@ -101,6 +101,10 @@ namespace SSLConsole
                             // machine key container after the process exits. The HTTP binding done
                             // later needs that key.
                             collection.Import(strRun, strPassword, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+                            // Mono's Import takes only the certificate with the key: Mono.Security's PKCS12 gives the others.
+                            foreach (Mono.Security.X509.X509Certificate other in new Mono.Security.X509.PKCS12(File.ReadAllBytes(strRun), strPassword).Certificates)
+                                if (!collection.Contains(new X509Certificate2(other.RawData)))
+                                    collection.Add(new X509Certificate2(other.RawData));
                             foreach (X509Certificate2 cert in collection)
                             {
                                 Console.WriteLine("Subject is: '{0}'", cert.Subject);
@@ -485,6 +489,10 @@ namespace SSLConsole
             store.Open(OpenFlags.ReadWrite);
             store.Add(cert);
             store.Close();
+            // Mono's X509Store.Add keeps only the certificate: Mono.Security's store of the same name takes its key.
+            if (cert.HasPrivateKey)
+                Mono.Security.X509.X509StoreManager.LocalMachine.Open(storName == StoreName.Root ? "Trust" : storName == StoreName.CertificateAuthority ? "CA" : storName.ToString(), true)
+                    .Import(new Mono.Security.X509.X509Certificate(cert.RawData) { RSA = (System.Security.Cryptography.RSA)cert.PrivateKey });
             Console.WriteLine("Сертификат " + cert.SubjectName.Name + " установлен в хранилище сертификатов " + storName.ToString() + " компьютера");
         }        
 
