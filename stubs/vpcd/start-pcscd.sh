@@ -6,9 +6,8 @@
 # card in that reader.
 set -e
 cp "$(dirname "$0")/reader.conf" /etc/reader.conf.d/vpcd2
-# vpcd keeps its slots in static variables indexed by slot number, so a second reader.conf entry
-# using the same driver file takes over the first one's slots (all four readers would poll ports
-# 35965/35966). A copy of the driver under another name is loaded as a separate instance.
+# The driver keeps its slots in static memory, so the second pair of readers loads its own copy
+# of it; with one shared library "Virtual PCD 2 00 0x" would share the slots of "Virtual PCD 00 0x".
 cp /usr/lib/pcsc/drivers/serial/libifdvpcd.so /usr/lib/pcsc/drivers/serial/libifdvpcd2.so
 pkill -x pcscd || true
 sleep 1
