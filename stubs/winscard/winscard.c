@@ -9,8 +9,10 @@
  *
  * pcsclite holds a context's lock for the whole of a blocking SCardGetStatusChange, so a wait
  * here polls pcsclite with a zero timeout in short slices and sleeps between them, outside the
- * lock; SCardCancel on the context ends such a wait with SCARD_E_CANCELLED.
+ * lock; SCardCancel on the context ends such a wait with SCARD_E_CANCELLED, as does the end of
+ * the Mono runtime.
  */
+#define _GNU_SOURCE
 #include <dlfcn.h>
 #include <pthread.h>
 #include <stdint.h>
@@ -223,6 +225,19 @@ static long long now_ms(void)
     return (long long) ts.tv_sec * 1000 + ts.tv_nsec / 1000000;
 }
 
+/* On exit Windows ends background threads wherever they are; Mono waits until each one leaves
+ * native code, so a wait ends once Mono's runtime shuts down. */
+static int runtime_shutting_down(void)
+{
+    static int (*shutting_down)(void);
+    static int looked_up;
+    if (!looked_up) {
+        shutting_down = (int (*)(void)) dlsym(RTLD_DEFAULT, "mono_runtime_is_shutting_down");
+        looked_up = 1;
+    }
+    return shutting_down ? shutting_down() : 0;
+}
+
 WLONG SCardGetStatusChange(HCTX ctx, WDWORD timeout, WIN_READERSTATE *states, WDWORD count)
 {
     FORWARD(SCardGetStatusChange, (HCTX, PDWORD, PCSC_READERSTATE *, PDWORD));
@@ -240,7 +255,10 @@ WLONG SCardGetStatusChange(HCTX ctx, WDWORD timeout, WIN_READERSTATE *states, WD
     for (;;) {
         rv = p_SCardGetStatusChange(ctx, 0, ps, count);
         if (rv != SCARD_E_TIMEOUT || timeout == 0) break;
-        if (cancel_count(ctx, 0) != cancelled) { rv = SCARD_E_CANCELLED; break; }
+        if (cancel_count(ctx, 0) != cancelled || runtime_shutting_down()) {
+            rv = SCARD_E_CANCELLED;
+            break;
+        }
         if (timeout != WIN_INFINITE && now_ms() >= deadline) break;
         usleep(SLICE_MS * 1000);
     }
