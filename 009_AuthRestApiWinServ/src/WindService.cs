@@ -20,7 +20,7 @@ namespace AuthRestApiWinServ {
             private static AuthRestWCF.AuthRestApi araService = new AuthRestWCF.AuthRestApi();
             internal static readonly WebServiceHost host = new WebServiceHost(araService, new Uri(ConfigurationManager.AppSettings["localUri"]));
             static ApiServiceHolder() {
-                var binding = new WebHttpBinding();
+                var binding = new WebHttpBinding(WebHttpSecurityMode.Transport);
                 // Transport mode needs a certificate bound to the URI's port.
                 binding.Security.Mode = WebHttpSecurityMode.Transport;
                 binding.MaxBufferPoolSize = System.Int32.MaxValue;
