@@ -6,9 +6,7 @@ using System.Linq;
 using System.Text;
 using Ixrora.Shared.Utils.Extensions;
 using SmartCard.PCSC;
-using Ixrora.Shared.CryptoAPI.Helpers;
 using Ixrora.Policy.Smartcard.Shared;
-using Ixrora.Shared.CryptoAPI.Types;
 
 namespace Ixrora.Policy.Smartcard.Crypto
 {
@@ -53,7 +51,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
         {
             // The card ID record is read from EF 3001, which must be selectable in the current DF.
             SelectFile((byte[])EF_CARDID, false);
-            BERObject berID = ReadObject(CardDataTags.CardIdObject, BERTagType.DataObject);
+            BERObject berID = ReadObject(CardDataTags.CardID_ROOT, BERTagType.Application);
             if (berID == null)
                 return null;
             return BERConverter.DecodeBER<CardID>(berID.RawValue);
