@@ -49,6 +49,18 @@ namespace AuthRestWCF
             return !bool.TryParse(gost2012, out value) || value;
         }
 
+        // Mono's UriTemplate drops '=' from query values (base64 padding, "CN=" of a subject):
+        // such values are taken from the request's own query string
+        private static string Query(string name, string bound)
+        {
+            UriTemplateMatch match = WebOperationContext.Current.IncomingRequest.UriTemplateMatch;
+            if (match != null)
+                foreach (string pair in match.RequestUri.Query.TrimStart('?').Split('&'))
+                    if (pair.StartsWith(name + "="))
+                        return Uri.UnescapeDataString(pair.Substring(name.Length + 1));
+            return bound;
+        }
+
         public Message getPCSC_List() { return Json(PCSC_Reader.getReadersList()); }
         public Message getPCSC_TatCard(string reader) { return Json(PCSC_Reader.getPCSC_TatCard(reader)); }
 
@@ -65,11 +77,11 @@ namespace AuthRestWCF
         public Message getRutoken_Certificates(string slot, string PIN) { return Json(Rutoken_Bridge.getCertificates(slot, PIN)); }
         public Message getRutoken_Signature(string slot, string PIN, string keyId, string dataB64, string hash, bool gost2012)
         {
-            return Json(Rutoken_Bridge.getSignature(slot, PIN, keyId, dataB64, hash, gost2012));
+            return Json(Rutoken_Bridge.getSignature(slot, PIN, keyId, Query("dataB64", dataB64), Query("hash", hash), gost2012));
         }
         public Message getRutoken_SignatureCMS(string slot, string PIN, string keyId, string dataB64, string hash, bool gost2012, string cades)
         {
-            return Json(Rutoken_Bridge.getSignatureCMS(slot, PIN, keyId, dataB64, hash, gost2012, cades));
+            return Json(Rutoken_Bridge.getSignatureCMS(slot, PIN, keyId, Query("dataB64", dataB64), Query("hash", hash), gost2012, cades));
         }
         public Message getRutoken_Create(string tokenSerNum, string PIN, string ID, string label, bool gost2012)
         {
@@ -90,7 +102,7 @@ namespace AuthRestWCF
         public Message getJacarta_Certificate(string slot, string PIN) { return Json(Jacarta_Bridge.getCertificate(slot, PIN, AladdinCardType.JACARTA)); }
         public Message getJacarta_Signature(string slot, string PIN, string keyId, string dataB64, string hash)
         {
-            return Json(Jacarta_Bridge.signDocumentRaw(slot, PIN, keyId, dataB64, hash, AladdinCardType.JACARTA));
+            return Json(Jacarta_Bridge.signDocumentRaw(slot, PIN, keyId, Query("dataB64", dataB64), Query("hash", hash), AladdinCardType.JACARTA));
         }
         public Message getJacarta_Signature_post(string slot, string PIN, string keyId, string dataB64, string hash) { return getJacarta_Signature(slot, PIN, keyId, dataB64, hash); }
         public void getJacarta_Signature_opt(string slot, string PIN, string keyId, string dataB64, string hash) { Preflight(); }
@@ -99,7 +111,7 @@ namespace AuthRestWCF
         public Message getEToken_Certificate(string slot, string PIN) { return Json(Jacarta_Bridge.getCertificate(slot, PIN, AladdinCardType.ETOKEN)); }
         public Message getEToken_Signature(string slot, string PIN, string keyId, string dataB64, string hash)
         {
-            return Json(Jacarta_Bridge.signDocumentRaw(slot, PIN, keyId, dataB64, hash, AladdinCardType.ETOKEN));
+            return Json(Jacarta_Bridge.signDocumentRaw(slot, PIN, keyId, Query("dataB64", dataB64), Query("hash", hash), AladdinCardType.ETOKEN));
         }
         public Message getEToken_Signature_post(string slot, string PIN, string keyId, string dataB64, string hash) { return getEToken_Signature(slot, PIN, keyId, dataB64, hash); }
         public void getEToken_Signature_opt(string slot, string PIN, string keyId, string dataB64, string hash) { Preflight(); }
@@ -108,7 +120,7 @@ namespace AuthRestWCF
         public Message getETokenPro_Certificate(string slot, string PIN) { return Json(Jacarta_Bridge.getCertificate(slot, PIN, AladdinCardType.ETOKEN_PRO)); }
         public Message getETokenPro_Signature(string slot, string PIN, string keyId, string dataB64, string hash)
         {
-            return Json(Jacarta_Bridge.signDocumentRaw(slot, PIN, keyId, dataB64, hash, AladdinCardType.ETOKEN_PRO));
+            return Json(Jacarta_Bridge.signDocumentRaw(slot, PIN, keyId, Query("dataB64", dataB64), Query("hash", hash), AladdinCardType.ETOKEN_PRO));
         }
         public Message getETokenPro_Signature_post(string slot, string PIN, string keyId, string dataB64, string hash) { return getETokenPro_Signature(slot, PIN, keyId, dataB64, hash); }
         public void getETokenPro_Signature_opt(string slot, string PIN, string keyId, string dataB64, string hash) { Preflight(); }
@@ -122,7 +134,7 @@ namespace AuthRestWCF
 
         public Message getRutokenCSP_List() { return Json(RutokenCSP_Bridge.getTokensList()); }
         public Message getRutokenCSP_Certificates() { return Json(RutokenCSP_Bridge.getCertificates()); }
-        public Message getRutokenCSP_Signature(string PIN, string keyId, string dataB64) { return Json(RutokenCSP_Bridge.getSignature(PIN, keyId, dataB64)); }
+        public Message getRutokenCSP_Signature(string PIN, string keyId, string dataB64) { return Json(RutokenCSP_Bridge.getSignature(PIN, keyId, Query("dataB64", dataB64))); }
         public Message getRutokenCSP_Signature_post(string PIN, string keyId, string dataB64) { return getRutokenCSP_Signature(PIN, keyId, dataB64); }
         public void getRutokenCSP_Signature_opt(string PIN, string keyId, string dataB64) { Preflight(); }
 
@@ -130,11 +142,11 @@ namespace AuthRestWCF
         public Message getJacarta2_Certificate(string slot, string PIN) { return Json(Jacarta_Bridge.getCertificate(slot, PIN, AladdinCardType.JACARTA2)); }
         public Message getJacarta2_GenerateKey(string slot, string PIN, string keyId, string subject, string gost2012)
         {
-            return Json(Jacarta_Bridge.generateKey(slot, PIN, keyId, subject, AladdinCardType.JACARTA2, IsGost2012(gost2012)));
+            return Json(Jacarta_Bridge.generateKey(slot, PIN, keyId, Query("subject", subject), AladdinCardType.JACARTA2, IsGost2012(gost2012)));
         }
         public Message getJacarta2_Signature(string slot, string PIN, string keyId, string dataB64, string gost2012)
         {
-            return Json(Jacarta_Bridge.signDocumentRaw(slot, PIN, keyId, dataB64, "", AladdinCardType.JACARTA2, IsGost2012(gost2012)));
+            return Json(Jacarta_Bridge.signDocumentRaw(slot, PIN, keyId, Query("dataB64", dataB64), "", AladdinCardType.JACARTA2, IsGost2012(gost2012)));
         }
         public Message getJacarta2_Signature_post(string slot, string PIN, string keyId, string dataB64, string gost2012) { return getJacarta2_Signature(slot, PIN, keyId, dataB64, gost2012); }
         public void getJacarta2_Signature_opt(string slot, string PIN, string keyId, string dataB64, string gost2012) { Preflight(); }
@@ -142,7 +154,7 @@ namespace AuthRestWCF
         // У CADESCOM нет своего списка: отвечаем как /CSP/List
         public Message getRutokenCADES_List() { return getRutokenCSP_List(); }
         public Message getRutokenCADES_Certificates() { return Json(CADESCOM_Bridge.getCertificates()); }
-        public Message getRutokenCADES_Signature(string PIN, string keyId, string dataB64) { return Json(CADESCOM_Bridge.getSignature(PIN, keyId, dataB64)); }
+        public Message getRutokenCADES_Signature(string PIN, string keyId, string dataB64) { return Json(CADESCOM_Bridge.getSignature(PIN, keyId, Query("dataB64", dataB64))); }
         public Message getRutokenCADES_Signature_post(string PIN, string keyId, string dataB64) { return getRutokenCADES_Signature(PIN, keyId, dataB64); }
         public void getRutokenCADES_Signature_opt(string PIN, string keyId, string dataB64) { Preflight(); }
     }

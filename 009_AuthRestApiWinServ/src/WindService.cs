@@ -33,6 +33,7 @@ namespace AuthRestApiWinServ {
                 binding.ReaderQuotas.MaxBytesPerRead = System.Int32.MaxValue;
 
                 host.AddServiceEndpoint(typeof(AuthRestWCF.IAuthRestApi), binding, "").Behaviors.Add(new WebHttpBehavior());
+                host.Description.Behaviors.Add(new AuthRestWCF.RequestErrorBehavior());
                 // If no certificate matches, this assigns null and the HTTPS endpoint fails when
                 // the host opens.
                 host.Credentials.ServiceCertificate.Certificate = (X509Certificate2)GetX509Certificate();
