@@ -20,8 +20,6 @@ namespace PC_C_Lib
 	public class EP_Bridge_Result : PCSC_Result
 	{
 		[DataMember]
-		public List<PCSCReader> readers;
-		[DataMember]
 		public Polis_Result polisResult;
 		[DataMember]
 		public Person_Result personResult;			
