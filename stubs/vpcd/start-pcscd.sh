@@ -8,7 +8,9 @@ set -e
 cp "$(dirname "$0")/reader.conf" /etc/reader.conf.d/vpcd2
 # The driver keeps its slots in static memory, so the second pair of readers loads its own copy
 # of it; with one shared library "Virtual PCD 2 00 0x" would share the slots of "Virtual PCD 00 0x".
-cp /usr/lib/pcsc/drivers/serial/libifdvpcd.so /usr/lib/pcsc/drivers/serial/libifdvpcd2.so
+# A running pcscd maps that copy: it is written anew only when it differs, as a new file.
+cmp -s /usr/lib/pcsc/drivers/serial/libifdvpcd.so /usr/lib/pcsc/drivers/serial/libifdvpcd2.so ||
+    cp --remove-destination /usr/lib/pcsc/drivers/serial/libifdvpcd.so /usr/lib/pcsc/drivers/serial/libifdvpcd2.so
 pkill -x pcscd || true
 sleep 1
 pcscd
