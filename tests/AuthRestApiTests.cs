@@ -71,6 +71,15 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void EP_Bridge_ReadsThePolicyCard()
+        {
+            Assert.Contains("\"ReaderName\":\"Virtual PCD 00 00\"", Get("/EP_Bridge/getReaderList"));
+            string json = Get("/EP_Bridge/readCardInf?reader=Virtual%20PCD%2000%2000");
+            Assert.Contains("\"errorCode\":0", json);
+            Assert.Contains("\"smoOGRN\":\"1021602845601\"", json);
+        }
+
+        [Fact]
         public void Rutoken_SignsDataWhosePaddingCameInTheQuery()
         {
             Assert.Contains("\"serialNumber\":\"3A5B0001\"", Get("/Rutoken/List"));
