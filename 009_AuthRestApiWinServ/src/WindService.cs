@@ -20,7 +20,7 @@ namespace AuthRestApiWinServ {
             private static AuthRestWCF.AuthRestApi araService = new AuthRestWCF.AuthRestApi();
             internal static readonly WebServiceHost host = new WebServiceHost(araService, new Uri(ConfigurationManager.AppSettings["localUri"]));
             static ApiServiceHolder() {
-                var binding = new WebHttpBinding();
+                var binding = new WebHttpBinding(WebHttpSecurityMode.Transport);
                 // Transport mode needs a certificate bound to the URI's port.
                 binding.Security.Mode = WebHttpSecurityMode.Transport;
                 binding.MaxBufferPoolSize = System.Int32.MaxValue;
@@ -33,6 +33,7 @@ namespace AuthRestApiWinServ {
                 binding.ReaderQuotas.MaxBytesPerRead = System.Int32.MaxValue;
 
                 host.AddServiceEndpoint(typeof(AuthRestWCF.IAuthRestApi), binding, "").Behaviors.Add(new WebHttpBehavior());
+                host.Description.Behaviors.Add(new AuthRestWCF.RequestErrorBehavior());
                 // If no certificate matches, this assigns null and the HTTPS endpoint fails when
                 // the host opens.
                 host.Credentials.ServiceCertificate.Certificate = (X509Certificate2)GetX509Certificate();
