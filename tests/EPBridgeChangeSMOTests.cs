@@ -10,7 +10,9 @@ using Org.BouncyCastle.Crypto.Operators;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
+using Ixrora.Shared.Utils.Collections;
 using PC_C_Lib;
+using SmartCard.PCSC;
 using Xunit;
 
 namespace Security.Tests
@@ -21,7 +23,7 @@ namespace Security.Tests
     {
         const string Policy = "Virtual PCD 00 00", Module = "Virtual PCD 00 01";
 
-        static SMOInformation CardSMO()
+        static T OnCard<T>(Func<PolicySmartcardBase, ISCard, T> job)
         {
             var manager = new SmartCard.PCSC.Native.PCSCReadersManager();
             manager.EstablishContext(SmartCard.PCSC.READERSCONTEXTSCOPE.SCOPE_USER);
@@ -29,10 +31,29 @@ namespace Security.Tests
             {
                 var card = new PolicySmartcardBase(manager[Policy]);
                 card.Connect();
-                try { return card.GetCurrentSMOInformation(); }
+                try { return job(card, manager[Module]); }
                 finally { card.Disconnect(); }
             }
             finally { manager.ReleaseContext(); }
+        }
+
+        /// <summary>Puts the card's current insurer record back (a PUT DATA under the module's
+        /// secure messaging), so the other tests find the card as issued.</summary>
+        static void SetCurrentRecord(CByte addr)
+        {
+            OnCard((card, module) =>
+            {
+                var crypto = new PolicyCryptoHW2(card.BaseCard, module);
+                crypto.ConnectSM();
+                try
+                {
+                    crypto.MutualAuthentificate("1234", 1);
+                    crypto.VerifyPIN("1234");
+                    crypto.PutData(addr, 0x01, 0xB0);
+                }
+                finally { crypto.DisconnectSM(); }
+                return 0;
+            });
         }
 
         /// <summary>A self-signed RSA certificate with its key in Mono's CurrentUser My store.</summary>
@@ -62,6 +83,7 @@ namespace Security.Tests
         public void ChangeSMOThenReadCardInfShowsSignedRecord()
         {
             var signer = InstallSigner();
+            CByte current = OnCard((card, module) => { card.SelectApplication(PolicyApplication.INS); return card.GetData(0x01, 0xB0); });
             try
             {
                 var res = EP_Bridge.changeSMO(Policy, Module, "1234", "1111", "1027739099772", "45000",
@@ -76,7 +98,7 @@ namespace Security.Tests
                 Assert.Equal(new DateTime(2025, 12, 31), inf.polisResult.smoInsuranceExpireDate);
 
                 // The record carries the signature of the certificate picked from the store.
-                var smo = CardSMO();
+                var smo = OnCard((card, module) => card.GetCurrentSMOInformation());
                 var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.ReadOnly);
                 var picked = store.Certificates.Cast<X509Certificate2>().First(c => c.HasPrivateKey);
@@ -88,6 +110,7 @@ namespace Security.Tests
             }
             finally
             {
+                SetCurrentRecord(current);
                 Mono.Security.X509.X509StoreManager.CurrentUser.Personal.Remove(signer);
             }
         }
