@@ -10,7 +10,7 @@
  * pcsclite holds a context's lock for the whole of a blocking SCardGetStatusChange, so a wait
  * here polls pcsclite with a zero timeout in short slices and sleeps between them, outside the
  * lock; SCardCancel on the context ends such a wait with SCARD_E_CANCELLED, as does the end of
- * the Mono runtime.
+ * the Mono runtime or of the calling thread's AppDomain.
  */
 #define _GNU_SOURCE
 #include <dlfcn.h>
@@ -225,16 +225,23 @@ static long long now_ms(void)
     return (long long) ts.tv_sec * 1000 + ts.tv_nsec / 1000000;
 }
 
-/* On exit Windows ends background threads wherever they are; Mono waits until each one leaves
- * native code, so a wait ends once Mono's runtime shuts down. */
+/* On exit (or the unload of their AppDomain) Windows ends background threads wherever they are;
+ * Mono waits until each one leaves native code, so a wait ends once Mono's runtime shuts down or
+ * the calling thread's domain unloads. */
 static int runtime_shutting_down(void)
 {
     static int (*shutting_down)(void);
+    static void *(*domain_get)(void);
+    static int (*domain_unloading)(void *);
     static int looked_up;
     if (!looked_up) {
         shutting_down = (int (*)(void)) dlsym(RTLD_DEFAULT, "mono_runtime_is_shutting_down");
+        domain_get = (void *(*)(void)) dlsym(RTLD_DEFAULT, "mono_domain_get");
+        domain_unloading = (int (*)(void *)) dlsym(RTLD_DEFAULT, "mono_domain_is_unloading");
         looked_up = 1;
     }
+    if (domain_get && domain_unloading && domain_get() && domain_unloading(domain_get()))
+        return 1;
     return shutting_down ? shutting_down() : 0;
 }
 
