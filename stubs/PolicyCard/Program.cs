@@ -13,18 +13,15 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using System.Threading;
 using CardKeys;
+using Vpcd;
 
 namespace PolicyCard
 {
-    class Card
+    class Card : VpcdCard
     {
         readonly string _path;
-        byte[] _atr;
         readonly List<string> _dfs = new List<string>();                       // DF names, the first is the root
         readonly Dictionary<string, byte[]> _efs = new Dictionary<string, byte[]>();  // "DF/ID" -> contents
         readonly Dictionary<string, byte[]> _objects = new Dictionary<string, byte[]>(); // "DF/TAG" -> GET DATA value
@@ -48,7 +45,7 @@ namespace PolicyCard
                 var f = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
                 switch (f[0])
                 {
-                    case "atr": _atr = Hex(f[1]); break;
+                    case "atr": Atr = Hex(f[1]); break;
                     case "pin": _pin = Hex(f[1]); _maxTries = int.Parse(f[2]); _tries = int.Parse(f[3]); break;
                     case "df": _dfs.Add(f[1]); break;
                     // ef DF/ID SIZE HEX: a transparent EF of SIZE bytes, the rest filled with 00.
@@ -64,9 +61,7 @@ namespace PolicyCard
             Reset();
         }
 
-        public byte[] Atr { get { return _atr; } }
-
-        public void Reset()
+        public override void Reset()
         {
             _df = _dfs[0];
             _ef = null;
@@ -77,7 +72,7 @@ namespace PolicyCard
         void Save()
         {
             var lines = new List<string> { "# OMS policy card stand-in: working copy of its data file",
-                "atr " + Hex(_atr), "pin " + Hex(_pin) + " " + _maxTries + " " + _tries };
+                "atr " + Hex(Atr), "pin " + Hex(_pin) + " " + _maxTries + " " + _tries };
             lines.AddRange(_dfs.Select(d => "df " + d));
             foreach (var e in _efs)
             {
@@ -91,29 +86,14 @@ namespace PolicyCard
             File.Delete(_path + ".tmp");
         }
 
-        static byte[] SW(int sw, byte[] data = null)
+        protected override byte[] OtherClass(byte cla, byte ins, byte p1, byte p2, byte[] data, int le)
         {
-            data = data ?? new byte[0];
-            return data.Concat(new[] { (byte)(sw >> 8), (byte)sw }).ToArray();
+            if (cla == 0x0C) return Secure(ins, p1, p2, data);
+            return base.OtherClass(cla, ins, p1, p2, data, le);
         }
 
-        /// <summary>Answers one command APDU (short form, ISO 7816-3 cases 1-4).</summary>
-        public byte[] Process(byte[] apdu)
+        protected override byte[] Command(byte ins, byte p1, byte p2, byte[] data, int le)
         {
-            if (apdu.Length < 4) return SW(0x6700);
-            byte cla = apdu[0], ins = apdu[1], p1 = apdu[2], p2 = apdu[3];
-            byte[] data = new byte[0];
-            int le = -1;
-            if (apdu.Length == 5) le = apdu[4] == 0 ? 256 : apdu[4];
-            else if (apdu.Length > 5)
-            {
-                int lc = apdu[4];
-                if (lc == 0 || apdu.Length < 5 + lc || apdu.Length > 6 + lc) return SW(0x6700);
-                data = apdu.Skip(5).Take(lc).ToArray();
-                if (apdu.Length == 6 + lc) le = apdu[5 + lc] == 0 ? 256 : apdu[5 + lc];
-            }
-            if (cla == 0x0C) return Secure(ins, p1, p2, data);
-            if (cla != 0x00) return SW(0x6E00);
             switch (ins)
             {
                 case 0xA4: return Select(p1, data);
@@ -315,7 +295,7 @@ namespace PolicyCard
 
     static class Program
     {
-        static int Main(string[] args)
+        static void Main(string[] args)
         {
             int port = args.Length > 0 ? int.Parse(args[0]) : 35963;
             string exeDir = AppDomain.CurrentDomain.BaseDirectory;
@@ -325,73 +305,7 @@ namespace PolicyCard
             File.Copy(seed, work, true);
             var card = new Card(work, args.Length > 3 ? args[3] : Path.Combine(exeDir, "keys.txt"));
             Console.WriteLine("OMS policy card on vpcd port {0}, data file {1}", port, work);
-            while (true)
-            {
-                try
-                {
-                    using (var client = new TcpClient("127.0.0.1", port))
-                    {
-                        client.NoDelay = true;
-                        Serve(client.Client, card);
-                    }
-                }
-                catch (Exception ex)
-                {
-                    Console.WriteLine("vpcd: " + ex.Message);
-                }
-                Thread.Sleep(1000); // pcscd is not (yet) listening, or it went away: come back
-            }
-        }
-
-        /// <summary>vpcd's protocol: each message is a 2-byte big-endian length and its bytes. A
-        /// 1-byte message is a control code (0 power off, 1 power on, 2 reset, 4 ATR request);
-        /// anything longer is a command APDU, answered with the response APDU.</summary>
-        static void Serve(Socket socket, Card card)
-        {
-            var s = new NetworkStream(socket);
-            while (true)
-            {
-                // vpcd sends the length and the APDU in two writes; a quick ACK keeps Nagle on its
-                // side from holding the second one for our delayed ACK (TCP_QUICKACK = 12, Linux).
-                int on = 1;
-                setsockopt(socket.Handle, 6, 12, ref on, 4);
-                var head = ReadExactly(s, 2);
-                if (head == null) return;
-                var msg = ReadExactly(s, (head[0] << 8) | head[1]);
-                if (msg == null) return;
-                byte[] answer = null;
-                if (msg.Length == 1)
-                {
-                    if (msg[0] == 4) answer = card.Atr;
-                    else card.Reset();
-                }
-                else
-                    answer = card.Process(msg);
-                if (answer != null)
-                {
-                    var frame = new byte[answer.Length + 2];
-                    frame[0] = (byte)(answer.Length >> 8);
-                    frame[1] = (byte)answer.Length;
-                    Array.Copy(answer, 0, frame, 2, answer.Length);
-                    s.Write(frame, 0, frame.Length);
-                }
-            }
-        }
-
-        [DllImport("libc", SetLastError = true)]
-        static extern int setsockopt(IntPtr socket, int level, int name, ref int value, int length);
-
-        static byte[] ReadExactly(Stream s, int n)
-        {
-            var buf = new byte[n];
-            int got = 0;
-            while (got < n)
-            {
-                int r = s.Read(buf, got, n - got);
-                if (r <= 0) return null;
-                got += r;
-            }
-            return buf;
+            card.Run(port);
         }
     }
 }

@@ -9,20 +9,17 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using System.Threading;
 using CardKeys;
+using Vpcd;
 
 namespace SecurityModule
 {
-    class Module
+    class Module : VpcdCard
     {
         readonly byte[] _master, _aid, _pin;
         readonly int _maxTries;
         int _tries;
-        public byte[] Atr { get; private set; }
         bool _appSelected, _pinVerified, _authenticated;
         byte _se;
         byte[] _cardKey, _rndModule, _rndPolicy, _sessionKey;
@@ -41,33 +38,15 @@ namespace SecurityModule
         }
 
         /// <summary>Power off, on or reset: the card forgets its selection, PIN and keys (the PIN tries stay).</summary>
-        public void Reset()
+        public override void Reset()
         {
             _appSelected = _pinVerified = _authenticated = false;
             _se = 0;
             _cardKey = _rndModule = _rndPolicy = _sessionKey = null;
         }
 
-        static byte[] SW(int sw, byte[] data = null)
+        protected override byte[] Command(byte ins, byte p1, byte p2, byte[] data, int le)
         {
-            return (data ?? new byte[0]).Concat(new[] { (byte)(sw >> 8), (byte)sw }).ToArray();
-        }
-
-        public byte[] Process(byte[] apdu)
-        {
-            if (apdu.Length < 4) return SW(0x6700);
-            byte cla = apdu[0], ins = apdu[1], p1 = apdu[2], p2 = apdu[3];
-            byte[] data = new byte[0];
-            int le = -1;
-            if (apdu.Length == 5) le = apdu[4] == 0 ? 256 : apdu[4];
-            else if (apdu.Length > 5)
-            {
-                int lc = apdu[4];
-                if (lc == 0 || apdu.Length < 5 + lc || apdu.Length > 6 + lc) return SW(0x6700);
-                data = apdu.Skip(5).Take(lc).ToArray();
-                if (apdu.Length == 6 + lc) le = apdu[5 + lc] == 0 ? 256 : apdu[5 + lc];
-            }
-            if (cla != 0x00) return SW(0x6E00);
             switch (ins)
             {
                 case 0xA4: return Select(p1, data);
@@ -167,67 +146,14 @@ namespace SecurityModule
 
     static class Program
     {
-        static int Main(string[] args)
+        static void Main(string[] args)
         {
             int port = args.Length > 0 ? int.Parse(args[0]) : 35964;
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             var module = new Module(args.Length > 1 ? args[1] : Path.Combine(dir, "module.txt"),
                                     args.Length > 2 ? args[2] : Path.Combine(dir, "keys.txt"));
-            module.Reset();
             Console.WriteLine("Security module card on vpcd port {0}", port);
-            while (true)
-            {
-                try
-                {
-                    using (var client = new TcpClient("127.0.0.1", port))
-                    {
-                        client.NoDelay = true;
-                        Serve(client.Client, module);
-                    }
-                }
-                catch (Exception ex)
-                {
-                    Console.WriteLine("vpcd: " + ex.Message);
-                }
-                Thread.Sleep(1000); // pcscd is not (yet) listening, or it went away: come back
-            }
-        }
-
-        /// <summary>vpcd's protocol: a 2-byte big-endian length, then the bytes; 1 byte is a control
-        /// code (0 off, 1 on, 2 reset, 4 ATR), more is a command APDU answered by the response APDU.</summary>
-        static void Serve(Socket socket, Module module)
-        {
-            var s = new NetworkStream(socket);
-            while (true)
-            {
-                int on = 1;
-                setsockopt(socket.Handle, 6, 12, ref on, 4); // TCP_QUICKACK: vpcd writes length and APDU apart
-                var head = ReadExactly(s, 2);
-                var msg = head == null ? null : ReadExactly(s, (head[0] << 8) | head[1]);
-                if (msg == null) return;
-                byte[] answer = null;
-                if (msg.Length == 1)
-                {
-                    if (msg[0] == 4) answer = module.Atr;
-                    else module.Reset();
-                }
-                else
-                    answer = module.Process(msg);
-                if (answer == null) continue;
-                var frame = new byte[] { (byte)(answer.Length >> 8), (byte)answer.Length }.Concat(answer).ToArray();
-                s.Write(frame, 0, frame.Length);
-            }
-        }
-
-        [DllImport("libc", SetLastError = true)]
-        static extern int setsockopt(IntPtr socket, int level, int name, ref int value, int length);
-
-        static byte[] ReadExactly(Stream s, int n)
-        {
-            var buf = new byte[n];
-            for (int got = 0, r; got < n; got += r)
-                if ((r = s.Read(buf, got, n - got)) <= 0) return null;
-            return buf;
+            module.Run(port);
         }
     }
 }

@@ -2,65 +2,47 @@
 // vsmartcard-vpcd on 127.0.0.1:35965 (reader "Virtual PCD 2 00 00") and answers from a data file
 // (ATR, application AID and BER-TLV records; person1.txt unless another file is given):
 //   mono TatCard.exe [datafile]
-// vpcd messages are a 2-byte big-endian length and a payload; a 1-byte payload is a control
-// (0 power off, 1 power on, 2 reset, 4 get ATR), anything else is an APDU answered with data+SW.
+// vpcd's side (connection, messages, APDU parsing): stubs/vpcd/VpcdCard.cs.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
+using Vpcd;
 
 namespace TatCard
 {
-    class Card
+    class Card : VpcdCard
     {
-        public byte[] Atr, Aid;
+        public byte[] Aid;
         public Dictionary<(int sfi, int rec), byte[]> Records = new Dictionary<(int, int), byte[]>();
         bool selected;
 
-        public void Reset() { selected = false; }
+        public override void Reset() { selected = false; }
 
-        public byte[] Answer(byte[] apdu)
+        protected override byte[] Command(byte ins, byte p1, byte p2, byte[] data, int le)
         {
-            if (apdu.Length < 4) return Sw(0x6700);
-            byte cla = apdu[0], ins = apdu[1], p1 = apdu[2], p2 = apdu[3];
-            // Short APDU cases: 1 (header), 2 (Le), 3 (Lc data), 4 (Lc data Le).
-            byte[] data = new byte[0];
-            int le = -1;
-            if (apdu.Length == 5) le = apdu[4] == 0 ? 256 : apdu[4];
-            else if (apdu.Length > 5)
-            {
-                int lc = apdu[4];
-                if (lc == 0 || apdu.Length < 5 + lc || apdu.Length > 6 + lc) return Sw(0x6700);
-                data = apdu.Skip(5).Take(lc).ToArray();
-                if (apdu.Length == 6 + lc) le = apdu[5 + lc] == 0 ? 256 : apdu[5 + lc];
-            }
-            if (cla != 0x00) return Sw(0x6E00);
             switch (ins)
             {
                 case 0xA4: // SELECT by DF name
-                    if (p1 != 0x04) return Sw(0x6A86);
-                    if (!data.SequenceEqual(Aid)) { selected = false; return Sw(0x6A82); }
+                    if (p1 != 0x04) return SW(0x6A86);
+                    if (!data.SequenceEqual(Aid)) { selected = false; return SW(0x6A82); }
                     selected = true;
-                    return Sw(0x9000);
+                    return SW(0x9000);
                 case 0xB2: // READ RECORD P1 = record number, P2 = SFI << 3 | 4
-                    if (!selected) return Sw(0x6986);
-                    if ((p2 & 0x07) != 0x04) return Sw(0x6A86);
+                    if (!selected) return SW(0x6986);
+                    if ((p2 & 0x07) != 0x04) return SW(0x6A86);
                     int sfi = p2 >> 3;
-                    if (!Records.Keys.Any(k => k.sfi == sfi)) return Sw(0x6A82);
-                    if (!Records.TryGetValue((sfi, p1), out var rec)) return Sw(0x6A83);
-                    if (le < 0) return Sw(0x6700);
+                    if (!Records.Keys.Any(k => k.sfi == sfi)) return SW(0x6A82);
+                    if (!Records.TryGetValue((sfi, p1), out var rec)) return SW(0x6A83);
+                    if (le < 0) return SW(0x6700);
                     // A wrong Le gets 6C with the record's length, which the reader sends again.
-                    if (le != rec.Length) return Sw(0x6C00 | (rec.Length & 0xFF));
-                    return rec.Concat(Sw(0x9000)).ToArray();
+                    if (le != rec.Length) return SW(0x6C00 | (rec.Length & 0xFF));
+                    return SW(0x9000, rec);
                 default:
-                    return Sw(0x6D00);
+                    return SW(0x6D00);
             }
         }
-
-        static byte[] Sw(int sw) { return new[] { (byte)(sw >> 8), (byte)sw }; }
     }
 
     // The data file: "atr HEX", "aid HEX", "record SFI NUMBER" followed by TLVs written as
@@ -152,56 +134,7 @@ namespace TatCard
             string path = args.Length > 0 ? args[0] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "person1.txt");
             var card = DataFile.Load(path);
             Console.WriteLine("TatCard: " + path + ", vpcd 127.0.0.1:" + Port);
-            // vpcd listens; the card connects, and connects again whenever pcscd drops it.
-            while (true)
-            {
-                try
-                {
-                    using (var client = new TcpClient("127.0.0.1", Port))
-                    {
-                        card.Reset();
-                        Serve(client.GetStream(), card);
-                    }
-                }
-                catch (Exception ex)
-                {
-                    Console.WriteLine("TatCard: " + ex.Message);
-                }
-                Thread.Sleep(1000);
-            }
-        }
-
-        static void Serve(NetworkStream s, Card card)
-        {
-            while (true)
-            {
-                byte[] head = Read(s, 2);
-                byte[] msg = Read(s, head[0] << 8 | head[1]);
-                if (msg.Length == 1)
-                {
-                    if (msg[0] == 4) Write(s, card.Atr);
-                    else card.Reset(); // power off, power on, reset: nothing selected
-                }
-                else Write(s, card.Answer(msg));
-            }
-        }
-
-        static byte[] Read(NetworkStream s, int n)
-        {
-            var buf = new byte[n];
-            for (int got = 0; got < n;)
-            {
-                int r = s.Read(buf, got, n - got);
-                if (r <= 0) throw new IOException("vpcd closed the connection");
-                got += r;
-            }
-            return buf;
-        }
-
-        static void Write(NetworkStream s, byte[] payload)
-        {
-            s.Write(new[] { (byte)(payload.Length >> 8), (byte)payload.Length }, 0, 2);
-            s.Write(payload, 0, payload.Length);
+            card.Run(Port);
         }
     }
 }
