@@ -42,6 +42,7 @@ public class BXBoard : IDisposable
         }
         catch (SocketException) { }
         catch (ObjectDisposedException) { }
+        catch (InvalidOperationException) { } // stopped before this thread first waited
     }
 
     void Serve(TcpClient client)
