@@ -130,12 +130,16 @@ WLONG SCardFreeMemory(HCTX ctx, const void *mem)
     return (WLONG) p_SCardFreeMemory(ctx, mem);
 }
 
+/* pcsclite makes SCardDisconnect with a disposition wait while another handle of the reader
+ * holds it exclusively, which Windows does not: a handle that 017 leaves connected (it is then
+ * released by its finalizer) would hold every later disconnect back, the finalizer's own among
+ * them. Exclusive access is therefore asked for as shared. */
 WLONG SCardConnect(HCTX ctx, const char *reader, WDWORD share, WDWORD protocols, HCTX *card,
     WDWORD *active)
 {
     FORWARD(SCardConnect, (HCTX, const char *, PDWORD, PDWORD, HCTX *, PDWORD *));
     PDWORD a = 0;
-    PLONG rv = p_SCardConnect(ctx, reader, share, protocols, card, &a);
+    PLONG rv = p_SCardConnect(ctx, reader, share == 1 /* SCARD_SHARE_EXCLUSIVE */ ? 2 /* SCARD_SHARE_SHARED */ : share, protocols, card, &a);
     *active = (WDWORD) a;
     return (WLONG) rv;
 }
