@@ -130,24 +130,80 @@ WLONG SCardFreeMemory(HCTX ctx, const void *mem)
     return (WLONG) p_SCardFreeMemory(ctx, mem);
 }
 
-/* pcsclite makes SCardDisconnect with a disposition wait while another handle of the reader
- * holds it exclusively, which Windows does not: a handle that 017 leaves connected (it is then
- * released by its finalizer) would hold every later disconnect back, the finalizer's own among
- * them. Exclusive access is therefore asked for as shared. */
 WLONG SCardConnect(HCTX ctx, const char *reader, WDWORD share, WDWORD protocols, HCTX *card,
     WDWORD *active)
 {
     FORWARD(SCardConnect, (HCTX, const char *, PDWORD, PDWORD, HCTX *, PDWORD *));
     PDWORD a = 0;
-    PLONG rv = p_SCardConnect(ctx, reader, share == 1 /* SCARD_SHARE_EXCLUSIVE */ ? 2 /* SCARD_SHARE_SHARED */ : share, protocols, card, &a);
+    PLONG rv = p_SCardConnect(ctx, reader, share, protocols, card, &a);
     *active = (WDWORD) a;
     return (WLONG) rv;
+}
+
+/* pcscd can hold a disconnect back for good (it waits on the reader for another handle), and
+ * 017 disconnects in its handles' finalizer: a stuck finalizer stops Mono's AppDomain unload and
+ * exit. Windows' SCardDisconnect returns, so here the disconnect runs on its own thread and the
+ * call returns after at most two seconds; the handle is released when pcscd gets to it. */
+struct disconnect {
+    PLONG (*call)(HCTX, PDWORD);
+    HCTX card;
+    PDWORD disposition;
+    PLONG rv;
+    int done, users;
+    pthread_mutex_t lock;
+    pthread_cond_t cond;
+};
+
+static void disconnect_release(struct disconnect *d)
+{
+    int last;
+    pthread_mutex_lock(&d->lock);
+    last = --d->users == 0;
+    pthread_mutex_unlock(&d->lock);
+    if (last) free(d);
+}
+
+static void *disconnect_run(void *arg)
+{
+    struct disconnect *d = arg;
+    PLONG rv = d->call(d->card, d->disposition);
+    pthread_mutex_lock(&d->lock);
+    d->rv = rv;
+    d->done = 1;
+    pthread_cond_signal(&d->cond);
+    pthread_mutex_unlock(&d->lock);
+    disconnect_release(d);
+    return NULL;
 }
 
 WLONG SCardDisconnect(HCTX card, WDWORD disposition)
 {
     FORWARD(SCardDisconnect, (HCTX, PDWORD));
-    return (WLONG) p_SCardDisconnect(card, disposition);
+    struct disconnect *d = calloc(1, sizeof *d);
+    struct timespec until;
+    pthread_t thread;
+    PLONG rv;
+    if (!d) return (WLONG) p_SCardDisconnect(card, disposition);
+    d->call = p_SCardDisconnect;
+    d->card = card;
+    d->disposition = disposition;
+    d->users = 2;
+    pthread_mutex_init(&d->lock, NULL);
+    pthread_cond_init(&d->cond, NULL);
+    if (pthread_create(&thread, NULL, disconnect_run, d) != 0) {
+        free(d);
+        return (WLONG) p_SCardDisconnect(card, disposition);
+    }
+    pthread_detach(thread);
+    clock_gettime(CLOCK_REALTIME, &until);
+    until.tv_sec += 2;
+    pthread_mutex_lock(&d->lock);
+    while (!d->done && pthread_cond_timedwait(&d->cond, &d->lock, &until) == 0)
+        ;
+    rv = d->done ? d->rv : 0; /* SCARD_S_SUCCESS */
+    pthread_mutex_unlock(&d->lock);
+    disconnect_release(d);
+    return (WLONG) rv;
 }
 
 WLONG SCardGetAttrib(HCTX card, WDWORD attr, unsigned char *buf, WDWORD *size)
