@@ -99,11 +99,7 @@ namespace Security.Tests
 
                 // The record carries the signature of the certificate picked from the store.
                 var smo = OnCard((card, module) => card.GetCurrentSMOInformation());
-                var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-                store.Open(OpenFlags.ReadOnly);
-                var picked = store.Certificates.Cast<X509Certificate2>().First(c => c.HasPrivateKey);
-                store.Close();
-                Assert.Equal(picked.RawData, smo.EDS.Certificate);
+                Assert.Equal(signer.RawData, smo.EDS.Certificate);
                 Assert.True(smo.VerifyEDS());
                 smo.OKATO = "45001";
                 Assert.False(smo.VerifyEDS());
