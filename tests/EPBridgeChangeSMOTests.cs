@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
+using Ixrora.Policy.Smartcard;
 using Ixrora.Policy.Smartcard.Crypto;
 using Ixrora.Policy.Smartcard.Data;
 using Ixrora.Policy.Smartcard.Shared;
@@ -18,7 +19,7 @@ using Xunit;
 namespace Security.Tests
 {
     /// <summary>003 EP_Bridge.changeSMO on pcscd: the virtual policy card in "Virtual PCD 00 00" and
-    /// the virtual security module card in "Virtual PCD 00 01" (PIN 1234 on both).</summary>
+    /// the virtual security module card in "Virtual PCD 00 01" (PIN 1111 and 1234).</summary>
     public class EPBridgeChangeSMOTests
     {
         const string Policy = "Virtual PCD 00 00", Module = "Virtual PCD 00 01";
@@ -48,7 +49,7 @@ namespace Security.Tests
                 try
                 {
                     crypto.MutualAuthentificate("1234", 1);
-                    crypto.VerifyPIN("1234");
+                    crypto.VerifyPIN("1111");
                     crypto.PutData(addr, 0x01, 0xB0);
                 }
                 finally { crypto.DisconnectSM(); }
@@ -89,6 +90,8 @@ namespace Security.Tests
                 var res = EP_Bridge.changeSMO(Policy, Module, "1234", "1111", "1027739099772", "45000",
                                               new DateTime(2024, 1, 1), new DateTime(2025, 12, 31));
                 Assert.Equal(0, res.resultCode);
+                Assert.Equal(0, res.errorCode);
+                Assert.Equal("", res.errorMessage);
 
                 var inf = EP_Bridge.readCardInf(Policy);
                 Assert.Equal(0, inf.errorCode);
@@ -103,6 +106,22 @@ namespace Security.Tests
                 Assert.True(smo.VerifyEDS());
                 smo.OKATO = "45001";
                 Assert.False(smo.VerifyEDS());
+
+                // The history, read under secure messaging, lists the new record first, then the
+                // card's first one, which has no signature.
+                var history = OnCard((card, module) =>
+                {
+                    var crypto = new PolicyCryptoHW2(card.BaseCard, module);
+                    crypto.ConnectSM();
+                    try
+                    {
+                        crypto.MutualAuthentificate("1234", 1);
+                        return new PolicySmartcard(card.BaseCard, crypto).GetSMOHistory();
+                    }
+                    finally { crypto.DisconnectSM(); }
+                });
+                Assert.Equal(new[] { "1027739099772", "1021602845601" }, history.Select(h => h.OGRN));
+                Assert.False(history[1].VerifyEDS());
             }
             finally
             {

@@ -77,6 +77,17 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void TagIdentifierFrom128TakesSevenBitsPerByte()
+        {
+            CByte raw = new BERObject(200, new CByte(new byte[] { 0x01 })).RawValue;
+            Assert.Equal("9F814801" + "01", raw.ToHexString());
+            int index = 0;
+            BERObject back = BERObject.Parse(raw, ref index);
+            Assert.Equal(200, back.Tag.Identifier);
+            Assert.Equal(new byte[] { 0x01 }, back.Data.ToArray());
+        }
+
+        [Fact]
         public void RequiredFieldMissingFailsEncoding()
         {
             var smo = Smo(0);

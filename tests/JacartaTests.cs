@@ -144,6 +144,17 @@ namespace Security.Tests
             Assert.Equal("Ошибка подписания Jacarta: Нет данных для подписи", r.errorMessage);
         }
 
+        [Fact]
+        public void BridgeThatWritesNoAnswerGivesAnErrorNotTheLastAnswer()
+        {
+            // A token folder without its PIN file: the bridge fails there and writes no answer.
+            Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(typeof(Jacarta_Bridge).Assembly.Location), "JaCartaTokens", "jacarta", "9"));
+            Assert.Equal(2, Jacarta_Bridge.signDocumentRaw("0", "1234", "01", Data, "", AladdinCardType.JACARTA).resultCode);
+            Jacarta_Result r = Jacarta_Bridge.signDocumentRaw("9", "1234", "01", Data, "", AladdinCardType.JACARTA);
+            Assert.Equal(1, r.resultCode);
+            Assert.Null(r.signature);
+        }
+
         static byte[] Digest(IDigest d, byte[] data)
         {
             d.BlockUpdate(data, 0, data.Length);

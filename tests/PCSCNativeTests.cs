@@ -1,5 +1,7 @@
+using System;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using SmartCard.PCSC;
 using SmartCard.PCSC.Native;
 using Xunit;
@@ -57,6 +59,24 @@ namespace Security.Tests
             {
                 manager.ReleaseContext();
             }
+        }
+
+        [Fact]
+        public void HandlerThatThrowsOnTheLastEmptyNotificationLeavesTheProcessRunning()
+        {
+            var manager = new PCSCReadersManager();
+            manager.EstablishContext(READERSCONTEXTSCOPE.SCOPE_USER);
+            var empty = new ManualResetEvent(false);
+            manager["Virtual PCD 00 00"].SCardReaderStateChanged += (sender, e) =>
+            {
+                if (e.State == SCARDREADERSTATE.STATE_EMPTY) empty.Set();
+                throw new InvalidOperationException("handler");
+            };
+            Thread.Sleep(300); // the watcher waits for a change
+            // The release cancels the wait: the watcher reports Empty once and ends.
+            manager.ReleaseContext();
+            Assert.True(empty.WaitOne(5000));
+            Thread.Sleep(500);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using CryptoPro.Sharpei;
 using Org.BouncyCastle.Crypto.Digests;
@@ -45,6 +46,8 @@ namespace Security.Tests
         [Fact]
         public void CertificatesOfMachineStoreHaveNoGostKeyUnderMono()
         {
+            // The machine store exists once anything was put there (here: opened for writing).
+            new X509Store(StoreName.My, StoreLocation.LocalMachine).Open(OpenFlags.ReadWrite);
             Rutoken_Result r = RutokenCSP_Bridge.getCertificates();
             Assert.Equal(2, r.resultCode);
             Assert.Empty(r.certificates);

@@ -67,6 +67,7 @@ namespace Security.Tests
             var cert = Bound("8088");
             Assert.Equal("CN=Promed Devices API, O=Northwind LTD, L=Springfield, S=Springfield Region, C=RU", cert.Subject);
             Assert.True(cert.HasPrivateKey);
+            Assert.Equal(2048, cert.PublicKey.Key.KeySize);
             Assert.Single(Store(StoreName.Root, "Promed Devices API").Find(X509FindType.FindByThumbprint, cert.Thumbprint, false));
         }
 

@@ -144,8 +144,8 @@ namespace PC_C_Lib
 		{
 			EP_Bridge_Result ep_er = new EP_Bridge_Result() { resultCode = 0, errorCode = 1, errorMessage = "Незавершенная операция" , polisResult = null, personResult = null, readers = new List<PCSCReader>() };						
 			ep_er = getReadersList(ep_er);
-            // The codes are overwritten unconditionally after the listing, so a listing failure
-            // recorded by the overload above is not reported from here.
+            // A listing failure recorded by the overload above is returned as it is.
+            if ((ep_er.errorCode == 1) && (ep_er.resultCode == 1)) return ep_er;
             ep_er.resultCode = 2;
             ep_er.errorCode = 0;
             ep_er.errorMessage = "";			
@@ -162,6 +162,7 @@ namespace PC_C_Lib
 				// up.
 				PCSCManagerHolder.updateContext();
 				ep_er = getReadersList(ep_er);
+                if ((ep_er.errorCode == 1) && (ep_er.resultCode == 1)) return ep_er;
                 ep_er.resultCode = 2;
                 ep_er.errorCode = 0;
                 ep_er.errorMessage = "";				
@@ -190,8 +191,14 @@ namespace PC_C_Lib
 					ISCard card = PCSCManagerHolder.getInstance()[readerName];
 					PolicySmartcardBase policy = new PolicySmartcardBase(card);
 					policy.Connect();
-					CardID id = policy.GetCardID();
-					policy.Disconnect();
+					try
+					{
+						CardID id = policy.GetCardID();
+					}
+					finally
+					{
+						policy.Disconnect();
+					}
 					// The context is released after each card operation. The next getInstance call
 					// then sees a zero reader count or an exception and opens a new context.
 					PCSCManagerHolder.getInstance().ReleaseContext();
@@ -256,12 +263,20 @@ namespace PC_C_Lib
 					PolicySmartcardBase policy = new PolicySmartcardBase(card);
 					policy.Connect();
 					SMOInformation smo = null;                    
-					smo = policy.GetCurrentSMOInformation();
 					OwnerInformation own = null;
-					own = policy.GetOwnerInformation();
-					CardID id = policy.GetCardID();
-					ICCID icc = policy.GetICCD();
-					policy.Disconnect();
+					CardID id = null;
+					ICCID icc = null;
+					try
+					{
+						smo = policy.GetCurrentSMOInformation();
+						own = policy.GetOwnerInformation();
+						id = policy.GetCardID();
+						icc = policy.GetICCD();
+					}
+					finally
+					{
+						policy.Disconnect();
+					}
 					PCSCManagerHolder.getInstance().ReleaseContext();
 					// resultCode 3 is returned only when every block, including the card ID and
 					// ICCID, came back null. If any block is present, a partial result with code 0
@@ -393,22 +408,22 @@ namespace PC_C_Lib
 					return ep_er;
 				}
 
+				PolicySmartcard policySMO = null;
 				try
 				{
 					ISCard cardSMO = PCSCManagerHolder.getInstance()[readerNameSMO];
 					ISCard cardSecure = PCSCManagerHolder.getInstance()[readerNameSec];
                     
-					PolicySmartcard policySMO = new PolicySmartcard(cardSMO, cardSecure);
+					policySMO = new PolicySmartcard(cardSMO, cardSecure);
 					policySMO.Connect();                
-					// Mutual authentication with the security module has to come before PIN
-					// verification and the write. The same securePin is used for both steps, and
-					// smoPin is only checked for being non-empty.
+					// Mutual authentication with the security module (securePin) has to come before
+					// verification of the policy card's PIN (smoPin) and the write.
 					policySMO.Authentificate_Mutual(securePin, true);
 					                    
 					VerifyPINArguments verifyArgs = new VerifyPINArguments()
 					{
 						UsePinpad = false,
-						PinValue = securePin,
+						PinValue = smoPin,
 						CancelHandler = null,
 						EnteredDigitHandler = delegate(PinpadKey key) { }
 					};
@@ -444,6 +459,9 @@ namespace PC_C_Lib
 					policySMO.CreateNewSMO(smo);
 					policySMO.Disconnect();					
 					PCSCManagerHolder.getInstance().ReleaseContext();
+                    ep_er.resultCode = 0;
+                    ep_er.errorCode = 0;
+                    ep_er.errorMessage = "";
 				}
 				catch (System.Exception ex)
 				{
@@ -451,6 +469,13 @@ namespace PC_C_Lib
                     ep_er.errorCode = 1;
                     ep_er.errorMessage = "Ошибка: " + ex.Message;
                     return ep_er;
+				}
+				finally
+				{
+					// Cards left connected by a failed authentication, PIN or write are disconnected
+					// here; after the disconnect above this does nothing.
+					if (policySMO != null)
+						policySMO.Disconnect();
 				}
 			}
 			finally

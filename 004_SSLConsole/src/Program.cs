@@ -328,7 +328,7 @@ namespace SSLConsole
             privateKey.MachineContext = true;
             // Root keys are limited to signing. Leaf keys get a key-exchange key and the
             // server-authentication EKU (1.3.6.1.5.5.7.3.1) for TLS.
-            privateKey.Length = 1024;
+            privateKey.Length = 2048;
             if (isRoot)
             {
                 privateKey.KeySpec = X509KeySpec.XCN_AT_SIGNATURE;
@@ -408,7 +408,7 @@ namespace SSLConsole
         }
 
          /// <summary>
-         /// Creates a self-signed server certificate for subjectName with a 1024-bit exportable
+         /// Creates a self-signed server certificate for subjectName with a 2048-bit exportable
          /// machine key, a SHA256 signature, the server-authentication EKU and the SAN "localhost".
          /// </summary>
          private static X509Certificate2 CreateSelfSignedCertificate(string subjectName)
@@ -423,7 +423,7 @@ namespace SSLConsole
             CX509PrivateKey privateKey = new CX509PrivateKey();
             privateKey.ProviderName = "Microsoft Base Cryptographic Provider v1.0";
             privateKey.MachineContext = true;
-            privateKey.Length = 1024;
+            privateKey.Length = 2048;
             privateKey.KeySpec = X509KeySpec.XCN_AT_KEYEXCHANGE;
             privateKey.KeyUsage = X509PrivateKeyUsageFlags.XCN_NCRYPT_ALLOW_ALL_USAGES;
             privateKey.ExportPolicy = X509PrivateKeyExportFlags.XCN_NCRYPT_ALLOW_EXPORT_FLAG;

@@ -250,6 +250,7 @@ namespace RutokenCSP_Lib
                 tokens = new List<Rutoken_Lib.Rutoken_Token>(),
                 certificates = new List<Rutoken_Lib.Rutoken_Certificate>()
             };
+            Gost3410CryptoServiceProvider provider = null;
             try
             {
                 byte[] DataIn;
@@ -282,7 +283,7 @@ namespace RutokenCSP_Lib
                 // И в любом случае - только одного юзера!
                 cp.Flags |= CspProviderFlags.UseMachineKeyStore;
                 // Создаем провайдер
-                Gost3410CryptoServiceProvider provider = new Gost3410CryptoServiceProvider(cp);
+                provider = new Gost3410CryptoServiceProvider(cp);
 
 				// Сертификат токена, тот самый, который должен быть и в хранилище
                 // Ключ сертификата!
@@ -349,6 +350,12 @@ namespace RutokenCSP_Lib
                 result.errorCode = 1;
                 result.errorMessage = "Ошибка подписания rutoken: " + ex.Message;
                 return result;
+            }
+            finally
+            {
+                // Releases the key container and the token session of this request.
+                if (provider != null)
+                    provider.Dispose();
             }
             return result;
 

@@ -187,8 +187,8 @@ namespace PCSC_Lib
         }
 
         /// <summary>
-        /// Selects the application by AID, reads one record in two steps (length probe, then exact
-        /// read) and returns the first top-level TLV, or null when the record holds none.
+        /// Selects the application by AID, reads one record (again with the exact length when the
+        /// card asks for it) and returns the first top-level TLV, or null when the record holds none.
         /// </summary>
         static Tlv readTLV(PCSC.SCardReader reader, byte[] AID, byte record)
         {
@@ -224,29 +224,32 @@ namespace PCSC_Lib
             // this check relies on the reply filling that buffer.
             CheckSW(0xa4, new byte[] { recvBuffer[recvBuffer.Length - 2], recvBuffer[recvBuffer.Length - 1] });
 
-            recvBuffer = new byte[256];
-            // First READ RECORD is sent with Le = 0 so the card replies with the length it
-            // actually holds for this record.
+            recvBuffer = new byte[256 + 2];
+            // First READ RECORD is sent with Le = 0: the card replies with the record (up to 256
+            // bytes and the status word), or with the length it actually holds for this record.
             cmd = new byte[] { 0x00, 0xB2, record, 0x0C, 0x00 };
             sc = reader.Transmit(pioSendPci, cmd, ref recvBuffer);
             CheckErr(sc);
             // An SW1 of 0x6C means the card rejected the requested length and put the correct one
-            // in SW2, so it must not fail the status check here.
+            // in SW2, so the record is read again; any other answer already holds the record.
             if (recvBuffer[recvBuffer.Length - 2] != 0x6c)
             {
                 CheckSW(0xb2, new byte[] { recvBuffer[recvBuffer.Length - 2], recvBuffer[recvBuffer.Length - 1] });
             }
-            // Le is set to the length the card returned in the last status byte, so the retry asks
-            // for exactly that many bytes.
-            cmd[4] = recvBuffer[recvBuffer.Length - 1];
+            else
+            {
+                // Le is set to the length the card returned in the last status byte, so the retry
+                // asks for exactly that many bytes.
+                cmd[4] = recvBuffer[recvBuffer.Length - 1];
 
-            // The buffer is the data length plus two status bytes; a last status byte of 0x20
-            // gives 32 + 2 = 34 bytes.
-            recvBuffer = new byte[recvBuffer[recvBuffer.Length - 1] + 2];
+                // The buffer is the data length plus two status bytes; a last status byte of 0x20
+                // gives 32 + 2 = 34 bytes.
+                recvBuffer = new byte[recvBuffer[recvBuffer.Length - 1] + 2];
 
-            sc = reader.Transmit(pioSendPci, cmd, ref recvBuffer);
-            CheckErr(sc);
-            CheckSW(0xb2, new byte[] { recvBuffer[recvBuffer.Length - 2], recvBuffer[recvBuffer.Length - 1] });
+                sc = reader.Transmit(pioSendPci, cmd, ref recvBuffer);
+                CheckErr(sc);
+                CheckSW(0xb2, new byte[] { recvBuffer[recvBuffer.Length - 2], recvBuffer[recvBuffer.Length - 1] });
+            }
 
             byte[] readOutput = new byte[recvBuffer.Length - 2];
 

@@ -178,14 +178,13 @@ namespace BXPanel_Lib
 
                 logger.Info("*** Изменение яркости экрана");
                 /// Изменение яркости экрана
-                if (ResultValue == 0 && light > 0)
+                if (ResultValue == 0)
                     ResultValue = BXPanel_Lib.BXPanel_Assembly.GetInstance().bXPanel.SetScreenAdjustLightLib(panel.screenNo, (light <= 0 ? panel.light : light));
 
                 /// Обработка ошибок
                 if (ResultValue != 0)
                 {
-                    // Brightness is only sent when light > 0. Otherwise ResultValue stays 0 and
-                    // the step is skipped, so the inner fallback to panel.light is never used.
+                    // A light of 0 or less sends the registered panel's brightness.
                     throw new Exception(BXPanel_Lib.BXPanel_Envelope.GetErrorMessage("AdjustLight", ResultValue));
                 }
 

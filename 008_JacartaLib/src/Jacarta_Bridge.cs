@@ -75,11 +75,13 @@ namespace Jacarta_Lib
                 psi.UseShellExecute = false;
                 psi.CreateNoWindow = true;
 
-                Process proc = new Process();
-                proc.StartInfo = psi;
-                proc.Start();
-                // Waits with no timeout, so a bridge that hangs blocks the caller indefinitely.
-                proc.WaitForExit();
+                using (Process proc = new Process())
+                {
+                    proc.StartInfo = psi;
+                    proc.Start();
+                    // Waits with no timeout, so a bridge that hangs blocks the caller indefinitely.
+                    proc.WaitForExit();
+                }
             }
             finally
             {
@@ -91,9 +93,10 @@ namespace Jacarta_Lib
             string outFilePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             fileName = (cardType == AladdinCardType.JACARTA || cardType == AladdinCardType.JACARTA2) ? JACARTA_OUT_FILE : (cardType == AladdinCardType.ETOKEN ? ETOKEN_OUT_FILE : ETOKEN_PRO_OUT_FILE);
             outFilePath = Path.Combine(outFilePath, fileName);
-            // Throws if the bridge left no output file; an output file from an earlier run is read
-            // as if it were current.
+            // Throws if the bridge left no output file. The file is removed once read, so a later
+            // run that writes none cannot return this run's answer.
             resultLines = File.ReadAllLines(outFilePath, System.Text.ASCIIEncoding.UTF8);
+            File.Delete(outFilePath);
 
             return resultLines;
         }
@@ -181,8 +184,8 @@ namespace Jacarta_Lib
             else
             {
                 // Drops the last trailing comma and wraps the fields in braces. An empty reply
-                // makes Substring throw, and no catch here handles it.
-                bridgeOut = "{" + bridgeOut.Substring(0, bridgeOut.Length - 1) + "}";
+                // gives an empty object, and so an error result.
+                bridgeOut = "{" + bridgeOut.Substring(0, Math.Max(bridgeOut.Length - 1, 0)) + "}";
                 Jacarta_Error jdr = JsonConvert.DeserializeObject<Jacarta_Error>(bridgeOut);
 
                 result.errorCode = 1;
@@ -289,7 +292,7 @@ namespace Jacarta_Lib
             }
             else
             {
-                bridgeOut = "{" + bridgeOut.Substring(0, bridgeOut.Length - 1) + "}";
+                bridgeOut = "{" + bridgeOut.Substring(0, Math.Max(bridgeOut.Length - 1, 0)) + "}";
                 Jacarta_Error jdr = JsonConvert.DeserializeObject<Jacarta_Error>(bridgeOut);
 
                 result.errorCode = 1;

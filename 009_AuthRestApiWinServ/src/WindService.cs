@@ -98,7 +98,12 @@ namespace AuthRestApiWinServ {
             }
         }
         protected override void OnStop() {
-            WindService.getHost().Close();
+            // A host that failed to open (or to be built) cannot close; Close aborts a faulted host.
+            try {
+                WindService.getHost().Close();
+            } catch (Exception exc) {
+                logger.Error("Ошибка остановки службы: " + exc.Message);
+            }
             logger.Info("Служба остановлена");
         }
     }

@@ -141,14 +141,14 @@ namespace Ixrora.Policy.Smartcard
         throw new PolicyCardException("Объект крипто-преобразований не инициализирован.");
       SelectFile((CByte)"FOMS_INS", true, false);
       CByte addr = _crypto.GetData(0x01, 0xB0);
-      // Anything other than a two-byte address, or an address equal to FIRST_HIST, is taken as an
-      // empty history and gives an empty list.
-      if (addr.Length > 0 && addr.Length == 2 && addr != FIRST_HIST)
+      // Anything other than a two-byte address is taken as an empty history and gives an empty
+      // list.
+      if (addr.Length > 0 && addr.Length == 2)
       {
         // The card stores the address of the last written record, so the walk starts there and
         // goes back to FIRST_HIST, listing the newest insurer first. For an address of 0x8012 and
-        // a FIRST_HIST of 0x8010 it reads 0x8011 and then 0x8010.
-        for (ushort i = (ushort)((((UInt16)addr[0] << 8) | addr[1]) - 1); i >= (ushort)(((UInt16)FIRST_HIST[0] << 8) | FIRST_HIST[1]); i--)
+        // a FIRST_HIST of 0x8010 it reads 0x8012, 0x8011 and then 0x8010.
+        for (ushort i = (ushort)(((UInt16)addr[0] << 8) | addr[1]); i >= (ushort)(((UInt16)FIRST_HIST[0] << 8) | FIRST_HIST[1]); i--)
         {
           BERObject berInfo;
           addr = new byte[] { (byte)(i >> 8), (byte)i };
@@ -240,7 +240,7 @@ namespace Ixrora.Policy.Smartcard
         if (temp[0] == 0)
           return null;
         tag = (BERTag)temp;
-        if (tag.Identifier != (int)RootId &&
+        if (tag.Identifier != (int)RootId ||
             tag.Type != type)
           return null;
         temp = _crypto.BinaryRead(0x01, 0x01);

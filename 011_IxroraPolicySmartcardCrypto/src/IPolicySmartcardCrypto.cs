@@ -231,8 +231,8 @@ namespace Ixrora.Policy.Smartcard.Crypto
             TESTANS(ans = _acard.RunCommand(0x00, 0x2A, P1, P2, (Byte)data.Length, 0x00, data), 0x90, 0x00);
             if (P1 == 0x08 && P2 == 0x06)
             {
-                // отрезаем дополнение до блока, если расшифровали
-                short len = IEC97972(ref data, false, true);
+                // расшифрованные данные той же длины, что и шифртекст; дополнение снимает вызывающий
+                short len = (short)data.Length;
                 return ans.Data.GetRange(0, len);
             }
             else
@@ -343,8 +343,9 @@ namespace Ixrora.Policy.Smartcard.Crypto
             CByte session_key = _acard.GenSessionKey(seed1);
             
             CByte data = (CByte)seed2 + session_key;
-            // 32 bytes of data follow in this request. The policy card's answer is then checked by
-            // the security-module card before the session counts as open.
+            // 22 bytes of data follow in this request: the 16-byte challenge and the 6 bytes that
+            // GenSessionKey answers. The policy card's answer is then checked by the
+            // security-module card before the session counts as open.
             IAPDUAnswer ans = _pcard.RunCommand(0x00, 0x82, 0x00, 0x00, (Byte)22, 0x0006, data);
             TESTANS(ans, 0x90, 0x00);
             _acard.ExternalAuthenticateACARD((CByte)ans.Data);
@@ -639,7 +640,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
                     throw new InvalidPINException("карты полиса ОМС", ans.SW1, ans.SW2);
                 }
 
-                throw new PolicyCryptoHWException(String.Format("Ошибка презентации пин-кода. Ответ карты 0x{0}{1}", ans.SW1, ans.SW2));
+                throw new PolicyCryptoHWException(String.Format("Ошибка презентации пин-кода. Ответ карты 0x{0:X2}{1:X2}", ans.SW1, ans.SW2));
             }
         }
 

@@ -71,7 +71,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
                 // a general hardware error.
                 if (sw1 == 0x63 || sw1 == 0x69)
                     throw new InvalidPINException("карты модуля безопасности", ans.SW1, ans.SW2);
-                throw new PolicyCryptoHWException(string.Format("Ошибка презентации пин-кода. Ответ карты 0x{0}{1}", sw1, ans.SW2));
+                throw new PolicyCryptoHWException(string.Format("Ошибка презентации пин-кода. Ответ карты 0x{0:X2}{1:X2}", sw1, ans.SW2));
             }
         }
 
@@ -159,9 +159,8 @@ namespace Ixrora.Policy.Smartcard.Crypto
                 return null;
             BERTag tag = (BERTag)identifier;
 
-            // Null is returned only when both the identifier and the tag type differ from the
-            // expected ones.
-            if (tag.Identifier != (int)RootId && tag.Type != type)
+            // Null is returned when the identifier or the tag type differs from the expected ones.
+            if (tag.Identifier != (int)RootId || tag.Type != type)
                 return null;
 
             CByte lengthPart = BinaryRead(0x01, 1);

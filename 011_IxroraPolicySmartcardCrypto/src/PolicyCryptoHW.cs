@@ -507,7 +507,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
                   }
                default:
                   {
-                     throw new PolicyCryptoHWException(string.Format("Ошибка презентации пин-кода. Ответ карты 0x{0}{1}", ans.SW1, ans.SW2));
+                     throw new PolicyCryptoHWException(string.Format("Ошибка презентации пин-кода. Ответ карты 0x{0:X2}{1:X2}", ans.SW1, ans.SW2));
                   }
             }
          }

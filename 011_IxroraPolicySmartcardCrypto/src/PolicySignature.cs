@@ -16,23 +16,32 @@ namespace Ixrora.Policy.Smartcard.Crypto
    {
       /// <summary>
       /// The EDS is detached during encoding so the signature covers the record without its own
-      /// signature field, and it is restored afterwards. Signatures over 64 bytes are treated as
+      /// signature field, and it is restored afterwards, also when encoding or verification throws.
+      /// A record without an EDS does not verify. Signatures over 64 bytes are treated as
       /// detached CMS, and shorter ones as raw signatures verified with the embedded certificate.
       /// </summary>
       public static bool VerifyEDS(this SMOInformation smo)
       {
          bool res = false;
          SMOInformationEDS eds = smo.EDS;
+         if (eds == null)
+            return false;
          smo.EDS = null;
-         if (eds.Signature.Length > 64)
+         try
          {
-            res = CryptoAPI.VerifyDetachedCMS(eds.Signature, (byte[])BERConverter.EncodeBER(smo));
+            if (eds.Signature.Length > 64)
+            {
+               res = CryptoAPI.VerifyDetachedCMS(eds.Signature, (byte[])BERConverter.EncodeBER(smo));
+            }
+            else
+            {
+               res = CryptoAPI.CreateHashVerifySignature(eds.GetCertificate(), (byte[])BERConverter.EncodeBER(smo), eds.Signature);
+            }
          }
-         else
+         finally
          {
-            res = CryptoAPI.CreateHashVerifySignature(eds.GetCertificate(), (byte[])BERConverter.EncodeBER(smo), eds.Signature);
+            smo.EDS = eds;
          }
-         smo.EDS = eds;
          return res;
       }
 

@@ -86,9 +86,10 @@ namespace Ixrora.Policy.Smartcard.Shared
                 int index = 0;
                 if ((_card.ActiveProtocol & SCARDPROTOCOL.PROTOCOL_T1) == 0) // T0
                 {
-                    // Under T0, a reply with SW1 0x6C is not checked, and its SW2 is used as the
-                    // GET RESPONSE length. Any other status besides 90 00 throws.
-                    if (ans.SW1 != 0x6C)
+                    // Under T0, a reply with SW1 0x61 (response bytes available) is not checked,
+                    // and its SW2 is used as the GET RESPONSE length. Any other status besides
+                    // 90 00 throws.
+                    if (ans.SW1 != 0x61)
                         TESTANS(ans);
 
                     return BERObject.Parse(GetResponce(ans.SW2), ref index);
@@ -322,9 +323,8 @@ namespace Ixrora.Policy.Smartcard.Shared
 
             BERTag tag = (BERTag)BERIdentifier;            
 
-            // Returns null only when both the identifier and the type differ. A match on either
-            // one proceeds.
-            if (tag.Identifier != (int)RootId && tag.Type != type) // если двоичный файл не соответствует подкласс объекта
+            // Returns null when the identifier or the type differs.
+            if (tag.Identifier != (int)RootId || tag.Type != type) // если двоичный файл не соответствует подкласс объекта
                 return null;
 
             // длина объекта - байты перед данными

@@ -153,7 +153,7 @@ namespace Ixrora.Shared.BER
                     // last byte. Every byte except the last gets bit 7 set as a continuation flag.
                     for (int i = tmp_vl.Length - 1; i > 0; i--)
                     {
-                        tmp_vl[i] = (byte) value.GetBitRange(sr, sr + 7);
+                        tmp_vl[i] = (byte) value.GetBitRange(sr, sr + 6);
                         sr += 7;
                         if (i < tmp_vl.Length - 1)
                         {
@@ -190,28 +190,25 @@ namespace Ixrora.Shared.BER
                 switch (RawValue.Length)
                 {
                     case 8:
-                        return (ulong) ((RawValue[0] << 24) | (RawValue[1] << 16) | (RawValue[2] << 8) | (RawValue[3]) |
-                                        (RawValue[4] << 24) | (RawValue[5] << 16) | (RawValue[6] << 8) | (RawValue[7]));
+                        return ((ulong) RawValue[0] << 56) | ((ulong) RawValue[1] << 48) | ((ulong) RawValue[2] << 40) | ((ulong) RawValue[3] << 32) |
+                               ((ulong) RawValue[4] << 24) | ((ulong) RawValue[5] << 16) | ((ulong) RawValue[6] << 8) | RawValue[7];
                     case 7:
                         return
-                            (ulong)
-                            ((RawValue[0] << 16) | (RawValue[1] << 8) | (RawValue[2]) | (RawValue[3] << 24) |
-                             (RawValue[4] << 16) | (RawValue[5] << 8) | (RawValue[6]));
+                            ((ulong) RawValue[0] << 48) | ((ulong) RawValue[1] << 40) | ((ulong) RawValue[2] << 32) | ((ulong) RawValue[3] << 24) |
+                            ((ulong) RawValue[4] << 16) | ((ulong) RawValue[5] << 8) | RawValue[6];
                     case 6:
                         return
-                            (ulong)
-                            ((RawValue[0] << 8) | (RawValue[1]) | (RawValue[2] << 24) | (RawValue[3] << 16) |
-                             (RawValue[4] << 8) | (RawValue[5]));
+                            ((ulong) RawValue[0] << 40) | ((ulong) RawValue[1] << 32) | ((ulong) RawValue[2] << 24) | ((ulong) RawValue[3] << 16) |
+                            ((ulong) RawValue[4] << 8) | RawValue[5];
                     case 5:
                         return
-                            (ulong)
-                            ((RawValue[0]) | (RawValue[1] << 24) | (RawValue[2] << 16) | (RawValue[3] << 8) |
-                             (RawValue[4]));
+                            ((ulong) RawValue[0] << 32) | ((ulong) RawValue[1] << 24) | ((ulong) RawValue[2] << 16) | ((ulong) RawValue[3] << 8) |
+                            RawValue[4];
                     case 4:
-                        return (ulong) ((RawValue[0] << 24) | (RawValue[1] << 16) | (RawValue[2] << 8) | (RawValue[3]));
+                        return (ulong) (uint) ((RawValue[0] << 24) | (RawValue[1] << 16) | (RawValue[2] << 8) | (RawValue[3]));
                     case 3:
                         return (ulong) ((RawValue[0] << 16) | (RawValue[1] << 8) | (RawValue[2]));
-                    // Up to four bytes are combined big-endian. For example, 9F 02 gives 0x9F02.
+                    // The bytes are combined big-endian. For example, 9F 02 gives 0x9F02.
                     case 2:
                         return (ulong) ((RawValue[0] << 8) | (RawValue[1]));
                     case 1:

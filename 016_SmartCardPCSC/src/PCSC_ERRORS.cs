@@ -7,5 +7,7 @@ namespace SmartCard.PCSC
 	{
 		/// <summary>No error was encountered.</summary>
 		public const int SCARD_S_SUCCESS = 0;
+		/// <summary>Cannot find a smart card reader.</summary>
+		public const int SCARD_E_NO_READERS_AVAILABLE = unchecked((int)0x8010002E);
 	}
 }

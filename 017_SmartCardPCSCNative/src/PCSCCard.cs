@@ -136,7 +136,7 @@ namespace SmartCard.PCSC.Native
 
             UInt32 dLen = (UInt32)((command.Data == null) ? 0 : command.Data.Length);
 
-            dLen = (command.Lc < dLen) ? (UInt32)command.LcEx : dLen;
+            dLen = (command.LcEx < dLen) ? (UInt32)command.LcEx : dLen;
 
             // The buffer holds 4 header bytes, the extended marker, two Lc bytes and two Le bytes:
             // 9 plus the data. The marker slot is sendBuff[4], which stays 0, so writing starts at
@@ -178,9 +178,9 @@ namespace SmartCard.PCSC.Native
             Native.SCARD_IO_REQUEST pioSendPci = new Native.SCARD_IO_REQUEST(_activeProtocol);
             Native.SCARD_IO_REQUEST pioRecvPci = new Native.SCARD_IO_REQUEST();
 
-            // The last two bytes of the reply hold SW1 and SW2. Le of 0 reserves 255 data bytes
-            // here.
-            byte[] recvBuff = new byte[2 + ((command.Le == 0) ? 255 : ((command.Le == -1) ? 0 : command.Le))];
+            // The last two bytes of the reply hold SW1 and SW2. Le of 0 asks for up to 65536 data
+            // bytes, so that many are reserved here.
+            byte[] recvBuff = new byte[2 + ((command.Le == 0) ? 65536 : ((command.Le == -1) ? 0 : command.Le))];
             UInt32 recvBufLen = (uint)recvBuff.Length;
 
             TESTRESULT(Native.SCardTransmit(_card, pioSendPci, sendBuff, sendBufLen, pioRecvPci, recvBuff, ref recvBufLen));
@@ -394,11 +394,13 @@ namespace SmartCard.PCSC.Native
 
         #region Реализация интерфейса IDisposable
         /// <summary>
-        /// Stops only the state watcher. The card handle is not released here.
+        /// Stops the state watcher and disconnects a card that is still connected.
         /// </summary>
         public void Dispose()
         {
             _stateWatcher.Stop();
+            if (_card != null)
+                _card.Dispose();
         }
         #endregion
     }

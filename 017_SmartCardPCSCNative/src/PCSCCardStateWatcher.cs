@@ -47,8 +47,14 @@ namespace SmartCard.PCSC.Native
                 catch
                 {
                     // Any failure, including the cancel from Stop, reports Empty once and then
-                    // ends the thread.
-                    OnSCardReaderStateChanged(SCARDREADERSTATE.STATE_EMPTY);
+                    // ends the thread; an exception from a handler is swallowed here too.
+                    try
+                    {
+                        OnSCardReaderStateChanged(SCARDREADERSTATE.STATE_EMPTY);
+                    }
+                    catch (Exception)
+                    {
+                    }
                     break;
                 }
                 try

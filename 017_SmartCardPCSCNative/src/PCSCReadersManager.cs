@@ -82,7 +82,11 @@ namespace SmartCard.PCSC.Native
         private void EnumerateReaders()
         {
             uint readersSize = 0;
-            TESTRESULT(Native.SCardListReaders(_context, null, null, ref readersSize));
+            int result = Native.SCardListReaders(_context, null, null, ref readersSize);
+            // No reader attached leaves the set empty.
+            if (result == PCSC_ERRORS.SCARD_E_NO_READERS_AVAILABLE)
+                return;
+            TESTRESULT(result);
 
             char[] readers = new char[readersSize];
 

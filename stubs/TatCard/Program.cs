@@ -36,8 +36,9 @@ namespace TatCard
                     if (!Records.Keys.Any(k => k.sfi == sfi)) return SW(0x6A82);
                     if (!Records.TryGetValue((sfi, p1), out var rec)) return SW(0x6A83);
                     if (le < 0) return SW(0x6700);
-                    // A wrong Le gets 6C with the record's length, which the reader sends again.
-                    if (le != rec.Length) return SW(0x6C00 | (rec.Length & 0xFF));
+                    // Le 00 (up to 256 bytes) gets the record; another wrong Le gets 6C with the
+                    // record's length, which the reader sends again.
+                    if (le != rec.Length && le != 256) return SW(0x6C00 | (rec.Length & 0xFF));
                     return SW(0x9000, rec);
                 default:
                     return SW(0x6D00);
