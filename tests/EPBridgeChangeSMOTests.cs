@@ -38,21 +38,30 @@ namespace Security.Tests
             finally { manager.ReleaseContext(); }
         }
 
-        /// <summary>Puts the card's current insurer record back (a PUT DATA under the module's
-        /// secure messaging), so the other tests find the card as issued.</summary>
-        static void SetCurrentRecord(CByte addr)
+        /// <summary>A job on the policy card under the module's secure messaging.</summary>
+        static T UnderSM<T>(Func<PolicySmartcardBase, PolicyCryptoHW2, T> job)
         {
-            OnCard((card, module) =>
+            return OnCard((card, module) =>
             {
                 var crypto = new PolicyCryptoHW2(card.BaseCard, module);
                 crypto.ConnectSM();
                 try
                 {
                     crypto.MutualAuthentificate("1234", 1);
-                    crypto.VerifyPIN("1111");
-                    crypto.PutData(addr, 0x01, 0xB0);
+                    return job(card, crypto);
                 }
                 finally { crypto.DisconnectSM(); }
+            });
+        }
+
+        /// <summary>Puts the card's current insurer record back (a PUT DATA under the module's
+        /// secure messaging), so the other tests find the card as issued.</summary>
+        static void SetCurrentRecord(CByte addr)
+        {
+            UnderSM((card, crypto) =>
+            {
+                crypto.VerifyPIN("1111");
+                crypto.PutData(addr, 0x01, 0xB0);
                 return 0;
             });
         }
@@ -109,17 +118,7 @@ namespace Security.Tests
 
                 // The history, read under secure messaging, lists the new record first, then the
                 // card's first one, which has no signature.
-                var history = OnCard((card, module) =>
-                {
-                    var crypto = new PolicyCryptoHW2(card.BaseCard, module);
-                    crypto.ConnectSM();
-                    try
-                    {
-                        crypto.MutualAuthentificate("1234", 1);
-                        return new PolicySmartcard(card.BaseCard, crypto).GetSMOHistory();
-                    }
-                    finally { crypto.DisconnectSM(); }
-                });
+                var history = UnderSM((card, crypto) => new PolicySmartcard(card.BaseCard, crypto).GetSMOHistory());
                 Assert.Equal(new[] { "1027739099772", "1021602845601" }, history.Select(h => h.OGRN));
                 Assert.False(history[1].VerifyEDS());
             }
