@@ -30,16 +30,11 @@ namespace CADESCOM_Lib
             CAdESCOM.CPStore objStore = new CAdESCOM.CPStore();
             objStore.Open(CAPICOM.CAPICOM_STORE_LOCATION.CAPICOM_CURRENT_USER_STORE, "My", CAPICOM.CAPICOM_STORE_OPEN_MODE.CAPICOM_STORE_OPEN_READ_ONLY);
 
-            var Certs = objStore.Certificates;
-
-            // This enumerates the Certificates property a second time, so the Certs variable above
-            // is never read.
             foreach (CAdESCOM.CPCertificate cer in objStore.Certificates)
             {
                 if (cer.PrivateKey != null)
                 {
                     string uniqueName = "";
-                    CAPICOM.CAPICOM_PROV_TYPE type = new CAPICOM.CAPICOM_PROV_TYPE();
 
                     try {
                         // Reading the container name can raise an error when the user dismisses a
@@ -63,7 +58,7 @@ namespace CADESCOM_Lib
 
                     // ProviderType is still read after a cancelled prompt. An error thrown here
                     // ends the whole scan.
-                    type = cer.PrivateKey.ProviderType;
+                    CAPICOM.CAPICOM_PROV_TYPE type = cer.PrivateKey.ProviderType;
                     if ((type == PROV_GOST_2001_DH) || (type == PROV_GOST_2012_256))
                     {
                         // An empty name means the container could not be read, so the certificate
@@ -164,7 +159,7 @@ namespace CADESCOM_Lib
                 if (!String.IsNullOrEmpty(dataBase64))
                 {
                     // The decoded bytes are discarded. This call only validates the format.
-                    byte[] x = Convert.FromBase64String(dataBase64); // Если не base64 - вылетает исключение
+                    Convert.FromBase64String(dataBase64); // Если не base64 - вылетает исключение
                 }
                 else
                 {
@@ -181,16 +176,13 @@ namespace CADESCOM_Lib
                 CAdESCOM.CPStore objStore = new CAdESCOM.CPStore();
                 objStore.Open(CAPICOM.CAPICOM_STORE_LOCATION.CAPICOM_CURRENT_USER_STORE, "My", CAPICOM.CAPICOM_STORE_OPEN_MODE.CAPICOM_STORE_OPEN_READ_ONLY);
 
-                var Certs = objStore.Certificates;
-
                 // The loop does not stop at the first match. If two certificates matched, the last
                 // signature would win.
                 foreach (CAdESCOM.CPCertificate cert in objStore.Certificates)
                 {
                     if ((cert.PrivateKey != null) && (hash == cert.Thumbprint))
                     {
-                        CAPICOM.CAPICOM_PROV_TYPE type = new CAPICOM.CAPICOM_PROV_TYPE();
-                        type = cert.PrivateKey.ProviderType;
+                        CAPICOM.CAPICOM_PROV_TYPE type = cert.PrivateKey.ProviderType;
                         // A matching certificate whose key is not in a GOST provider is silently
                         // ignored.
                         if ((type == PROV_GOST_2001_DH) || (type == PROV_GOST_2012_256))
@@ -207,8 +199,6 @@ namespace CADESCOM_Lib
                             // catch block.
                             signer.TSAAddress = SERVICE_URL;
 
-                            CAdESCOM.CPSigner signerObj = signer;
-
                             CAdESCOM.CadesSignedData cadesSignedData = new CAdESCOM.CadesSignedData();
 
 
@@ -223,7 +213,7 @@ namespace CADESCOM_Lib
 
                             // The false argument produces an attached signature, which embeds the
                             // content. The output is Base64.
-                            string data = signedDataObj.SignCades(signerObj, CAdESCOM.CADESCOM_CADES_TYPE.CADESCOM_CADES_X_LONG_TYPE_1, false, CAdESCOM.CAPICOM_ENCODING_TYPE.CAPICOM_ENCODE_BASE64);
+                            string data = signedDataObj.SignCades(signer, CAdESCOM.CADESCOM_CADES_TYPE.CADESCOM_CADES_X_LONG_TYPE_1, false, CAdESCOM.CAPICOM_ENCODING_TYPE.CAPICOM_ENCODE_BASE64);
 
                             result.signature = data;
                             result.resultCode = 2;
