@@ -35,12 +35,12 @@ namespace AuthRestWCF
 
         [OperationContract]
         [WebGet(
-            UriTemplate = Routing.GetEP_BridgeQueryRoute0,
+            UriTemplate = Routing.GetEP_BridgeRouteReadCardStatus,
             BodyStyle = WebMessageBodyStyle.Bare)]
         Message getEP_Bridge_readCardStatus(string reader);
         [OperationContract]
         [WebGet(
-            UriTemplate = Routing.GetEP_BridgeQueryRoute1,
+            UriTemplate = Routing.GetEP_BridgeRouteReadCardInf,
             BodyStyle = WebMessageBodyStyle.Bare)]
         Message getEP_Bridge_readCardInf(string reader);
         /// <summary>
@@ -49,18 +49,18 @@ namespace AuthRestWCF
         /// </summary>
         [OperationContract]
         [WebGet(
-            UriTemplate = Routing.GetEP_BridgeQueryRoute2,
+            UriTemplate = Routing.GetEP_BridgeRouteChangeSMO,
             BodyStyle = WebMessageBodyStyle.Bare)]
         Message getEP_Bridge_changeSMO(string reader, string readerSec, string securePin, string smoPin, string smoOGRN, string smoOKATO, DateTime dateStart, DateTime dateEnd);
         [OperationContract]
         [WebGet(
-            UriTemplate = Routing.GetEP_BridgeQueryRoute3,
+            UriTemplate = Routing.GetEP_BridgeRouteReaderList,
             BodyStyle = WebMessageBodyStyle.Bare)]
         Message getEP_Bridge_getReaderList();
 
         [OperationContract]
         [WebGet(
-            UriTemplate = Routing.GetEP_BridgeQueryRoute4,
+            UriTemplate = Routing.GetEP_BridgeRouteRefreshReaderList,
             BodyStyle = WebMessageBodyStyle.Bare)]
         Message getEP_Bridge_refreshReaderList();
 

@@ -21,15 +21,15 @@ namespace AuthRestWCF
         public const string GetPCSCRouteReadTatCard = "/PCSC/readTatCard?reader={reader}";
 
         // EP_Bridge routing options
-        public const string GetEP_BridgeQueryRoute0 = "/EP_Bridge/readCardStatus?reader={reader}";
-        public const string GetEP_BridgeQueryRoute1 = "/EP_Bridge/readCardInf?reader={reader}";
+        public const string GetEP_BridgeRouteReadCardStatus = "/EP_Bridge/readCardStatus?reader={reader}";
+        public const string GetEP_BridgeRouteReadCardInf = "/EP_Bridge/readCardInf?reader={reader}";
         /// <summary>
         /// dateStart and dateEnd bind to DateTime parameters, so WCF parses them from the query
         /// string. Text it cannot parse is rejected before the operation runs.
         /// </summary>
-        public const string GetEP_BridgeQueryRoute2 = "/EP_Bridge/changeSMO?reader={reader}&readerSec={readerSec}&securePin={securePin}&smoPin={smoPin}&smoOGRN={smoOGRN}&smoOKATO={smoOKATO}&dateStart={dateStart}&dateEnd={dateEnd}";
-        public const string GetEP_BridgeQueryRoute3 = "/EP_Bridge/getReaderList";
-        public const string GetEP_BridgeQueryRoute4 = "/EP_Bridge/refreshReaderList";
+        public const string GetEP_BridgeRouteChangeSMO = "/EP_Bridge/changeSMO?reader={reader}&readerSec={readerSec}&securePin={securePin}&smoPin={smoPin}&smoOGRN={smoOGRN}&smoOKATO={smoOKATO}&dateStart={dateStart}&dateEnd={dateEnd}";
+        public const string GetEP_BridgeRouteReaderList = "/EP_Bridge/getReaderList";
+        public const string GetEP_BridgeRouteRefreshReaderList = "/EP_Bridge/refreshReaderList";
 
         // Rutoken routing options, available operations
         public const string GetRutokenRouteList = "/Rutoken/List";
