@@ -91,9 +91,8 @@ namespace PC_C_Lib
 		/// signalled by resultCode 1 and errorCode 1, which the other entry points test before
 		/// going on.
 		/// </summary>
-		public static EP_Bridge_Result getReadersList(EP_Bridge_Result res)
+		public static EP_Bridge_Result getReadersList(EP_Bridge_Result result)
 		{
-			EP_Bridge_Result result = res;
 			try
 			{
 				result.readers = new List<PCSCReader>();
@@ -193,7 +192,7 @@ namespace PC_C_Lib
 					policy.Connect();
 					try
 					{
-						CardID id = policy.GetCardID();
+						policy.GetCardID();
 					}
 					finally
 					{
