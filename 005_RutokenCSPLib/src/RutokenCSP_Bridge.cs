@@ -56,8 +56,8 @@ namespace RutokenCSP_Lib
             {
                 // High nibble first, then low nibble, so the byte 0x3C becomes "3C" and output
                 // stays in byte order.
-                Result.Append(HexAlphabet[(int)(B >> 4)]);
-                Result.Append(HexAlphabet[(int)(B & 0xF)]);
+                Result.Append(HexAlphabet[B >> 4]);
+                Result.Append(HexAlphabet[B & 0xF]);
             }
             return Result.ToString();
         }
