@@ -140,7 +140,6 @@ namespace RutokenCSP_Lib
             // OpenExistingOnly makes Open throw if the store does not exist. getCertificates then
             // reports this as an error.
             store.Open(OpenFlags.OpenExistingOnly);
-			var certificatesTmp = store.Certificates;
 
 			string key_id;
 			string label;
