@@ -296,14 +296,14 @@ namespace RutokenCSP_Lib
 					// Without RHash, the provider hashes the data itself with GOST R 34.11 and
 					// signs that hash in one call.
 					Gost3411CryptoServiceProvider objHashAlgorithm = new Gost3411CryptoServiceProvider();
-					Byte[] srcBytes = provider.SignData(DataIn, objHashAlgorithm);
+					Byte[] signatureBytes = provider.SignData(DataIn, objHashAlgorithm);
 					// The signature is verified with the same key before it is returned. A
 					// mismatch throws and ends as resultCode 1.
-					bool chkBytes = provider.VerifyData(DataIn, objHashAlgorithm, srcBytes);
-					if (!chkBytes)
+					bool verified = provider.VerifyData(DataIn, objHashAlgorithm, signatureBytes);
+					if (!verified)
 						throw new InvalidOperationException("ЭЦП не прошла верификацию");
 
-					result.signature = Convert.ToBase64String(srcBytes);
+					result.signature = Convert.ToBase64String(signatureBytes);
 				}
 				else
 				{
@@ -327,14 +327,14 @@ namespace RutokenCSP_Lib
 					GostSignatureDeformatter VerifyDeformatter = new GostSignatureDeformatter(provider);
 					// No hash algorithm is set on the formatter here. It signs HashIn as given, so
 					// HashIn must already be the GOST hash of the data.
-					Byte[] srcBytes = SignatureFormatter.CreateSignature(HashIn);
+					Byte[] signatureBytes = SignatureFormatter.CreateSignature(HashIn);
 					// The signature is checked against the same hash before it leaves the method,
 					// so a bad signature is never returned.
-					bool chkBytes = VerifyDeformatter.VerifySignature(HashIn, srcBytes);
-					if (!chkBytes)
+					bool verified = VerifyDeformatter.VerifySignature(HashIn, signatureBytes);
+					if (!verified)
 						throw new InvalidOperationException("ЭЦП не прошла верификацию");
 
-					result.signature = Convert.ToBase64String(srcBytes);
+					result.signature = Convert.ToBase64String(signatureBytes);
 				}
 
 				result.resultCode = 2;
