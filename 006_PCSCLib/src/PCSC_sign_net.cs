@@ -136,8 +136,8 @@ namespace PCSC_Lib
             foreach (byte b in Bytes)
             {
                 // The high nibble comes first, so 0x9F gives "9F".
-                Result.Append(HexAlphabet[(int)(b >> 4)]);
-                Result.Append(HexAlphabet[(int)(b & 0xF)]);
+                Result.Append(HexAlphabet[b >> 4]);
+                Result.Append(HexAlphabet[b & 0xF]);
             }
 
             return Result.ToString();
@@ -254,7 +254,7 @@ namespace PCSC_Lib
             byte[] readOutput = new byte[recvBuffer.Length - 2];
 
             for(int j=0;j<recvBuffer.Length - 2; j++){
-                readOutput[j] = (byte)recvBuffer[j];
+                readOutput[j] = recvBuffer[j];
             }
 
             // Only the first parsed tag is kept; any later top-level tags in the record are
