@@ -116,15 +116,15 @@ namespace PCSC_Lib
         {
             if ((SW[0] != 0x90) && (SW[0] != 0x61))
             {
-                string SOPER = "";
+                string commandName = "";
 
-                if (INS == 0xa4) SOPER = "SELECT FILE";
+                if (INS == 0xa4) commandName = "SELECT FILE";
                 else
-                    if (INS == 0xb0) SOPER = "READ BINARY";
+                    if (INS == 0xb0) commandName = "READ BINARY";
                     else
-                        if (INS == 0xb2) SOPER = "READ RECORD";
+                        if (INS == 0xb2) commandName = "READ RECORD";
 
-                throw new Exception("Ошибка команды APDU " + SOPER + ": SW=" + ByteArrayToHexString(SW));
+                throw new Exception("Ошибка команды APDU " + commandName + ": SW=" + ByteArrayToHexString(SW));
             }
         }
 
@@ -319,7 +319,7 @@ namespace PCSC_Lib
                     }
                     else
                     {
-                        int ireade = 0;
+                        int readerIndex = 0;
 
                         foreach (var readerStatus in readersStatus)
                         {
@@ -330,15 +330,15 @@ namespace PCSC_Lib
                                 readerStatus.Dispose();
                                 break;
                             }
-                            ++ireade;
+                            ++readerIndex;
                         }
 
                         var reader = new PCSC.SCardReader(context);
 
-                        // ireade is the index of the matching reader, or readers.Length when no
+                        // readerIndex is the index of the matching reader, or readers.Length when no
                         // name matched, which makes this index out of range and lands in the catch
                         // block.
-                        var sc = reader.Connect(readers[ireade], PCSC.SCardShareMode.Shared, PCSC.SCardProtocol.Any);
+                        var sc = reader.Connect(readers[readerIndex], PCSC.SCardShareMode.Shared, PCSC.SCardProtocol.Any);
                         CheckErr(sc);
 
                         // The record read must yield a constructed tag; a null result fails here
