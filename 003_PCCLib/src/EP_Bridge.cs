@@ -227,25 +227,25 @@ namespace PC_C_Lib
 			}
             return ep_er;
 		}
-        private static bool needReadSmo(string ParamIn)
+        private static bool needReadSmo(string fieldFlags)
         {
             // An empty flag string means read everything. Otherwise the string must be long enough
             // for the positions tested below, or indexing throws.
-            if (ParamIn.Length == 0)
+            if (fieldFlags.Length == 0)
                 return true;
             // Insurer data is skipped only when positions 12, 14 and 15 are all '0'; any other
             // character there requests the read.
-            if (!((ParamIn[15] == '0') && (ParamIn[14] == '0') && (ParamIn[12] == '0')))
+            if (!((fieldFlags[15] == '0') && (fieldFlags[14] == '0') && (fieldFlags[12] == '0')))
                 return true;
             return false;
         }
-        private static bool needReadOwnerInfo(string ParamIn)
+        private static bool needReadOwnerInfo(string fieldFlags)
         {            
-            if (ParamIn.Length == 0)
+            if (fieldFlags.Length == 0)
                 return true;
             // Owner data is skipped only when every listed position (0–4, 9–11, 16, 17) is '0'.
             // The highest index, 17, means a non-empty string needs at least 18 characters.
-            if (!((ParamIn[0] == '0') && (ParamIn[1] == '0') && (ParamIn[2] == '0') && (ParamIn[9] == '0') && (ParamIn[3] == '0') && (ParamIn[4] == '0') && (ParamIn[11] == '0') && (ParamIn[16] == '0') && (ParamIn[17] == '0') && (ParamIn[10] == '0')))
+            if (!((fieldFlags[0] == '0') && (fieldFlags[1] == '0') && (fieldFlags[2] == '0') && (fieldFlags[9] == '0') && (fieldFlags[3] == '0') && (fieldFlags[4] == '0') && (fieldFlags[11] == '0') && (fieldFlags[16] == '0') && (fieldFlags[17] == '0') && (fieldFlags[10] == '0')))
                 return true;
             return false;
         }
