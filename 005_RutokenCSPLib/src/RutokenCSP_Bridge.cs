@@ -157,13 +157,13 @@ namespace RutokenCSP_Lib
                         {
 							// Subject - полная строка Subject, а не только CN
 							string subject = cer.Subject;
-							string[] states;
+							string[] fields;
 							// A plain comma split also breaks Subject values that contain quoted
 							// commas. Only the CN part is used, and label is null when there is no
 							// CN.
-							states = subject.Split(',');
+							fields = subject.Split(',');
 							// Нашли в строке с полями то, что нам нужно - CN=...
-							label = states.Where(i => i.Contains("CN=")).Select(i => i.Replace("CN=", "")).FirstOrDefault();
+							label = fields.Where(i => i.Contains("CN=")).Select(i => i.Replace("CN=", "")).FirstOrDefault();
 							// One entry per key container. A second certificate bound to the same
 							// container name is dropped, and the first one found wins.
 							if (!list.Exists(o => o.key_id == (cer.PrivateKey as Gost3410CryptoServiceProvider).CspKeyContainerInfo.KeyContainerName))
