@@ -56,8 +56,8 @@ namespace RutokenCSP_Lib
             {
                 // High nibble first, then low nibble, so the byte 0x3C becomes "3C" and output
                 // stays in byte order.
-                Result.Append(HexAlphabet[(int)(B >> 4)]);
-                Result.Append(HexAlphabet[(int)(B & 0xF)]);
+                Result.Append(HexAlphabet[B >> 4]);
+                Result.Append(HexAlphabet[B & 0xF]);
             }
             return Result.ToString();
         }
@@ -140,7 +140,6 @@ namespace RutokenCSP_Lib
             // OpenExistingOnly makes Open throw if the store does not exist. getCertificates then
             // reports this as an error.
             store.Open(OpenFlags.OpenExistingOnly);
-			var certificatesTmp = store.Certificates;
 
 			string key_id;
 			string label;
@@ -158,13 +157,13 @@ namespace RutokenCSP_Lib
                         {
 							// Subject - полная строка Subject, а не только CN
 							string subject = cer.Subject;
-							string[] states;
+							string[] fields;
 							// A plain comma split also breaks Subject values that contain quoted
 							// commas. Only the CN part is used, and label is null when there is no
 							// CN.
-							states = subject.Split(',');
+							fields = subject.Split(',');
 							// Нашли в строке с полями то, что нам нужно - CN=...
-							label = states.Where(i => i.Contains("CN=")).Select(i => i.Replace("CN=", "")).FirstOrDefault();
+							label = fields.Where(i => i.Contains("CN=")).Select(i => i.Replace("CN=", "")).FirstOrDefault();
 							// One entry per key container. A second certificate bound to the same
 							// container name is dropped, and the first one found wins.
 							if (!list.Exists(o => o.key_id == (cer.PrivateKey as Gost3410CryptoServiceProvider).CspKeyContainerInfo.KeyContainerName))
@@ -297,14 +296,14 @@ namespace RutokenCSP_Lib
 					// Without RHash, the provider hashes the data itself with GOST R 34.11 and
 					// signs that hash in one call.
 					Gost3411CryptoServiceProvider objHashAlgorithm = new Gost3411CryptoServiceProvider();
-					Byte[] srcBytes = provider.SignData(DataIn, objHashAlgorithm);
+					Byte[] signatureBytes = provider.SignData(DataIn, objHashAlgorithm);
 					// The signature is verified with the same key before it is returned. A
 					// mismatch throws and ends as resultCode 1.
-					bool chkBytes = provider.VerifyData(DataIn, objHashAlgorithm, srcBytes);
-					if (!chkBytes)
+					bool verified = provider.VerifyData(DataIn, objHashAlgorithm, signatureBytes);
+					if (!verified)
 						throw new InvalidOperationException("ЭЦП не прошла верификацию");
 
-					result.signature = Convert.ToBase64String(srcBytes);
+					result.signature = Convert.ToBase64String(signatureBytes);
 				}
 				else
 				{
@@ -328,14 +327,14 @@ namespace RutokenCSP_Lib
 					GostSignatureDeformatter VerifyDeformatter = new GostSignatureDeformatter(provider);
 					// No hash algorithm is set on the formatter here. It signs HashIn as given, so
 					// HashIn must already be the GOST hash of the data.
-					Byte[] srcBytes = SignatureFormatter.CreateSignature(HashIn);
+					Byte[] signatureBytes = SignatureFormatter.CreateSignature(HashIn);
 					// The signature is checked against the same hash before it leaves the method,
 					// so a bad signature is never returned.
-					bool chkBytes = VerifyDeformatter.VerifySignature(HashIn, srcBytes);
-					if (!chkBytes)
+					bool verified = VerifyDeformatter.VerifySignature(HashIn, signatureBytes);
+					if (!verified)
 						throw new InvalidOperationException("ЭЦП не прошла верификацию");
 
-					result.signature = Convert.ToBase64String(srcBytes);
+					result.signature = Convert.ToBase64String(signatureBytes);
 				}
 
 				result.resultCode = 2;
