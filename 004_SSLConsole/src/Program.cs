@@ -20,7 +20,7 @@ namespace SSLConsole
             string argSubjectRoot = null;
             string argPort = null;
             string argGuid = null;
-            string strRun = "";
+            string pfxPath = "";
             string strPassword = "";
             bool help = false;
             bool def = false;
@@ -65,34 +65,34 @@ namespace SSLConsole
                 {
                     try
                     {
-                        // An empty "pfx" setting throws into the inner catch, which sets strRun to
-                        // "". An empty strRun selects the self-signed path instead of importing a
+                        // An empty "pfx" setting throws into the inner catch, which sets pfxPath to
+                        // "". An empty pfxPath selects the self-signed path instead of importing a
                         // bundle.
                         if (string.IsNullOrEmpty(ConfigurationManager.AppSettings["pfx"]))
                         {
                             throw new Exception("");
                         }
                         string exePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                        strRun = Path.Combine(exePath, ConfigurationManager.AppSettings["pfx"]);
+                        pfxPath = Path.Combine(exePath, ConfigurationManager.AppSettings["pfx"]);
                         strPassword = ConfigurationManager.AppSettings["password"];
                     }
                     catch
                     {
-                        strRun = "";
+                        pfxPath = "";
                     }
 
                     Console.WriteLine("Выполняется конфигурация ssl порта " + argPort + " для использования в РИАМС Промед");
                     Console.WriteLine("");
 
                     // попробовать установить корневой и конечный сертификат из файла PFX
-                    X509Certificate2 skipcert = null;
+                    X509Certificate2 bindingCert = null;
                     // A configured but missing file is reported as an error and does not fall back
                     // to a self-signed certificate.
-                    if (strRun != "")
+                    if (pfxPath != "")
                     {
-                        if (!File.Exists(strRun))
+                        if (!File.Exists(pfxPath))
                         {
-                            throw new Exception("Файл сертификата " + strRun + " не найден");
+                            throw new Exception("Файл сертификата " + pfxPath + " не найден");
                         }
                         else
                         {
@@ -100,9 +100,9 @@ namespace SSLConsole
                             // MachineKeySet and PersistKeySet keep the imported private key in the
                             // machine key container after the process exits. The HTTP binding done
                             // later needs that key.
-                            collection.Import(strRun, strPassword, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+                            collection.Import(pfxPath, strPassword, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
                             // Mono's Import takes only the certificate with the key: Mono.Security's PKCS12 gives the others.
-                            foreach (Mono.Security.X509.X509Certificate other in new Mono.Security.X509.PKCS12(File.ReadAllBytes(strRun), strPassword).Certificates)
+                            foreach (Mono.Security.X509.X509Certificate other in new Mono.Security.X509.PKCS12(File.ReadAllBytes(pfxPath), strPassword).Certificates)
                                 if (!collection.Contains(new X509Certificate2(other.RawData)))
                                     collection.Add(new X509Certificate2(other.RawData));
                             foreach (X509Certificate2 cert in collection)
@@ -134,16 +134,16 @@ namespace SSLConsole
                                 // wins.
                                 if (cert.HasPrivateKey)
                                 {
-                                    skipcert = cert;
+                                    bindingCert = cert;
                                 }
                             }
-                            // When the bundle has no keyed certificate, skipcert stays null and
+                            // When the bundle has no keyed certificate, bindingCert stays null and
                             // ConfigurePort throws on cert.Thumbprint; the outer catch reports
                             // that as an error.
-                            if (skipcert != null)
+                            if (bindingCert != null)
                             {
-                                RemoveCertificate(ExtractValueByKey(skipcert.SubjectName.Name, "CN"), StoreName.My);
-                                InstallCertificate(skipcert, StoreName.My);
+                                RemoveCertificate(ExtractValueByKey(bindingCert.SubjectName.Name, "CN"), StoreName.My);
+                                InstallCertificate(bindingCert, StoreName.My);
                             }
                         }
                     }
@@ -156,12 +156,12 @@ namespace SSLConsole
                         // CreateSelfSignedCertificate installs the certificate and its machine key
                         // into LocalMachine\My through InstallResponse. Root then gets a copy so
                         // that the self-signed certificate is trusted.
-                        skipcert = CreateSelfSignedCertificate(argSubject);
-                        InstallCertificate(skipcert, StoreName.Root);
+                        bindingCert = CreateSelfSignedCertificate(argSubject);
+                        InstallCertificate(bindingCert, StoreName.Root);
                     }
                     //Привязка сертификата к порту
                     ClearPort(argPort);
-                    if (ConfigurePort(skipcert, argPort, argGuid))
+                    if (ConfigurePort(bindingCert, argPort, argGuid))
                     {
                         Console.WriteLine("");
                         Console.WriteLine("НАСТРОЙКА ПОРТА " + argPort + " ЗАВЕРШЕНА УСПЕШНО");
