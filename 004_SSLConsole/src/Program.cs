@@ -26,10 +26,10 @@ namespace SSLConsole
             bool def = false;
 
             var p = new OptionSet() {
-                { "s=", v => argSubject = v.ToString() },
-                { "r=", v => argSubjectRoot = v.ToString() },
-                { "p=", v => argPort = v.ToString() },
-                { "g=", v => argGuid = v.ToString() },
+                { "s=", v => argSubject = v },
+                { "r=", v => argSubjectRoot = v },
+                { "p=", v => argPort = v },
+                { "g=", v => argGuid = v },
                 { "d|default", v => def = (v != null) },
                 { "h|?|help", v => help = (v != null) }
             };
@@ -301,8 +301,7 @@ namespace SSLConsole
             p.StartInfo = startInfo;
             p.Start();
             p.WaitForExit();
-            string result = p.StandardOutput.ReadToEnd();
-            return result;
+            return p.StandardOutput.ReadToEnd();
         }
 
         /// <summary>
@@ -404,7 +403,7 @@ namespace SSLConsole
                 EncodingType.XCN_CRYPT_STRING_BASE64, "");
             string certData = enrollment.get_Certificate(EncodingType.XCN_CRYPT_STRING_BASE64);
 
-            return new X509Certificate2(Convert.FromBase64String(isRoot ? certData : certData), "", X509KeyStorageFlags.Exportable);
+            return new X509Certificate2(Convert.FromBase64String(certData), "", X509KeyStorageFlags.Exportable);
         }
 
          /// <summary>
