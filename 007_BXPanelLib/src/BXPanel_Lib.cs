@@ -340,8 +340,7 @@ namespace BXPanel_Lib
         /// <returns></returns>
         public int PanelDeleteScreenProgramArea()
         {
-            int errCode;
-            errCode = errCode = BXPanel_Envelope.DeleteScreenProgramArea(this.screenNo, this.programNo, this.areaNo);
+            int errCode = BXPanel_Envelope.DeleteScreenProgramArea(this.screenNo, this.programNo, this.areaNo);
             if (errCode == 0)
             {
                 this.areaNo = -1;
@@ -467,8 +466,7 @@ namespace BXPanel_Lib
         public void Init(IntPtr hndl)
         {
             this.assembly.Clear();
-            int e = 0;
-            e = GetInstance().bXPanel.InitializeLib(hndl);
+            int e = GetInstance().bXPanel.InitializeLib(hndl);
             if (e != 0)
             {
                 logger.Error("Ошибка инициализации библиотеки: {}" + BXPanel_Envelope.GetErrorMessage("InitializeLib", e));
@@ -550,7 +548,7 @@ namespace BXPanel_Lib
             // undone.
             try
             {
-                e = GetInstance().bXPanel.UnInitializeLib();
+                GetInstance().bXPanel.UnInitializeLib();
             }
             catch
             { }
@@ -576,7 +574,6 @@ namespace BXPanel_Lib
         /// </summary>
         public bool AddPanel(BXPanel_One one)
         {
-            bool b = false;
             if (one.screenNo <= 0)
             {
                 throw new System.Exception("Ошибка: screenNo <= 0");
@@ -585,7 +582,7 @@ namespace BXPanel_Lib
             {
                 this.assembly.Add(one);
             }
-            return b;
+            return false;
         }
 
         /// <summary>
@@ -595,7 +592,6 @@ namespace BXPanel_Lib
         public bool AddPanel(string IP, int port = 0)
         {
             bool result = false;
-            int err = 0;
             try
             {
                 if (!this.assembly.Exists(o => o.networkIP == IP
@@ -638,8 +634,7 @@ namespace BXPanel_Lib
                     one.programNo = 0;
                     one.areaNo = 0;
                 }
-                // err is never changed, so a call that does not throw always returns true.
-                result = err == 0;
+                result = true;
             }
             catch (Exception e)
             {
