@@ -600,13 +600,6 @@ namespace BXPanel_Lib
                     && o.screenNo > 0)
                     )
                 {
-                    // The highest screenNo is worked out here but not used below.
-                    int screenNo = 0;
-                    foreach (BXPanel_One p in this.assembly)
-                    {
-                        screenNo = Math.Max(p.screenNo, screenNo);
-                    }
-
                     if (!this.assembly.Exists(o => o.networkIP == IP))
                     {
                         this.assembly.Add(new BXPanel_One()
