@@ -71,7 +71,7 @@ namespace BXPanel_Lib
         /// helps when calls come from one thread.
         /// </summary>
         private bool m_bSendBusy { get; set; }
-        private int g_nSendMode { get; set; }
+        private int sendMode { get; set; }
 
         /// <summary>
         /// Starts with all three indexes at -1 so FindPanel does not report a board that has not
@@ -82,7 +82,7 @@ namespace BXPanel_Lib
             m_bSendBusy = false ;
             // Send mode 2 selects the network branch in PanelAddScreen, where type_id is set and
             // type_Code stays empty.
-            g_nSendMode = 2;
+            sendMode = 2;
             this.screenNo = -1;
             this.programNo = -1;
             this.areaNo = -1;
@@ -101,13 +101,13 @@ namespace BXPanel_Lib
             String type_Code = "";
             String type_id = "";
 
-            int g_color = 1;
+            int color = 1;
 
-            int g_nReserved = 0;
+            int reserved = 0;
 
             String c_Password = "";
 
-            int port_Port = 6055;
+            int tranServerPort = 6055;
             String server_Pwd = "<transmit-server-password>";
 
             string wifiMAC = "";
@@ -119,12 +119,12 @@ namespace BXPanel_Lib
 
             String ssid = "BX-GP000001";
 
-            if (g_nSendMode == 5 || g_nSendMode == 6) //
+            if (sendMode == 5 || sendMode == 6) //
             {
                 type_Code = "type code";
                 type_id = "type id";
             }
-            else if (g_nSendMode == 2)
+            else if (sendMode == 2)
             {
                 type_Code = "";
                 type_id = "BX-NET000001";
@@ -142,13 +142,13 @@ namespace BXPanel_Lib
                 this.screenNo = -1;
                 // If controlType is not in controlTypeStrings, IndexOf returns -1 and indexing
                 // controlTypes throws before the device is called.
-                errCode = BXPanel.AddScreen(BXPanel_Envelope.controlTypes[Array.IndexOf(BXPanel_Envelope.controlTypeStrings, this.controlType)], nScreen, g_nSendMode, width, height, g_color,
+                errCode = BXPanel.AddScreen(BXPanel_Envelope.controlTypes[Array.IndexOf(BXPanel_Envelope.controlTypeStrings, this.controlType)], nScreen, sendMode, width, height, color,
                     2, 0, 1,
                     0, 0, 0, c_Password,
                     57600, networkIP, networkPort,
-                    0, g_nReserved,
+                    0, reserved,
                     type_Code, type_id,
-                    tranServerIP, port_Port, server_Pwd,
+                    tranServerIP, tranServerPort, server_Pwd,
                     wifiMAC, IP_Addr, IP_Port, wifiMACCom, IP_PortCom, ssid, statusFile);
 
                 if (errCode != 0)
