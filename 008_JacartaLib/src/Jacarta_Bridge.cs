@@ -53,8 +53,6 @@ namespace Jacarta_Lib
 		/// </summary>
 		private static string[] runBridge(string inlines, AladdinCardType cardType)
         {
-            string[] resultLines = new string[0];
-
             // подготавливаем файл для передачи
             string inFilePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             string fileName = (cardType == AladdinCardType.JACARTA || cardType == AladdinCardType.JACARTA2) ? JACARTA_IN_FILE : (cardType == AladdinCardType.ETOKEN ? ETOKEN_IN_FILE : ETOKEN_PRO_IN_FILE);
@@ -95,7 +93,7 @@ namespace Jacarta_Lib
             outFilePath = Path.Combine(outFilePath, fileName);
             // Throws if the bridge left no output file. The file is removed once read, so a later
             // run that writes none cannot return this run's answer.
-            resultLines = File.ReadAllLines(outFilePath, System.Text.ASCIIEncoding.UTF8);
+            string[] resultLines = File.ReadAllLines(outFilePath, System.Text.ASCIIEncoding.UTF8);
             File.Delete(outFilePath);
 
             return resultLines;
@@ -174,8 +172,7 @@ namespace Jacarta_Lib
 
             if (bridgeOut.Contains("cert_base64"))
             {
-                List<Jacarta_Certificate> certs = JsonConvert.DeserializeObject<List<Jacarta_Certificate>>(bridgeOut);
-                result.certificates = certs;
+                result.certificates = JsonConvert.DeserializeObject<List<Jacarta_Certificate>>(bridgeOut);
 
                 result.resultCode = 2;
                 result.errorCode = 0;
