@@ -93,7 +93,7 @@ namespace Jacarta_Lib
             outFilePath = Path.Combine(outFilePath, fileName);
             // Throws if the bridge left no output file. The file is removed once read, so a later
             // run that writes none cannot return this run's answer.
-            string[] resultLines = File.ReadAllLines(outFilePath, System.Text.ASCIIEncoding.UTF8);
+            string[] resultLines = File.ReadAllLines(outFilePath, Encoding.UTF8);
             File.Delete(outFilePath);
 
             return resultLines;
