@@ -126,14 +126,14 @@ namespace Jacarta_Lib
 
                 // читаем и разбираем ответ
                 bridgeOut = "";
-                foreach (string mfStr in outLines)
+                foreach (string line in outLines)
                 {
-                    if (mfStr.Contains("Result=") || mfStr.Contains("Error=") || mfStr.Contains("Error func="))
+                    if (line.Contains("Result=") || line.Contains("Error=") || line.Contains("Error func="))
                     {
                         // Turns a line such as Result=5 into "Result":"5", with "Error func"
                         // renamed to Errfunc before the plain Error replacement can touch it. The
                         // trailing comma is removed later when the object is closed.
-                        bridgeOut += mfStr.Replace("=", "\":\"")
+                        bridgeOut += line.Replace("=", "\":\"")
                             .Replace("Result", "\"Result")
                             .Replace("Error func", "\"Errfunc")
                             .Replace("Error", "\"Error");
@@ -141,7 +141,7 @@ namespace Jacarta_Lib
                     }
                     else
                     {
-                        bridgeOut += mfStr.Replace("label", "\"label\"")
+                        bridgeOut += line.Replace("label", "\"label\"")
                             .Replace("hash", "\"hash\"")
                             .Replace("key", "\"key\"")
                             .Replace("cert_base64", "\"cert_base64\"");
@@ -224,25 +224,25 @@ namespace Jacarta_Lib
 
                 // читаем и разбираем ответ
                 bridgeOut = "";
-                foreach (string mfStr in outLines)
+                foreach (string line in outLines)
                 {
-                    if (mfStr.Contains("Result=") || mfStr.Contains("Error=") || mfStr.Contains("Error func=") || mfStr.Contains("RawCert64Coded"))
+                    if (line.Contains("Result=") || line.Contains("Error=") || line.Contains("Error func=") || line.Contains("RawCert64Coded"))
                     {
-                        bridgeOut += mfStr.Replace("=", "\":\"")
+                        bridgeOut += line.Replace("=", "\":\"")
                             .Replace("Result", "\"Result")
                             .Replace("Error func", "\"Errfunc")
                             .Replace("Error", "\"Error")
                             .Replace("RawCert64Coded", "\"RawCert64Coded\":\"");
                         // The base64 body continues on the following lines, so the string is left
                         // open here and closed at the end.
-                        if (!mfStr.Contains("RawCert64Coded"))
+                        if (!line.Contains("RawCert64Coded"))
                         {
                             bridgeOut += "\",";
                         }
                     }
                     else
                     {
-                        bridgeOut += mfStr.Replace("label", "\"label\"")
+                        bridgeOut += line.Replace("label", "\"label\"")
                             .Replace("hash", "\"hash\"")
                             .Replace("cert_base64", "\"cert_base64\"");
                     }
@@ -368,13 +368,13 @@ namespace Jacarta_Lib
 
                     // читаем и разбираем ответ
                     bridgeOut = "";
-                    foreach (string mfStr in outLines)
+                    foreach (string line in outLines)
                     {
-                        if (mfStr.Contains("Result=") || mfStr.Contains("Error=") || mfStr.Contains("Error func=") || mfStr.Contains("SignedData"))
+                        if (line.Contains("Result=") || line.Contains("Error=") || line.Contains("Error func=") || line.Contains("SignedData"))
                         {
                             // Replaces whole "Key=" prefixes so that an '=' inside base64 padding
                             // in SignedData is left untouched.
-                            bridgeOut += mfStr.Replace("Result=", "\"Result\":\"")
+                            bridgeOut += line.Replace("Result=", "\"Result\":\"")
                                 .Replace("Error func=", "\"Errfunc\":\"")
                                 .Replace("Error=", "\"Error\":\"")
                                 .Replace("SignedData=", "\"SignedData\":\"");
@@ -382,7 +382,7 @@ namespace Jacarta_Lib
                         }
                         else
                         {
-                            bridgeOut += mfStr.Replace("label", "\"label\"")
+                            bridgeOut += line.Replace("label", "\"label\"")
                                 .Replace("hash", "\"hash\"")
                                 .Replace("cert_base64", "\"cert_base64\"");
                         }
@@ -472,9 +472,9 @@ namespace Jacarta_Lib
                 string bridgeOut = "";
                 bool isnext = false;
                 string filename = "";
-                foreach (string mfStr in outLines)
+                foreach (string line in outLines)
                 {
-                    bridgeOut += mfStr.Replace("Result=", "\"Result\":\"")
+                    bridgeOut += line.Replace("Result=", "\"Result\":\"")
                         .Replace("Error func=", "\"Errfunc\":\"")
                         .Replace("Error=", "\"Error\":\"")
                         .Replace("CertQueryFileName=", "\"CertQueryFileName\":\"");
@@ -483,9 +483,9 @@ namespace Jacarta_Lib
                     // The file name is the line after the CertQueryFileName line. If several lines
                     // follow, the last one wins.
                     if (isnext)
-                        filename = mfStr;
+                        filename = line;
 
-                    if (mfStr.Contains("CertQueryFileName"))
+                    if (line.Contains("CertQueryFileName"))
                         isnext = true;
                 }
 
