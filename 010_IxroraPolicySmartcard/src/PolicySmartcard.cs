@@ -302,8 +302,8 @@ namespace Ixrora.Policy.Smartcard
 
   public class PolicyAuthentificateException : PolicyCardException
   {
-    public PolicyAuthentificateException(Exception innerEXception)
-      : base("Ошибка аутентификации карты полиса ОМС", innerEXception)
+    public PolicyAuthentificateException(Exception innerException)
+      : base("Ошибка аутентификации карты полиса ОМС", innerException)
     {
     }
   }
