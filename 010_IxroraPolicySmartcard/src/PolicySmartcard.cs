@@ -148,7 +148,7 @@ namespace Ixrora.Policy.Smartcard
         // The card stores the address of the last written record, so the walk starts there and
         // goes back to FIRST_HIST, listing the newest insurer first. For an address of 0x8012 and
         // a FIRST_HIST of 0x8010 it reads 0x8012, 0x8011 and then 0x8010.
-        for (ushort i = (ushort)(((UInt16)addr[0] << 8) | addr[1]); i >= (ushort)(((UInt16)FIRST_HIST[0] << 8) | FIRST_HIST[1]); i--)
+        for (ushort i = (ushort)((addr[0] << 8) | addr[1]); i >= (ushort)((FIRST_HIST[0] << 8) | FIRST_HIST[1]); i--)
         {
           BERObject berInfo;
           addr = new byte[] { (byte)(i >> 8), (byte)i };
@@ -176,7 +176,7 @@ namespace Ixrora.Policy.Smartcard
       // stored address, so a stored 0x8012 gives 0x8013.
       ushort next = 0x8010;
       if (addr.Length >= 2)
-        next = (ushort)(1 + (((UInt16)addr[0] << 8) | addr[1]));
+        next = (ushort)(1 + ((addr[0] << 8) | addr[1]));
       // 0x801A is the last record file, which leaves room for eleven records from 0x8010. Past it
       // the method throws, and nothing is selected or written.
       if (next > 0x801A)
