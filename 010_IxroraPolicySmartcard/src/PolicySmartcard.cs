@@ -139,7 +139,7 @@ namespace Ixrora.Policy.Smartcard
       System.Collections.Generic.List<SMOInformation> result = new System.Collections.Generic.List<SMOInformation>(); 
       if (_crypto == null)
         throw new PolicyCardException("Объект крипто-преобразований не инициализирован.");
-      SelectFile((CByte)"FOMS_INS", true, false);
+      SelectFile(FOMS_INS, true, false);
       CByte addr = _crypto.GetData(0x01, 0xB0);
       // Anything other than a two-byte address is taken as an empty history and gives an empty
       // list.
