@@ -143,7 +143,7 @@ namespace Ixrora.Policy.Smartcard
       CByte addr = _crypto.GetData(0x01, 0xB0);
       // Anything other than a two-byte address is taken as an empty history and gives an empty
       // list.
-      if (addr.Length > 0 && addr.Length == 2)
+      if (addr.Length == 2)
       {
         // The card stores the address of the last written record, so the walk starts there and
         // goes back to FIRST_HIST, listing the newest insurer first. For an address of 0x8012 and
