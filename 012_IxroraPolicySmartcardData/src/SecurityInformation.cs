@@ -22,7 +22,7 @@ namespace Ixrora.Policy.Smartcard.Data
 			get
 			{
 				if (this._certificate==null)
-					this._certificate=CryptoAPI.GetCMSSignerCertificate((byte[])this._raw_data);
+					this._certificate=CryptoAPI.GetCMSSignerCertificate(this._raw_data);
 				return this._certificate;
 			}
 		}
@@ -33,7 +33,7 @@ namespace Ixrora.Policy.Smartcard.Data
 				// Casting to object forces a reference null check, bypassing any CByte equality
 				// operator.
 				if ((object)this._sod_data==null)
-					this._sod_data=(CByte)CryptoAPI.DecodeCMS((byte[])this._raw_data);
+					this._sod_data=CryptoAPI.DecodeCMS(this._raw_data);
 				// Hash is the 32 bytes starting at offset 12 of the decoded CMS content.
 				return this._sod_data[12,32];
 			}
