@@ -711,8 +711,8 @@ namespace Ixrora.Policy.Smartcard.Crypto
                 if (Le == 0)
                 {
                     CByte CC; CalculateMAC(null, KC, out CC);
-                    BERObject DO08 = new BERObject(14, CC.GetRange(0, 6));
-                    TESTANS(_pcard.RunCommand(CLA, INS, P1, P2, (byte)DO08.RawValue.Length, Le, DO08.RawValue), 0x90, 0x00);
+                    BERObject DO8E = new BERObject(14, CC.GetRange(0, 6));
+                    TESTANS(_pcard.RunCommand(CLA, INS, P1, P2, (byte)DO8E.RawValue.Length, Le, DO8E.RawValue), 0x90, 0x00);
                 }
                 else
                 {
@@ -920,9 +920,9 @@ namespace Ixrora.Policy.Smartcard.Crypto
             // exactly that many bytes from offset 2, so the whole TLV is rebuilt before parsing.
             IAPDUAnswer ans = _pcard.RunCommand(0x00, 0xB0, 0x00, 0x00, 0x00, 0x02);
             TESTANS(ans, 0x90, 0x00);
-            Int32 IdLen = 0;
+            Int32 index = 0;
             BERTag ridTag = null;
-            if (ans.Data == null || ans.Data.Length != 2 || ans.Data[0] == 0x00 || ((ridTag = BERTag.Parse(ans.Data, ref IdLen)).Identifier != 0x01 && !ridTag.IsConstructed && ridTag.Type != BERTagType.Universal))
+            if (ans.Data == null || ans.Data.Length != 2 || ans.Data[0] == 0x00 || ((ridTag = BERTag.Parse(ans.Data, ref index)).Identifier != 0x01 && !ridTag.IsConstructed && ridTag.Type != BERTagType.Universal))
             {
                 throw new PolicyCryptoHWException("Ошибка чтения серийного номера карты. Неверный формат данных файла <CardID> карты полиса ОМС.");
             }

@@ -95,20 +95,20 @@ namespace Ixrora.Policy.Smartcard.Crypto
       /// </summary>
       internal CByte PSO(CByte data, byte P1 = 0x82, byte P2 = 0x80)
       {
-         IAPDUAnswer adpu_ans = _acard.RunCommand(0x00, 0x2A, P1, P2, (byte)data.Length, (short)data.Length, data);
+         IAPDUAnswer ans = _acard.RunCommand(0x00, 0x2A, P1, P2, (byte)data.Length, (short)data.Length, data);
          if (P1 == 0x82 && P2 == 0x80)
          {
             // For encryption the expected length is the padded length. For example, 13 bytes gives
             // 13 + 3 = 16.
             short val = IEC97972(ref data, false, true);
-            TESTANS(adpu_ans, 0x61, (byte)val);
+            TESTANS(ans, 0x61, (byte)val);
             return _acard.GetResponce((byte)val);
          }
          else
          {
             // For decryption the reply length is taken to equal the input length, so padding is
             // still present and is stripped by the caller.
-            TESTANS(adpu_ans, 0x61, (byte)data.Length);
+            TESTANS(ans, 0x61, (byte)data.Length);
             return _acard.GetResponce((byte)data.Length);
          }
       }
@@ -576,7 +576,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
 
          BERObject SW12 = null;
 
-         CByte resdata;
+         CByte mac;
          CByte chksum;
          if (Data == null || Data.Length == 0)
          {
@@ -600,10 +600,10 @@ namespace Ixrora.Policy.Smartcard.Crypto
 
             //Формирование MAC
             chksum = (CByte)HD.ToArray();
-            CalculateMAC(null, chksum, out resdata);
+            CalculateMAC(null, chksum, out mac);
 
             //Конструируем смарт-сообщение для выполнения запроса
-            T8E = new BERObject(0x0E, resdata, BERTagType.Context);
+            T8E = new BERObject(0x0E, mac, BERTagType.Context);
             BERSM = new BERSequence(T97, T8E);
 
             //Выполнение APDU ЗОС
@@ -634,7 +634,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
 
             chksum = (CByte)HD.ToArray();
 
-            CalculateMAC(null, chksum, out resdata);
+            CalculateMAC(null, chksum, out mac);
 
             if (T8E == null)
             {
@@ -643,7 +643,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
                _hasSessionKey = false;
                throw new PolicyCryptoHWException("Ошибка выполнения ЗОС. Отсутствует значение имито-вставки ответа карты");
             }
-            bool check = (T8E.Data.ToHexString() == resdata.ToHexString());
+            bool check = (T8E.Data.ToHexString() == mac.ToHexString());
             if (!check)
             {
                _hasSessionKey = false;
@@ -691,10 +691,10 @@ namespace Ixrora.Policy.Smartcard.Crypto
 
             // Формирование MAC
             chksum = (CByte)HD.ToArray();
-            CalculateMAC(null, chksum, out resdata);
+            CalculateMAC(null, chksum, out mac);
 
             // Продолжение построения смарт-сообщения            
-            T8E = new BERObject(0x0E, resdata, BERTagType.Context);
+            T8E = new BERObject(0x0E, mac, BERTagType.Context);
 
             // Выполнение APDU ЗОС
             BERSM = new BERSequence(T87, T8E);
@@ -724,14 +724,14 @@ namespace Ixrora.Policy.Smartcard.Crypto
             // Формирование значения для проверки отклика имитовставки
             chksum = (CByte)HD.ToArray();
 
-            CalculateMAC(null, chksum, out resdata);
+            CalculateMAC(null, chksum, out mac);
 
             if (T8E == null)
             {
                _hasSessionKey = false;
                throw new PolicyCryptoHWException("Ошибка выполнения ЗОС. Отсутствует значение имито-вставки ответа карты");
             }
-            bool check = (T8E.Data.ToHexString() == resdata.ToHexString());
+            bool check = (T8E.Data.ToHexString() == mac.ToHexString());
 
             if (!check)
             {
@@ -766,11 +766,11 @@ namespace Ixrora.Policy.Smartcard.Crypto
          IAPDUAnswer ans = _pcard.RunCommand(0x00, (byte)ISO7816Parser.INS.READ_BINARY, 0x00, 0x00, 0x00, 2);
          TESTANS(ans, 0x90, 0x00);
 
-         int lp = 0;
+         int index = 0;
          BERTag T = null;
          if (ans.Data != null && ans.Data.Length == 2 && ans.Data[0] != 0)
          {
-            if ((T = BERTag.Parse((CByte)ans.Data, ref lp)).Identifier == 1 ||
+            if ((T = BERTag.Parse((CByte)ans.Data, ref index)).Identifier == 1 ||
                 T.IsConstructed ||
                 T.Type == BERTagType.Application)
             {
