@@ -404,7 +404,6 @@ namespace Ixrora.Policy.Smartcard.Crypto
             data = tmp.ToArray();
 
             data[index] = 0x80;
-            index++;
             orilength = (short)(orilength + (((byte)len) & 0xff));
             return orilength;
         }
@@ -742,7 +741,6 @@ namespace Ixrora.Policy.Smartcard.Crypto
                     {
                         KC.AddRange(ansDO99.RawValue);
                     }
-                    CC = null;
                     CalculateMAC(null, KC, out CC);
                     if (ansDO8E != null)
                     {
@@ -812,7 +810,6 @@ namespace Ixrora.Policy.Smartcard.Crypto
                     {
                         KC.AddRange(ansDO99.RawValue);
                     }
-                    CC = null;
                     CalculateMAC(null, KC, out CC);
                     if (ansDO8E != null)
                     {

@@ -199,9 +199,6 @@ namespace Ixrora.Policy.Smartcard.Crypto
          }
            
 
-         CByte card_challenge = null;
-         CByte host_challenge = null;
-
          //SELECT MFID
          SelectFile((CByte)PC_INS, true);
 
@@ -210,10 +207,10 @@ namespace Ixrora.Policy.Smartcard.Crypto
 
          //ВЗАИМНАЯ ПРОВЕРКА
          //1.1 Карта ОМС формирует запрос к сессионной карте и сохраняет хост-вызов
-         card_challenge = _pcard.GetChallenge(16);
+         CByte card_challenge = _pcard.GetChallenge(16);
 
          //1.2 Сессионная карта формирует запрос к карте и сохраняет хост-вызов
-         host_challenge = _acard.GetChallenge(16);
+         CByte host_challenge = _acard.GetChallenge(16);
 
          //1.3 Сессионная карта unlock pin
          _acard.SelectFile(0xF001, false);
@@ -291,7 +288,6 @@ namespace Ixrora.Policy.Smartcard.Crypto
          tmp.AddRange(new byte[nums]);
          data = tmp.ToArray();
          data[res] = 0x80;
-         res++;
          i += (short)(nums & 0xFF);
 
          return i;
@@ -599,8 +595,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
             HD += T97.RawValue;
 
             //Формирование MAC
-            chksum = (CByte)HD.ToArray();
-            CalculateMAC(null, chksum, out mac);
+            CalculateMAC(null, (CByte)HD.ToArray(), out mac);
 
             //Конструируем смарт-сообщение для выполнения запроса
             T8E = new BERObject(0x0E, mac, BERTagType.Context);
@@ -632,9 +627,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
 
             // Формирование значения для проверки отклика имитовставки
 
-            chksum = (CByte)HD.ToArray();
-
-            CalculateMAC(null, chksum, out mac);
+            CalculateMAC(null, (CByte)HD.ToArray(), out mac);
 
             if (T8E == null)
             {
@@ -690,8 +683,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
             HD += T87.RawValue;
 
             // Формирование MAC
-            chksum = (CByte)HD.ToArray();
-            CalculateMAC(null, chksum, out mac);
+            CalculateMAC(null, (CByte)HD.ToArray(), out mac);
 
             // Продолжение построения смарт-сообщения            
             T8E = new BERObject(0x0E, mac, BERTagType.Context);
@@ -722,9 +714,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
             }
 
             // Формирование значения для проверки отклика имитовставки
-            chksum = (CByte)HD.ToArray();
-
-            CalculateMAC(null, chksum, out mac);
+            CalculateMAC(null, (CByte)HD.ToArray(), out mac);
 
             if (T8E == null)
             {
