@@ -342,11 +342,11 @@ namespace Ixrora.Policy.Smartcard.Crypto
 
             CByte session_key = _acard.GenSessionKey(seed1);
             
-            CByte data = (CByte)seed2 + session_key;
+            CByte data = seed2 + session_key;
             // 22 bytes of data follow in this request: the 16-byte challenge and the 6 bytes that
             // GenSessionKey answers. The policy card's answer is then checked by the
             // security-module card before the session counts as open.
-            IAPDUAnswer ans = _pcard.RunCommand(0x00, 0x82, 0x00, 0x00, (Byte)22, 0x0006, data);
+            IAPDUAnswer ans = _pcard.RunCommand(0x00, 0x82, 0x00, 0x00, 22, 0x0006, data);
             TESTANS(ans, 0x90, 0x00);
             _acard.ExternalAuthenticateACARD((CByte)ans.Data);
             // The counter is reset and the flag set only after both sides have authenticated.
@@ -404,7 +404,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
             data = tmp.ToArray();
 
             data[index] = 0x80;
-            orilength = (short)(orilength + (((byte)len) & 0xff));
+            orilength = (short)(orilength + (len & 0xff));
             return orilength;
         }
 
@@ -627,7 +627,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
                 data = data[0, 8];
             }
             
-            IAPDUAnswer ans = _pcard.RunCommand(0x00, 0x20, 0x00, 0x01, (Byte)8, -1, data);
+            IAPDUAnswer ans = _pcard.RunCommand(0x00, 0x20, 0x00, 0x01, 8, -1, data);
 
             if (!TESTANSBOOL(ans, 0x90, 0x00))
             {
@@ -681,7 +681,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
             }
             
             CByte data = puk + pin;
-            TESTANS(_pcard.RunCommand(0x00, 0x2C, 0x00, 0x01, (Byte)16, -1, data), 0x90, 0x00);
+            TESTANS(_pcard.RunCommand(0x00, 0x2C, 0x00, 0x01, 16, -1, data), 0x90, 0x00);
         }
 
         /// <summary>

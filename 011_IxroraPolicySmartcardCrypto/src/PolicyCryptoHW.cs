@@ -402,7 +402,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
             }
             else
             {
-               IAPDUAnswer ans_tmp = _pcard.RunCommand(0x00, 0xB0, (byte)((p & 0xFF00) >> 8), (byte)p, (byte)0x00, (byte)(offset + length - p));
+               IAPDUAnswer ans_tmp = _pcard.RunCommand(0x00, 0xB0, (byte)((p & 0xFF00) >> 8), (byte)p, 0x00, (byte)(offset + length - p));
                TESTANS(ans_tmp, 0x90, 0x00);
                res += ans_tmp.Data;
             }
