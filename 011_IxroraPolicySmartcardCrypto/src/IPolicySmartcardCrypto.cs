@@ -6,6 +6,8 @@ using Ixrora.Shared.Utils.Extensions;
 using SmartCard.PCSC;
 using System.Collections.Generic;
 using Ixrora.Policy.Smartcard.Shared;
+using Ixrora.Policy.Smartcard.Data;
+using SmartCard.ISO7816;
 
 
 namespace Ixrora.Policy.Smartcard.Crypto
@@ -486,7 +488,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
         {
             // P1 0x04 selects a DF by name and 0x02 selects an EF by ID. P2 0x0C asks for no
             // response data, so only the status words are checked.
-            IAPDUAnswer ans = _pcard.RunCommand(0x00, 0xA4, IsDF ? (Byte)0x04 : (Byte)0x02,
+            IAPDUAnswer ans = _pcard.RunCommand(0x00, (byte)ISO7816Parser.INS.SELECT_FILE, IsDF ? (Byte)0x04 : (Byte)0x02,
                                                             0xC, (Byte)Id.Length, -1, Id);
             TESTANS(ans, 0x90, 0x00);
         }
@@ -521,12 +523,12 @@ namespace Ixrora.Policy.Smartcard.Crypto
             {
                 if (_hasSessionKey)
                 {
-                    return RunCommandSM(0x00, 0xB0, (byte)(offset >> 8), (byte)offset, (byte)length, null);
+                    return RunCommandSM(0x00, (byte)ISO7816Parser.INS.READ_BINARY, (byte)(offset >> 8), (byte)offset, (byte)length, null);
                 }
                 else
                 {
                     IAPDUAnswer ans = null;
-                    TESTANS(ans = _pcard.RunCommand(0x00, 0xB0, (byte)(offset >> 8), (byte)offset, 0x00, (byte)length), 0x90, 0x00);
+                    TESTANS(ans = _pcard.RunCommand(0x00, (byte)ISO7816Parser.INS.READ_BINARY, (byte)(offset >> 8), (byte)offset, 0x00, (byte)length), 0x90, 0x00);
                     return ans.Data;
                 }
             }
@@ -538,12 +540,12 @@ namespace Ixrora.Policy.Smartcard.Crypto
             {
                 if (_hasSessionKey)
                 {
-                    ret += RunCommandSM(0x00, 0xB0, (byte)(i >> 8), (byte)i, SM_BLK, null);
+                    ret += RunCommandSM(0x00, (byte)ISO7816Parser.INS.READ_BINARY, (byte)(i >> 8), (byte)i, SM_BLK, null);
                 }
                 else
                 {
                     IAPDUAnswer ans = null;
-                    TESTANS(ans = _pcard.RunCommand(0x00, 0xB0, (byte)(i >> 8), (byte)i, 0x00, (byte)SM_BLK), 0x90, 0x00);
+                    TESTANS(ans = _pcard.RunCommand(0x00, (byte)ISO7816Parser.INS.READ_BINARY, (byte)(i >> 8), (byte)i, 0x00, (byte)SM_BLK), 0x90, 0x00);
                     ret += ans.Data;
                 }
             }
@@ -551,12 +553,12 @@ namespace Ixrora.Policy.Smartcard.Crypto
             {
                 if (_hasSessionKey)
                 {
-                    ret += RunCommandSM(0x00, 0xB0, (byte)(i >> 8), (byte)i, (byte)(offset + length - i), null);
+                    ret += RunCommandSM(0x00, (byte)ISO7816Parser.INS.READ_BINARY, (byte)(i >> 8), (byte)i, (byte)(offset + length - i), null);
                 }
                 else
                 {
                     IAPDUAnswer ans = null;
-                    TESTANS(ans = _pcard.RunCommand(0x00, 0xB0, (byte)(i >> 8), (byte)i, 0x00, (byte)(offset + length - i)), 0x90, 0x00);
+                    TESTANS(ans = _pcard.RunCommand(0x00, (byte)ISO7816Parser.INS.READ_BINARY, (byte)(i >> 8), (byte)i, 0x00, (byte)(offset + length - i)), 0x90, 0x00);
                     ret += ans.Data;
                 }
             }
@@ -627,7 +629,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
                 data = data[0, 8];
             }
             
-            IAPDUAnswer ans = _pcard.RunCommand(0x00, 0x20, 0x00, 0x01, 8, -1, data);
+            IAPDUAnswer ans = _pcard.RunCommand(0x00, (byte)ISO7816Parser.INS.VERIFY, 0x00, 0x01, 8, -1, data);
 
             if (!TESTANSBOOL(ans, 0x90, 0x00))
             {
@@ -915,25 +917,25 @@ namespace Ixrora.Policy.Smartcard.Crypto
             SelectFile(0x0003, false);
             // The first read gets only the 2-byte tag and length header. The second read fetches
             // exactly that many bytes from offset 2, so the whole TLV is rebuilt before parsing.
-            IAPDUAnswer ans = _pcard.RunCommand(0x00, 0xB0, 0x00, 0x00, 0x00, 0x02);
+            IAPDUAnswer ans = _pcard.RunCommand(0x00, (byte)ISO7816Parser.INS.READ_BINARY, 0x00, 0x00, 0x00, 0x02);
             TESTANS(ans, 0x90, 0x00);
             Int32 index = 0;
             BERTag ridTag = null;
-            if (ans.Data == null || ans.Data.Length != 2 || ans.Data[0] == 0x00 || ((ridTag = BERTag.Parse(ans.Data, ref index)).Identifier != 0x01 && !ridTag.IsConstructed && ridTag.Type != BERTagType.Universal))
+            if (ans.Data == null || ans.Data.Length != 2 || ans.Data[0] == 0x00 || ((ridTag = BERTag.Parse(ans.Data, ref index)).Identifier != (int)CardDataTags.CardID_ROOT && !ridTag.IsConstructed && ridTag.Type != BERTagType.Universal))
             {
                 throw new PolicyCryptoHWException("Ошибка чтения серийного номера карты. Неверный формат данных файла <CardID> карты полиса ОМС.");
             }
 
             List<Byte> dataTlv = new List<byte>();
             dataTlv.AddRange(ans.Data);
-            ans = _pcard.RunCommand(0x00, 0xB0, 0x00, 0x02, 0x00, dataTlv[1]);
+            ans = _pcard.RunCommand(0x00, (byte)ISO7816Parser.INS.READ_BINARY, 0x00, 0x02, 0x00, dataTlv[1]);
             TESTANS(ans, 0x90, 0x00);
 
             dataTlv.AddRange(ans.Data);
             BERSequence tlvData = new BERSequence(dataTlv.ToArray(), 0);
             // The serial number is the value of universal tag 0x11 inside the first top-level
             // object.
-            BERObject ridTlvTag = tlvData[0].Children.FindByTagFirst(0x11, BERTagType.Application);
+            BERObject ridTlvTag = tlvData[0].Children.FindByTagFirst((int)CardDataTags.CardID_UniqNumber, BERTagType.Application);
             if (ridTlvTag != null)
             {
                 return ridTlvTag.Data;

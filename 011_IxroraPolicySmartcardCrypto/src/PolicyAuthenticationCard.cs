@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using Ixrora.Shared.Utils.Extensions;
 using SmartCard.PCSC;
+using SmartCard.ISO7816;
 using Ixrora.Policy.Smartcard.Shared;
 
 namespace Ixrora.Policy.Smartcard.Crypto
@@ -31,13 +32,13 @@ namespace Ixrora.Policy.Smartcard.Crypto
         public void SelectFile(byte[] Id, bool IsDFByAID = false)
         {
             // P1 4 selects by AID, 0 by file identifier; P2 12 asks for no FCI in the answer.
-            IAPDUAnswer ans = RunCommand(0x00, 0xA4, (byte)(IsDFByAID ? 4 : 0), 12, (byte)Id.Length, -1, Id);
+            IAPDUAnswer ans = RunCommand(0x00, (byte)ISO7816Parser.INS.SELECT_FILE, (byte)(IsDFByAID ? 4 : 0), 12, (byte)Id.Length, -1, Id);
             TESTANS(ans, 0x90, 0x00);
         }
 
         public void SelectParentDF()
         {
-            var ans = _card.RunCommand(0x00, 0xA4, 0x03, 0x0C, 0x00, -1, new byte[0]);
+            var ans = _card.RunCommand(0x00, (byte)ISO7816Parser.INS.SELECT_FILE, 0x03, 0x0C, 0x00, -1, new byte[0]);
             TESTANS(ans, 0x90, 0x00);
         }
 
@@ -63,7 +64,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
             // Дополнение до 8
             if (pinBytes.Length < 8) pinBytes.PadRight(8);
 
-            IAPDUAnswer ans = RunCommand(0x00, 0x20, 0, 1, (byte)pinBytes.Length, -1, pinBytes);
+            IAPDUAnswer ans = RunCommand(0x00, (byte)ISO7816Parser.INS.VERIFY, 0, 1, (byte)pinBytes.Length, -1, pinBytes);
             if (!TESTANSBOOL(ans, 0x90, 0x00))
             {
                 var sw1 = ans.SW1;
@@ -189,7 +190,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
             // Le = length is enough.
             if (length / SM_BLK == 0) {          // overall length less then SM_BLK, single transfer
                 IAPDUAnswer ans = null;
-                TESTANS(ans = _card.RunCommand(0x00, 0xB0, (byte)(offset >> 8), (byte)offset, 0x00, (byte)length, null), 0x90, 0x00);
+                TESTANS(ans = _card.RunCommand(0x00, (byte)ISO7816Parser.INS.READ_BINARY, (byte)(offset >> 8), (byte)offset, 0x00, (byte)length, null), 0x90, 0x00);
                 return (CByte)ans.Data;
             } else {
                 CByte data = 0;
@@ -198,7 +199,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
                 // offset 0, length 500 reads at 0 and 220, leaving idx 440.
                 while (idx + SM_BLK - offset < length) {
                     IAPDUAnswer ans = null;
-                    TESTANS(ans = _card.RunCommand(0x00, 0xB0, (byte)(idx >> 8), (byte)idx, 0x00, SM_BLK, null), 0x90, 0x00);
+                    TESTANS(ans = _card.RunCommand(0x00, (byte)ISO7816Parser.INS.READ_BINARY, (byte)(idx >> 8), (byte)idx, 0x00, SM_BLK, null), 0x90, 0x00);
                     data += ans.Data;
                     idx += SM_BLK;
                 }
@@ -206,7 +207,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
                 // so the total read equals length.
                 if (idx < offset + length) {        // last packet of < SM_BLK bytes, if in the middle of file
                     IAPDUAnswer ans = null;
-                    TESTANS(ans = _card.RunCommand(0x00, 0xB0, (byte)(idx >> 8), (byte)idx, 0x00, (byte)(offset + length - idx), null), 0x90, 0x00);
+                    TESTANS(ans = _card.RunCommand(0x00, (byte)ISO7816Parser.INS.READ_BINARY, (byte)(idx >> 8), (byte)idx, 0x00, (byte)(offset + length - idx), null), 0x90, 0x00);
                     data += ans.Data;
                 }
                 return data;

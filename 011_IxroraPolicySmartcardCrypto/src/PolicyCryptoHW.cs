@@ -8,6 +8,7 @@ using Ixrora.Shared.BER;
 using Ixrora.Shared.Utils.Collections;
 using Ixrora.Shared.Utils.Extensions;
 using Ixrora.Policy.Smartcard.Shared;
+using Ixrora.Policy.Smartcard.Data;
 using SmartCard.PCSC;
 using SmartCard.ISO7816;
 
@@ -363,11 +364,11 @@ namespace Ixrora.Policy.Smartcard.Crypto
             //Считываем за один раз
             if (_hasSessionKey)
             {
-               return RunCommandSM(0x00, 0xB0, (byte)((offset & 0xFF00) >> 8), (byte)offset, (byte)length, null);
+               return RunCommandSM(0x00, (byte)ISO7816Parser.INS.READ_BINARY, (byte)((offset & 0xFF00) >> 8), (byte)offset, (byte)length, null);
             }
             else
             {
-               IAPDUAnswer ans_tmp = _pcard.RunCommand(0x00, 0xB0, (byte)((offset & 0xFF00) >> 8), (byte)offset, 0x00, (byte)length);
+               IAPDUAnswer ans_tmp = _pcard.RunCommand(0x00, (byte)ISO7816Parser.INS.READ_BINARY, (byte)((offset & 0xFF00) >> 8), (byte)offset, 0x00, (byte)length);
                TESTANS(ans_tmp, 0x90, 0x00);
                return ans_tmp.Data;
             }
@@ -382,11 +383,11 @@ namespace Ixrora.Policy.Smartcard.Crypto
          {
             if (_hasSessionKey)
             {
-               res += RunCommandSM(0x00, 0xB0, (byte)((p & 0xFF00) >> 8), (byte)p, SM_BLK, null);
+               res += RunCommandSM(0x00, (byte)ISO7816Parser.INS.READ_BINARY, (byte)((p & 0xFF00) >> 8), (byte)p, SM_BLK, null);
             }
             else
             {
-               IAPDUAnswer ans_tmp = _pcard.RunCommand(0x00, 0xB0, (byte)((p & 0xFF00) >> 8), (byte)p, 0x00, SM_BLK);
+               IAPDUAnswer ans_tmp = _pcard.RunCommand(0x00, (byte)ISO7816Parser.INS.READ_BINARY, (byte)((p & 0xFF00) >> 8), (byte)p, 0x00, SM_BLK);
                TESTANS(ans_tmp, 0x90, 0x00);
                res += ans_tmp.Data;
             }
@@ -398,11 +399,11 @@ namespace Ixrora.Policy.Smartcard.Crypto
             //Считываем остаток
             if (_hasSessionKey)
             {
-               res += RunCommandSM(0x00, 0xB0, (byte)((p & 0xFF00) >> 8), (byte)p, (byte)(offset + length - p), null);
+               res += RunCommandSM(0x00, (byte)ISO7816Parser.INS.READ_BINARY, (byte)((p & 0xFF00) >> 8), (byte)p, (byte)(offset + length - p), null);
             }
             else
             {
-               IAPDUAnswer ans_tmp = _pcard.RunCommand(0x00, 0xB0, (byte)((p & 0xFF00) >> 8), (byte)p, 0x00, (byte)(offset + length - p));
+               IAPDUAnswer ans_tmp = _pcard.RunCommand(0x00, (byte)ISO7816Parser.INS.READ_BINARY, (byte)((p & 0xFF00) >> 8), (byte)p, 0x00, (byte)(offset + length - p));
                TESTANS(ans_tmp, 0x90, 0x00);
                res += ans_tmp.Data;
             }
@@ -760,7 +761,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
          BERTag T = null;
          if (ans.Data != null && ans.Data.Length == 2 && ans.Data[0] != 0)
          {
-            if ((T = BERTag.Parse((CByte)ans.Data, ref index)).Identifier == 1 ||
+            if ((T = BERTag.Parse((CByte)ans.Data, ref index)).Identifier == (int)CardDataTags.CardID_ROOT ||
                 T.IsConstructed ||
                 T.Type == BERTagType.Application)
             {
@@ -772,7 +773,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
                TESTANS(ans, 0x90, 0x00);
                buf.AddRange(ans.Data);
                BERSequence seq = new BERSequence((CByte)buf.ToArray());
-               BERObject ch = seq[0].Children.FindByTagFirst(0x11, BERTagType.Application);
+               BERObject ch = seq[0].Children.FindByTagFirst((int)CardDataTags.CardID_UniqNumber, BERTagType.Application);
                if (ch != null)
                {
                   return ch.Data;
