@@ -933,7 +933,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
 
             dataTlv.AddRange(ans.Data);
             BERSequence tlvData = new BERSequence(dataTlv.ToArray(), 0);
-            // The serial number is the value of universal tag 0x11 inside the first top-level
+            // The serial number is the value of application tag 0x11 inside the first top-level
             // object.
             BERObject ridTlvTag = tlvData[0].Children.FindByTagFirst((int)CardDataTags.CardID_UniqNumber, BERTagType.Application);
             if (ridTlvTag != null)

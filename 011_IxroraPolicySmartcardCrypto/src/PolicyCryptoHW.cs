@@ -745,7 +745,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
 
       /// <summary>
       /// Reads the CardID file (EF 0003 under foms_root). The first 2 bytes give a BER tag and
-      /// length, and the rest is read from offset 2. The serial number is the value of constructed
+      /// length, and the rest is read from offset 2. The serial number is the value of application
       /// tag 0x11 in the first object. It throws if the format differs.
       /// </summary>
       protected CByte GetSerialNumber()
