@@ -252,8 +252,8 @@ namespace Ixrora.Policy.Smartcard.Crypto
       /// </summary>
       public short IEC97972(ref CByte data, bool remove = false, bool CalculateOnly = false)
       {
-         short i = (short)data.Length;
-         short res = (short)data.Length;
+         short length = (short)data.Length;
+         short index = (short)data.Length;
          byte nums = (byte)(8 - (data.Length % 8));
          nums = nums == 0x08 ? (byte)0x08 : nums;
 
@@ -267,31 +267,31 @@ namespace Ixrora.Policy.Smartcard.Crypto
          if (remove)
          {
             nums = 0;
-            res = (short)(i - 1);
+            index = (short)(length - 1);
             // All-zero input would run the index below 0, so the data must contain a 0x80 marker.
-            while (data[res] == 0)
+            while (data[index] == 0)
             {
-               res--;
+               index--;
                nums++;
             }
-            if (data[res] != 0x80)
+            if (data[index] != 0x80)
             {
-               return i;
+               return length;
             }
 
             nums++;
-            i = (short)(i - nums);
-            data = tmp.GetRange(0, i).ToArray();
-            return i;
+            length = (short)(length - nums);
+            data = tmp.GetRange(0, length).ToArray();
+            return length;
          }
 
          //Добавляем паддинг
          tmp.AddRange(new byte[nums]);
          data = tmp.ToArray();
-         data[res] = 0x80;
-         i += (short)(nums & 0xFF);
+         data[index] = 0x80;
+         length += (short)(nums & 0xFF);
 
-         return i;
+         return length;
       }
 
       #endregion
