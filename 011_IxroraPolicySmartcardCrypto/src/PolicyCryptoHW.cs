@@ -8,6 +8,7 @@ using Ixrora.Shared.BER;
 using Ixrora.Shared.Utils.Collections;
 using Ixrora.Shared.Utils.Extensions;
 using Ixrora.Policy.Smartcard.Shared;
+using Ixrora.Policy.Smartcard.Data;
 using SmartCard.PCSC;
 using SmartCard.ISO7816;
 
@@ -95,20 +96,20 @@ namespace Ixrora.Policy.Smartcard.Crypto
       /// </summary>
       internal CByte PSO(CByte data, byte P1 = 0x82, byte P2 = 0x80)
       {
-         IAPDUAnswer adpu_ans = _acard.RunCommand(0x00, 0x2A, P1, P2, (byte)data.Length, (short)data.Length, data);
+         IAPDUAnswer ans = _acard.RunCommand(0x00, 0x2A, P1, P2, (byte)data.Length, (short)data.Length, data);
          if (P1 == 0x82 && P2 == 0x80)
          {
             // For encryption the expected length is the padded length. For example, 13 bytes gives
             // 13 + 3 = 16.
             short val = IEC97972(ref data, false, true);
-            TESTANS(adpu_ans, 0x61, (byte)val);
+            TESTANS(ans, 0x61, (byte)val);
             return _acard.GetResponce((byte)val);
          }
          else
          {
             // For decryption the reply length is taken to equal the input length, so padding is
             // still present and is stripped by the caller.
-            TESTANS(adpu_ans, 0x61, (byte)data.Length);
+            TESTANS(ans, 0x61, (byte)data.Length);
             return _acard.GetResponce((byte)data.Length);
          }
       }
@@ -199,9 +200,6 @@ namespace Ixrora.Policy.Smartcard.Crypto
          }
            
 
-         CByte card_challenge = null;
-         CByte host_challenge = null;
-
          //SELECT MFID
          SelectFile((CByte)PC_INS, true);
 
@@ -210,10 +208,10 @@ namespace Ixrora.Policy.Smartcard.Crypto
 
          //ВЗАИМНАЯ ПРОВЕРКА
          //1.1 Карта ОМС формирует запрос к сессионной карте и сохраняет хост-вызов
-         card_challenge = _pcard.GetChallenge(16);
+         CByte card_challenge = _pcard.GetChallenge(16);
 
          //1.2 Сессионная карта формирует запрос к карте и сохраняет хост-вызов
-         host_challenge = _acard.GetChallenge(16);
+         CByte host_challenge = _acard.GetChallenge(16);
 
          //1.3 Сессионная карта unlock pin
          _acard.SelectFile(0xF001, false);
@@ -254,8 +252,8 @@ namespace Ixrora.Policy.Smartcard.Crypto
       /// </summary>
       public short IEC97972(ref CByte data, bool remove = false, bool CalculateOnly = false)
       {
-         short i = (short)data.Length;
-         short res = (short)data.Length;
+         short length = (short)data.Length;
+         short index = (short)data.Length;
          byte nums = (byte)(8 - (data.Length % 8));
          nums = nums == 0x08 ? (byte)0x08 : nums;
 
@@ -269,32 +267,31 @@ namespace Ixrora.Policy.Smartcard.Crypto
          if (remove)
          {
             nums = 0;
-            res = (short)(i - 1);
+            index = (short)(length - 1);
             // All-zero input would run the index below 0, so the data must contain a 0x80 marker.
-            while (data[res] == 0)
+            while (data[index] == 0)
             {
-               res--;
+               index--;
                nums++;
             }
-            if (data[res] != 0x80)
+            if (data[index] != 0x80)
             {
-               return i;
+               return length;
             }
 
             nums++;
-            i = (short)(i - nums);
-            data = tmp.GetRange(0, i).ToArray();
-            return i;
+            length = (short)(length - nums);
+            data = tmp.GetRange(0, length).ToArray();
+            return length;
          }
 
          //Добавляем паддинг
          tmp.AddRange(new byte[nums]);
          data = tmp.ToArray();
-         data[res] = 0x80;
-         res++;
-         i += (short)(nums & 0xFF);
+         data[index] = 0x80;
+         length += (short)(nums & 0xFF);
 
-         return i;
+         return length;
       }
 
       #endregion
@@ -367,11 +364,11 @@ namespace Ixrora.Policy.Smartcard.Crypto
             //Считываем за один раз
             if (_hasSessionKey)
             {
-               return RunCommandSM(0x00, 0xB0, (byte)((offset & 0xFF00) >> 8), (byte)offset, (byte)length, null);
+               return RunCommandSM(0x00, (byte)ISO7816Parser.INS.READ_BINARY, (byte)((offset & 0xFF00) >> 8), (byte)offset, (byte)length, null);
             }
             else
             {
-               IAPDUAnswer ans_tmp = _pcard.RunCommand(0x00, 0xB0, (byte)((offset & 0xFF00) >> 8), (byte)offset, 0x00, (byte)length);
+               IAPDUAnswer ans_tmp = _pcard.RunCommand(0x00, (byte)ISO7816Parser.INS.READ_BINARY, (byte)((offset & 0xFF00) >> 8), (byte)offset, 0x00, (byte)length);
                TESTANS(ans_tmp, 0x90, 0x00);
                return ans_tmp.Data;
             }
@@ -386,11 +383,11 @@ namespace Ixrora.Policy.Smartcard.Crypto
          {
             if (_hasSessionKey)
             {
-               res += RunCommandSM(0x00, 0xB0, (byte)((p & 0xFF00) >> 8), (byte)p, SM_BLK, null);
+               res += RunCommandSM(0x00, (byte)ISO7816Parser.INS.READ_BINARY, (byte)((p & 0xFF00) >> 8), (byte)p, SM_BLK, null);
             }
             else
             {
-               IAPDUAnswer ans_tmp = _pcard.RunCommand(0x00, 0xB0, (byte)((p & 0xFF00) >> 8), (byte)p, 0x00, SM_BLK);
+               IAPDUAnswer ans_tmp = _pcard.RunCommand(0x00, (byte)ISO7816Parser.INS.READ_BINARY, (byte)((p & 0xFF00) >> 8), (byte)p, 0x00, SM_BLK);
                TESTANS(ans_tmp, 0x90, 0x00);
                res += ans_tmp.Data;
             }
@@ -402,11 +399,11 @@ namespace Ixrora.Policy.Smartcard.Crypto
             //Считываем остаток
             if (_hasSessionKey)
             {
-               res += RunCommandSM(0x00, 0xB0, (byte)((p & 0xFF00) >> 8), (byte)p, (byte)(offset + length - p), null);
+               res += RunCommandSM(0x00, (byte)ISO7816Parser.INS.READ_BINARY, (byte)((p & 0xFF00) >> 8), (byte)p, (byte)(offset + length - p), null);
             }
             else
             {
-               IAPDUAnswer ans_tmp = _pcard.RunCommand(0x00, 0xB0, (byte)((p & 0xFF00) >> 8), (byte)p, (byte)0x00, (byte)(offset + length - p));
+               IAPDUAnswer ans_tmp = _pcard.RunCommand(0x00, (byte)ISO7816Parser.INS.READ_BINARY, (byte)((p & 0xFF00) >> 8), (byte)p, 0x00, (byte)(offset + length - p));
                TESTANS(ans_tmp, 0x90, 0x00);
                res += ans_tmp.Data;
             }
@@ -576,7 +573,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
 
          BERObject SW12 = null;
 
-         CByte resdata;
+         CByte mac;
          CByte chksum;
          if (Data == null || Data.Length == 0)
          {
@@ -599,11 +596,10 @@ namespace Ixrora.Policy.Smartcard.Crypto
             HD += T97.RawValue;
 
             //Формирование MAC
-            chksum = (CByte)HD.ToArray();
-            CalculateMAC(null, chksum, out resdata);
+            CalculateMAC(null, (CByte)HD.ToArray(), out mac);
 
             //Конструируем смарт-сообщение для выполнения запроса
-            T8E = new BERObject(0x0E, resdata, BERTagType.Context);
+            T8E = new BERObject(0x0E, mac, BERTagType.Context);
             BERSM = new BERSequence(T97, T8E);
 
             //Выполнение APDU ЗОС
@@ -632,9 +628,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
 
             // Формирование значения для проверки отклика имитовставки
 
-            chksum = (CByte)HD.ToArray();
-
-            CalculateMAC(null, chksum, out resdata);
+            CalculateMAC(null, (CByte)HD.ToArray(), out mac);
 
             if (T8E == null)
             {
@@ -643,7 +637,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
                _hasSessionKey = false;
                throw new PolicyCryptoHWException("Ошибка выполнения ЗОС. Отсутствует значение имито-вставки ответа карты");
             }
-            bool check = (T8E.Data.ToHexString() == resdata.ToHexString());
+            bool check = (T8E.Data.ToHexString() == mac.ToHexString());
             if (!check)
             {
                _hasSessionKey = false;
@@ -690,11 +684,10 @@ namespace Ixrora.Policy.Smartcard.Crypto
             HD += T87.RawValue;
 
             // Формирование MAC
-            chksum = (CByte)HD.ToArray();
-            CalculateMAC(null, chksum, out resdata);
+            CalculateMAC(null, (CByte)HD.ToArray(), out mac);
 
             // Продолжение построения смарт-сообщения            
-            T8E = new BERObject(0x0E, resdata, BERTagType.Context);
+            T8E = new BERObject(0x0E, mac, BERTagType.Context);
 
             // Выполнение APDU ЗОС
             BERSM = new BERSequence(T87, T8E);
@@ -722,16 +715,14 @@ namespace Ixrora.Policy.Smartcard.Crypto
             }
 
             // Формирование значения для проверки отклика имитовставки
-            chksum = (CByte)HD.ToArray();
-
-            CalculateMAC(null, chksum, out resdata);
+            CalculateMAC(null, (CByte)HD.ToArray(), out mac);
 
             if (T8E == null)
             {
                _hasSessionKey = false;
                throw new PolicyCryptoHWException("Ошибка выполнения ЗОС. Отсутствует значение имито-вставки ответа карты");
             }
-            bool check = (T8E.Data.ToHexString() == resdata.ToHexString());
+            bool check = (T8E.Data.ToHexString() == mac.ToHexString());
 
             if (!check)
             {
@@ -754,7 +745,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
 
       /// <summary>
       /// Reads the CardID file (EF 0003 under foms_root). The first 2 bytes give a BER tag and
-      /// length, and the rest is read from offset 2. The serial number is the value of constructed
+      /// length, and the rest is read from offset 2. The serial number is the value of application
       /// tag 0x11 in the first object. It throws if the format differs.
       /// </summary>
       protected CByte GetSerialNumber()
@@ -766,11 +757,11 @@ namespace Ixrora.Policy.Smartcard.Crypto
          IAPDUAnswer ans = _pcard.RunCommand(0x00, (byte)ISO7816Parser.INS.READ_BINARY, 0x00, 0x00, 0x00, 2);
          TESTANS(ans, 0x90, 0x00);
 
-         int lp = 0;
+         int index = 0;
          BERTag T = null;
          if (ans.Data != null && ans.Data.Length == 2 && ans.Data[0] != 0)
          {
-            if ((T = BERTag.Parse((CByte)ans.Data, ref lp)).Identifier == 1 ||
+            if ((T = BERTag.Parse((CByte)ans.Data, ref index)).Identifier == (int)CardDataTags.CardID_ROOT ||
                 T.IsConstructed ||
                 T.Type == BERTagType.Application)
             {
@@ -782,7 +773,7 @@ namespace Ixrora.Policy.Smartcard.Crypto
                TESTANS(ans, 0x90, 0x00);
                buf.AddRange(ans.Data);
                BERSequence seq = new BERSequence((CByte)buf.ToArray());
-               BERObject ch = seq[0].Children.FindByTagFirst(0x11, BERTagType.Application);
+               BERObject ch = seq[0].Children.FindByTagFirst((int)CardDataTags.CardID_UniqNumber, BERTagType.Application);
                if (ch != null)
                {
                   return ch.Data;
