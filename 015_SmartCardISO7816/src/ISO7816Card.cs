@@ -103,7 +103,7 @@ namespace SmartCard.ISO7816
             // If buffer is shorter than or equal to one block, the loop never runs and this copies
             // the whole buffer as the single command. An empty buffer still sends one command with
             // Lc 0.
-            Array.Copy(buffer, (long)(i-blockSize), last, 0, (int)(last.Length));
+            Array.Copy(buffer, (long)(i-blockSize), last, 0, last.Length);
 
             // Запись последнего блока (длина - 'buffer.Length - (i-blockSize)')
             TESTANS(_card.RunCommand(0x00,
@@ -460,7 +460,7 @@ namespace SmartCard.ISO7816
                                          (byte)((startOffset & 0xFF00) >> 8),
                                          (byte)((startOffset & 0xFF)),
                                          0x00,
-                                         (short)(length),
+                                         length,
                                          null
                                         )).Data;
         }
@@ -536,7 +536,7 @@ namespace SmartCard.ISO7816
                                         tag,                    // старшие разряды TLV
                                         type,                   // младшие разряды TLV
                                         0x00,
-                                        (short)(length),
+                                        length,
                                         null)).Data;
         }
         // -------------------
