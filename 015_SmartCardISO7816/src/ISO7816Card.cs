@@ -249,7 +249,7 @@ namespace SmartCard.ISO7816
         {
             // Le is -1, so no response data is requested and the answer data is discarded.
             TESTANS(_card.RunCommand(0x00,
-                                         0xA4,              // команда
+                                         (byte)ISO7816Parser.INS.SELECT_FILE, // команда
                                          type,              // выбор файла по 'file identifier'
 						                 fci,        // выбор ЭФ или каталога
                                          (byte)(id.Length),  // Lc - длина данных команды
@@ -282,7 +282,7 @@ namespace SmartCard.ISO7816
             // Верификация
             // ------------------------------------------------------
             TESTANS(_card.RunCommand(0x00,
-                                         0x20,              // команда
+                                         (byte)ISO7816Parser.INS.VERIFY, // команда
                                          0x00, 0x00,
 						                 (byte)pin.Length,  // длина данных пина
                                          -1,                // Le
@@ -456,7 +456,7 @@ namespace SmartCard.ISO7816
             // Le 0 is passed through unchanged when length is 0; what that requests depends on
             // RunCommand.
             return TESTANS(_card.RunCommand(0x00,
-                                         0xb0,  // команда
+                                         (byte)ISO7816Parser.INS.READ_BINARY,  // команда
                                          (byte)((startOffset & 0xFF00) >> 8),
                                          (byte)((startOffset & 0xFF)),
                                          0x00,
