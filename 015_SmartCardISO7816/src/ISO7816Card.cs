@@ -491,15 +491,15 @@ namespace SmartCard.ISO7816
 
             // The remainder fits in a byte because it never exceeds blockSize. With length 0 the
             // loop does not run and nothing is read.
-            byte blockSizeTmp = (byte)(length - (i- startOffset));
+            byte lastBlockSize = (byte)(length - (i- startOffset));
 
             // Чтение последнего блока данных, если его длина отлична от 'blockSize'
-            if(blockSizeTmp > 0)
+            if(lastBlockSize > 0)
             {
-                tmp = ReadBinary(i, blockSizeTmp);
+                tmp = ReadBinary(i, lastBlockSize);
                 // The last block's returned length is not checked, so a short reply leaves zeros
                 // at the end of res and a long one throws from Array.Copy.
-                Array.Copy(tmp, 0, res, i- startOffset, blockSizeTmp);
+                Array.Copy(tmp, 0, res, i- startOffset, lastBlockSize);
             }
 
             return res;
