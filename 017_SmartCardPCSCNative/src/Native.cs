@@ -52,7 +52,7 @@ namespace SmartCard.PCSC.Native
         /// </summary>
         [DllImport("Winscard.dll", SetLastError = false, EntryPoint = "SCardConnect")]
         public static extern Int32 SCardConnect([In] PCSCReaderManagerSafeContext context,
-            [In] string readerName, [In] UInt32 shareMode, [In] UInt32 prefferedProtocols, out IntPtr card,
+            [In] string readerName, [In] UInt32 shareMode, [In] UInt32 preferredProtocols, out IntPtr card,
             out UInt32 activeProtocol);
 
         [DllImport("Winscard.dll", SetLastError = false, EntryPoint = "SCardDisconnect")]
@@ -144,7 +144,7 @@ namespace SmartCard.PCSC.Native
         /// passed by reference here, so readerStatesSize must be 1.
         /// </summary>
         [DllImport("Winscard.dll", SetLastError = false, EntryPoint = "SCardGetStatusChange", CharSet = CharSet.Unicode)]
-        public static extern Int32 SCardGetStatusChange([In] PCSCReaderManagerSafeContext card,
+        public static extern Int32 SCardGetStatusChange([In] PCSCReaderManagerSafeContext context,
             [In] UInt32 timeout,
             [In, Out][MarshalAs(UnmanagedType.LPStruct)] SCARD_READERSTATE readerStates,
             [In] UInt32 readerStatesSize);

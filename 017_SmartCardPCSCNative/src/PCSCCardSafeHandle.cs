@@ -7,7 +7,7 @@ namespace SmartCard.PCSC.Native
 		/// <summary>
 		/// Unless Disposition changes before release, disconnecting powers the card off.
 		/// </summary>
-		private SCARDDISPOSITION _dispostion = SCARDDISPOSITION.UNPOWER_CARD;
+		private SCARDDISPOSITION _disposition = SCARDDISPOSITION.UNPOWER_CARD;
 
 		public PCSCCardSafeHandle(System.IntPtr handle, bool ownsHandle)
 			: base(handle, ownsHandle)
@@ -22,14 +22,14 @@ namespace SmartCard.PCSC.Native
 
 		public SCARDDISPOSITION Disposition
 		{
-			get { return _dispostion; }
-			set { _dispostion = value; }
+			get { return _disposition; }
+			set { _disposition = value; }
 		}
 
 		protected override bool ReleaseHandle()
 		{
 			// Only a zero result from SCardDisconnect counts as success.
-			return Native.SCardDisconnect(handle, (uint) _dispostion) == 0;
+			return Native.SCardDisconnect(handle, (uint) _disposition) == 0;
 		}
 
 		public System.IntPtr Handle
