@@ -121,7 +121,7 @@ namespace SmartCard.PCSC.Native
                 && (command.LcEx == 0)
                 && (command.Le < 255))
             {
-                ((IAPDUCommand)command).Lc = (byte)command.LcEx;
+                command.Lc = (byte)command.LcEx;
                 return Transmit(command);
             }
 

@@ -34,7 +34,7 @@ namespace SmartCard.PCSC.Native
         public void ReleaseContext()
         {
             foreach (KeyValuePair<string, ISCard> card in _cards)
-                ((IDisposable)card.Value).Dispose();
+                card.Value.Dispose();
             _cards.Clear();
             if (_context != null && !_context.IsClosed)
             {
