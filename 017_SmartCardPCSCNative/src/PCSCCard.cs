@@ -142,7 +142,7 @@ namespace SmartCard.PCSC.Native
             // 9 plus the data. The marker slot is sendBuff[4], which stays 0, so writing starts at
             // 5.
             byte[] sendBuff = new byte[9 + dLen];
-            UInt32 sendBufLen = 0;
+            UInt32 sendBufLen;
 
             sendBuff[0] = command.CLA;
             sendBuff[1] = command.INS;
@@ -199,8 +199,7 @@ namespace SmartCard.PCSC.Native
 
             // The reply is assumed to be at least two bytes, the status words. A shorter reply
             // would index out of range.
-            ApduAnswer apdu = new ApduAnswer(recvBuff[recvBufLen - 2], recvBuff[recvBufLen - 1], Data);
-            return apdu;
+            return new ApduAnswer(recvBuff[recvBufLen - 2], recvBuff[recvBufLen - 1], Data);
         }
 
         /// <summary>
@@ -273,8 +272,7 @@ namespace SmartCard.PCSC.Native
                 Data = new byte[0];
             }
 
-            ApduAnswer apdu = new ApduAnswer(recvBuff[recvBufLen - 2], recvBuff[recvBufLen - 1], Data);
-            return apdu;
+            return new ApduAnswer(recvBuff[recvBufLen - 2], recvBuff[recvBufLen - 1], Data);
         }
 
         /// <summary>
