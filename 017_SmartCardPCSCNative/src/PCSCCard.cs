@@ -374,7 +374,7 @@ namespace SmartCard.PCSC.Native
         /// </summary>
         private void TESTRESULT(int result)
         {
-            if (result != 0)
+            if (result != PCSC_ERRORS.SCARD_S_SUCCESS)
             {
                 Win32Exception ex = new Win32Exception(result);
                 throw new PCSCCardException(

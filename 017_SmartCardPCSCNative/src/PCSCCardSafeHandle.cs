@@ -29,7 +29,7 @@ namespace SmartCard.PCSC.Native
 		protected override bool ReleaseHandle()
 		{
 			// Only a zero result from SCardDisconnect counts as success.
-			return Native.SCardDisconnect(handle, (uint) _disposition) == 0;
+			return Native.SCardDisconnect(handle, (uint) _disposition) == PCSC_ERRORS.SCARD_S_SUCCESS;
 		}
 
 		public System.IntPtr Handle

@@ -26,7 +26,7 @@ namespace SmartCard.PCSC.Native
 			// false without releasing again.
 			var result = Native.SCardReleaseContext(handle);
 			handle = System.IntPtr.Zero;
-			return result == 0;
+			return result == PCSC_ERRORS.SCARD_S_SUCCESS;
 		}
 
 		public System.IntPtr Handle

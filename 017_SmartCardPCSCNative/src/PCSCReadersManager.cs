@@ -67,7 +67,7 @@ namespace SmartCard.PCSC.Native
 
         private void TESTRESULT(int result)
         {
-            if (result != 0)
+            if (result != PCSC_ERRORS.SCARD_S_SUCCESS)
             {
                 Win32Exception ex = new Win32Exception(result);
                 throw new PCSCReadersManagerException(
