@@ -103,7 +103,7 @@ namespace SmartCard.ISO7816
             // If buffer is shorter than or equal to one block, the loop never runs and this copies
             // the whole buffer as the single command. An empty buffer still sends one command with
             // Lc 0.
-            Array.Copy(buffer, (long)(i-blockSize), last, 0, (int)(last.Length));
+            Array.Copy(buffer, (long)(i-blockSize), last, 0, last.Length);
 
             // Запись последнего блока (длина - 'buffer.Length - (i-blockSize)')
             TESTANS(_card.RunCommand(0x00,
@@ -249,7 +249,7 @@ namespace SmartCard.ISO7816
         {
             // Le is -1, so no response data is requested and the answer data is discarded.
             TESTANS(_card.RunCommand(0x00,
-                                         0xA4,              // команда
+                                         (byte)ISO7816Parser.INS.SELECT_FILE, // команда
                                          type,              // выбор файла по 'file identifier'
 						                 fci,        // выбор ЭФ или каталога
                                          (byte)(id.Length),  // Lc - длина данных команды
@@ -282,7 +282,7 @@ namespace SmartCard.ISO7816
             // Верификация
             // ------------------------------------------------------
             TESTANS(_card.RunCommand(0x00,
-                                         0x20,              // команда
+                                         (byte)ISO7816Parser.INS.VERIFY, // команда
                                          0x00, 0x00,
 						                 (byte)pin.Length,  // длина данных пина
                                          -1,                // Le
@@ -456,11 +456,11 @@ namespace SmartCard.ISO7816
             // Le 0 is passed through unchanged when length is 0; what that requests depends on
             // RunCommand.
             return TESTANS(_card.RunCommand(0x00,
-                                         0xb0,  // команда
+                                         (byte)ISO7816Parser.INS.READ_BINARY,  // команда
                                          (byte)((startOffset & 0xFF00) >> 8),
                                          (byte)((startOffset & 0xFF)),
                                          0x00,
-                                         (short)(length),
+                                         length,
                                          null
                                         )).Data;
         }
@@ -491,15 +491,15 @@ namespace SmartCard.ISO7816
 
             // The remainder fits in a byte because it never exceeds blockSize. With length 0 the
             // loop does not run and nothing is read.
-            byte blockSizeTmp = (byte)(length - (i- startOffset));
+            byte lastBlockSize = (byte)(length - (i- startOffset));
 
             // Чтение последнего блока данных, если его длина отлична от 'blockSize'
-            if(blockSizeTmp > 0)
+            if(lastBlockSize > 0)
             {
-                tmp = ReadBinary(i, blockSizeTmp);
+                tmp = ReadBinary(i, lastBlockSize);
                 // The last block's returned length is not checked, so a short reply leaves zeros
                 // at the end of res and a long one throws from Array.Copy.
-                Array.Copy(tmp, 0, res, i- startOffset, blockSizeTmp);
+                Array.Copy(tmp, 0, res, i- startOffset, lastBlockSize);
             }
 
             return res;
@@ -536,7 +536,7 @@ namespace SmartCard.ISO7816
                                         tag,                    // старшие разряды TLV
                                         type,                   // младшие разряды TLV
                                         0x00,
-                                        (short)(length),
+                                        length,
                                         null)).Data;
         }
         // -------------------

@@ -121,7 +121,7 @@ namespace SmartCard.PCSC.Native
                 && (command.LcEx == 0)
                 && (command.Le < 255))
             {
-                ((IAPDUCommand)command).Lc = (byte)command.LcEx;
+                command.Lc = (byte)command.LcEx;
                 return Transmit(command);
             }
 
@@ -142,7 +142,7 @@ namespace SmartCard.PCSC.Native
             // 9 plus the data. The marker slot is sendBuff[4], which stays 0, so writing starts at
             // 5.
             byte[] sendBuff = new byte[9 + dLen];
-            UInt32 sendBufLen = 0;
+            UInt32 sendBufLen;
 
             sendBuff[0] = command.CLA;
             sendBuff[1] = command.INS;
@@ -199,8 +199,7 @@ namespace SmartCard.PCSC.Native
 
             // The reply is assumed to be at least two bytes, the status words. A shorter reply
             // would index out of range.
-            ApduAnswer apdu = new ApduAnswer(recvBuff[recvBufLen - 2], recvBuff[recvBufLen - 1], Data);
-            return apdu;
+            return new ApduAnswer(recvBuff[recvBufLen - 2], recvBuff[recvBufLen - 1], Data);
         }
 
         /// <summary>
@@ -273,8 +272,7 @@ namespace SmartCard.PCSC.Native
                 Data = new byte[0];
             }
 
-            ApduAnswer apdu = new ApduAnswer(recvBuff[recvBufLen - 2], recvBuff[recvBufLen - 1], Data);
-            return apdu;
+            return new ApduAnswer(recvBuff[recvBufLen - 2], recvBuff[recvBufLen - 1], Data);
         }
 
         /// <summary>
@@ -376,7 +374,7 @@ namespace SmartCard.PCSC.Native
         /// </summary>
         private void TESTRESULT(int result)
         {
-            if (result != 0)
+            if (result != PCSC_ERRORS.SCARD_S_SUCCESS)
             {
                 Win32Exception ex = new Win32Exception(result);
                 throw new PCSCCardException(
