@@ -206,9 +206,9 @@ namespace Ixrora.Policy.Smartcard.Shared
             {
                 // The message is formatted as eight hex digits plus the system text, for example
                 // "0x00000005: ...".
-                Win32Exception msg = new Win32Exception(result);
+                Win32Exception error = new Win32Exception(result);
 
-                throw new PCSCCardException(string.Format("0x{0:X8}: {1}", result, msg.Message), msg);
+                throw new PCSCCardException(string.Format("0x{0:X8}: {1}", result, error.Message), error);
             }
         }
 

@@ -280,20 +280,20 @@ namespace Ixrora.Policy.Smartcard.Shared
         {
             // Assumes a one-byte tag at offset 0 and reads the length byte at offset 1. A zero
             // length gives an empty array.
-            int LengthByteCount = BinaryRead(1, 1)[0];
-            if (LengthByteCount == 0)
+            int ObjectLength = BinaryRead(1, 1)[0];
+            if (ObjectLength == 0)
                 return new byte[] { };
 
             // Short form: total = L + 2. Long form, for example 82 01 2C: the length is 300 and
             // the total is 300 + 2 + 2 = 304 bytes.
-            int LengthBytes = (LengthByteCount & 0x80) == 0x80 ? LengthByteCount & ~0x80 : 0;
+            int LengthBytes = (ObjectLength & 0x80) == 0x80 ? ObjectLength & ~0x80 : 0;
             if (LengthBytes > 0)
             {
-                LengthByteCount = GetFileLength((byte[])BinaryRead(2, (Int16)LengthBytes));
+                ObjectLength = GetFileLength((byte[])BinaryRead(2, (Int16)LengthBytes));
             }
-            LengthByteCount += LengthBytes + 2;
+            ObjectLength += LengthBytes + 2;
 
-            return (byte[])BinaryRead(0, (Int16)LengthByteCount);
+            return (byte[])BinaryRead(0, (Int16)ObjectLength);
         }
 
         /// <summary>
