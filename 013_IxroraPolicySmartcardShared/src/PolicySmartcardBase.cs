@@ -254,19 +254,16 @@ namespace Ixrora.Policy.Smartcard.Shared
         /// <param name="app">Тип приложения</param>
         public virtual void SelectApplication(PolicyApplication app)
         {
-            Boolean IsDF = true;
             // Root is always reselected first, so the result does not depend on earlier
             // selections. Root itself needs no further step.
-            SelectFile(FOMS_ROOT, IsDF);
+            SelectFile(FOMS_ROOT, true);
             switch (app)
             {
                 case PolicyApplication.INS:
-                    IsDF = true;
-                    SelectFile(FOMS_INS, IsDF);
+                    SelectFile(FOMS_INS, true);
                     break;
                 case PolicyApplication.ID:
-                    IsDF = true;
-                    SelectFile(FOMS_ID, IsDF);
+                    SelectFile(FOMS_ID, true);
                     break;
 
                 default: break;
