@@ -219,7 +219,7 @@ namespace Ixrora.Policy.Smartcard.Shared
         /// <param name="expectedSW1">Значение ожидаемых байт ответа</param>
         /// <param name="expectedSW2">Значение ожидаемых байт ответа</param>
         /// <returns>Ответ карты</returns>
-        public virtual IAPDUAnswer TESTANS(IAPDUAnswer ans, byte expectedSW1 = (byte)0x90, byte expectedSW2 = (byte)0x00)
+        public virtual IAPDUAnswer TESTANS(IAPDUAnswer ans, byte expectedSW1 = 0x90, byte expectedSW2 = 0x00)
         {
             // Any pair other than the expected one throws, including the default 90 00. Callers
             // that expect another status must pass it, or test SW1 before calling.
@@ -236,7 +236,7 @@ namespace Ixrora.Policy.Smartcard.Shared
         /// <param name="expectedSW1">Значение ожидаемых байт ответа</param>
         /// <param name="expectedSW2">Значение ожидаемых байт ответа</param>
         /// <returns>Ответ карты</returns>
-        public virtual bool TESTANSBOOL(IAPDUAnswer ans, byte expectedSW1 = (byte)0x90, byte expectedSW2 = (byte)0x00)
+        public virtual bool TESTANSBOOL(IAPDUAnswer ans, byte expectedSW1 = 0x90, byte expectedSW2 = 0x00)
         {
             // Same comparison as TESTANS, but it returns false instead of throwing.
             if ((ans.SW1 != expectedSW1) || (ans.SW2 != expectedSW2))

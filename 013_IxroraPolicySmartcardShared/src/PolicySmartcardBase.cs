@@ -27,8 +27,8 @@ namespace Ixrora.Policy.Smartcard.Shared
         /// The FOMS_* application names below are selected as DFs with P1 0x04. The two-byte IDs
         /// are selected as EFs inside the current DF with P1 0x02.
         /// </summary>
-        protected static readonly CByte EF_CARDID           = (CByte)"0003";
-        protected static readonly CByte EF_ICCD             = (CByte)"0002";
+        protected static readonly CByte EF_CARDID           = "0003";
+        protected static readonly CByte EF_ICCD             = "0002";
         protected static readonly CByte FOMS_ROOT           = "foms_root"; // Root FOMS Application
         protected static readonly CByte FOMS_INS            = "FOMS_INS"; // SMO Application
         protected static readonly CByte FOMS_ID             = "FOMS_ID"; // Owner ID Application
