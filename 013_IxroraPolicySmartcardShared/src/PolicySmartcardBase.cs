@@ -1,6 +1,7 @@
 using System;
 
 using SmartCard.PCSC;
+using SmartCard.ISO7816;
 
 using Ixrora.Shared.Utils.Collections;
 using Ixrora.Shared.Utils.Extensions;
@@ -79,7 +80,7 @@ namespace Ixrora.Policy.Smartcard.Shared
             // fetches the data with GET RESPONSE.
             Int16 Le = ((int)_card.ActiveProtocol & (int)SCARDPROTOCOL.PROTOCOL_T1) > 0 ? (Int16)0x00 : (Int16)(-1);
             // P2 0x0C asks for no response data, so without GetFCP only the status word matters.
-            IAPDUAnswer ans = RunCommand(0x00, 0xA4, (Byte)(IsDF ? 0x04 : 0x02), (Byte)(GetFCP ? 0x00 : 0x0C), (Byte)Id.Length, GetFCP ? Le : (Int16)(-1), (Byte[])Id);
+            IAPDUAnswer ans = RunCommand(0x00, (Byte)ISO7816Parser.INS.SELECT_FILE, (Byte)(IsDF ? 0x04 : 0x02), (Byte)(GetFCP ? 0x00 : 0x0C), (Byte)Id.Length, GetFCP ? Le : (Int16)(-1), (Byte[])Id);
 
             if( GetFCP )
             {
@@ -126,7 +127,7 @@ namespace Ixrora.Policy.Smartcard.Shared
                 IAPDUAnswer ans = null;
                 // The offset goes big-endian into P1/P2. Lc 0 and a null body make this a pure
                 // read.
-                TESTANS(ans = RunCommand(0x00, 0xB0, (byte)(offset >> 8), (byte)(offset), 0x00, (byte)length, null));
+                TESTANS(ans = RunCommand(0x00, (byte)ISO7816Parser.INS.READ_BINARY, (byte)(offset >> 8), (byte)(offset), 0x00, (byte)length, null));
                 return (CByte)ans.Data;
             }
             else
@@ -136,13 +137,13 @@ namespace Ixrora.Policy.Smartcard.Shared
                 for (; i + MAX_BLOCK_LENGTH - offset < length; i += MAX_BLOCK_LENGTH)
                 {
                     IAPDUAnswer ans = null;
-                    TESTANS(ans = RunCommand(0x00, 0xB0, (byte)(i >> 8), (byte)(i), 0x00, (byte)MAX_BLOCK_LENGTH, null));
+                    TESTANS(ans = RunCommand(0x00, (byte)ISO7816Parser.INS.READ_BINARY, (byte)(i >> 8), (byte)(i), 0x00, (byte)MAX_BLOCK_LENGTH, null));
                     res += ans.Data;
                 }
                 if (i < offset + length)
                 {
                     IAPDUAnswer ans = null;
-                    TESTANS(ans = RunCommand(0x00, 0xB0, (byte)(i >> 8), (byte)(i), 0x00, (byte)(offset + length - i), null));
+                    TESTANS(ans = RunCommand(0x00, (byte)ISO7816Parser.INS.READ_BINARY, (byte)(i >> 8), (byte)(i), 0x00, (byte)(offset + length - i), null));
                     res += ans.Data;
                 }
 
