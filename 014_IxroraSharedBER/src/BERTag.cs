@@ -27,7 +27,6 @@ namespace Ixrora.Shared.BER
         protected BERTag(CByte raw_data, ref int index)
         {
             int byte_indexer = 1;
-            int stepping = 1;
             // If the low five bits are all ones (0x1F), the identifier continues in the following
             // bytes.
             bool is_indexed = raw_data[index].GetBitRange(0, 4) == (0x1F);
@@ -44,12 +43,10 @@ namespace Ixrora.Shared.BER
                 // stops after 02, giving a two-byte tag.
                 is_indexed = raw_data[index + byte_indexer].GetBitState(7);
                 byte_indexer++;
-                stepping++;
             }
             RawValue = raw_data.GetRange(index, byte_indexer);
-            // stepping always equals byte_indexer, so the caller's index lands on the first byte
-            // after the tag.
-            index += stepping;
+            // The caller's index lands on the first byte after the tag.
+            index += byte_indexer;
         }
 
         /// <summary>
