@@ -66,13 +66,11 @@ namespace Ixrora.Shared.BER.Converter
                 data[i] = data[i].SetBitRange(0, 3, str.Substring((i*2)+1, 1).ToInt8());
             }
 
-            BERObject retval = new BERObject
-                               {
-                                   Tag = new BERTag {Type = Type, Identifier = Identifier},
-                                   Data = data
-                               };
-            
-            return retval;
+            return new BERObject
+                   {
+                       Tag = new BERTag {Type = Type, Identifier = Identifier},
+                       Data = data
+                   };
         }
         /// <summary>
         /// Получение объекта из значения BER-TLV данных
