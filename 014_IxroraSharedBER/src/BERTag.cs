@@ -168,7 +168,7 @@ namespace Ixrora.Shared.BER
                 }
                 else
                 {
-                    RawValue[0] = (byte) RawValue[0].SetBitRange(0, 4, value);
+                    RawValue[0] = RawValue[0].SetBitRange(0, 4, value);
 
                     IsConstructed = isconst;
                     Type = tagtype;
