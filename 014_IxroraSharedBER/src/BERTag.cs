@@ -29,8 +29,8 @@ namespace Ixrora.Shared.BER
             int byte_indexer = 1;
             // If the low five bits are all ones (0x1F), the identifier continues in the following
             // bytes.
-            bool is_indexed = raw_data[index].GetBitRange(0, 4) == (0x1F);
-            while (is_indexed && byte_indexer <= 8)
+            bool has_next_byte = raw_data[index].GetBitRange(0, 4) == (0x1F);
+            while (has_next_byte && byte_indexer <= 8)
             {
                 // Data that ends in the middle of a tag is reported as a BERException rather than
                 // an index error.
@@ -41,7 +41,7 @@ namespace Ixrora.Shared.BER
 
                 // A subsequent byte with bit 7 set means another byte follows. For example, 9F 02
                 // stops after 02, giving a two-byte tag.
-                is_indexed = raw_data[index + byte_indexer].GetBitState(7);
+                has_next_byte = raw_data[index + byte_indexer].GetBitState(7);
                 byte_indexer++;
             }
             RawValue = raw_data.GetRange(index, byte_indexer);
@@ -145,13 +145,13 @@ namespace Ixrora.Shared.BER
                         necessary_rlength += 8;
                     }
                     var tmp_vl = (CByte) new byte[1 + (necessary_rlength/8)];
-                    int sr = 0;
+                    int low_bit = 0;
                     // Bytes are filled from the end, 7 bits each, so the lowest group lands in the
                     // last byte. Every byte except the last gets bit 7 set as a continuation flag.
                     for (int i = tmp_vl.Length - 1; i > 0; i--)
                     {
-                        tmp_vl[i] = (byte) value.GetBitRange(sr, sr + 6);
-                        sr += 7;
+                        tmp_vl[i] = (byte) value.GetBitRange(low_bit, low_bit + 6);
+                        low_bit += 7;
                         if (i < tmp_vl.Length - 1)
                         {
                             tmp_vl[i] = tmp_vl[i].SetBitState(7, true);
