@@ -1,6 +1,7 @@
 using System;
 
 using SmartCard.PCSC;
+using SmartCard.ISO7816;
 
 using Ixrora.Shared.Utils.Collections;
 using Ixrora.Shared.Utils.Extensions;
@@ -27,8 +28,8 @@ namespace Ixrora.Policy.Smartcard.Shared
         /// The FOMS_* application names below are selected as DFs with P1 0x04. The two-byte IDs
         /// are selected as EFs inside the current DF with P1 0x02.
         /// </summary>
-        protected static readonly CByte EF_CARDID           = (CByte)"0003";
-        protected static readonly CByte EF_ICCD             = (CByte)"0002";
+        protected static readonly CByte EF_CARDID           = "0003";
+        protected static readonly CByte EF_ICCD             = "0002";
         protected static readonly CByte FOMS_ROOT           = "foms_root"; // Root FOMS Application
         protected static readonly CByte FOMS_INS            = "FOMS_INS"; // SMO Application
         protected static readonly CByte FOMS_ID             = "FOMS_ID"; // Owner ID Application
@@ -79,7 +80,7 @@ namespace Ixrora.Policy.Smartcard.Shared
             // fetches the data with GET RESPONSE.
             Int16 Le = ((int)_card.ActiveProtocol & (int)SCARDPROTOCOL.PROTOCOL_T1) > 0 ? (Int16)0x00 : (Int16)(-1);
             // P2 0x0C asks for no response data, so without GetFCP only the status word matters.
-            IAPDUAnswer ans = RunCommand(0x00, 0xA4, (Byte)(IsDF ? 0x04 : 0x02), (Byte)(GetFCP ? 0x00 : 0x0C), (Byte)Id.Length, GetFCP ? Le : (Int16)(-1), (Byte[])Id);
+            IAPDUAnswer ans = RunCommand(0x00, (Byte)ISO7816Parser.INS.SELECT_FILE, (Byte)(IsDF ? 0x04 : 0x02), (Byte)(GetFCP ? 0x00 : 0x0C), (Byte)Id.Length, GetFCP ? Le : (Int16)(-1), (Byte[])Id);
 
             if( GetFCP )
             {
@@ -126,7 +127,7 @@ namespace Ixrora.Policy.Smartcard.Shared
                 IAPDUAnswer ans = null;
                 // The offset goes big-endian into P1/P2. Lc 0 and a null body make this a pure
                 // read.
-                TESTANS(ans = RunCommand(0x00, 0xB0, (byte)(offset >> 8), (byte)(offset), 0x00, (byte)length, null));
+                TESTANS(ans = RunCommand(0x00, (byte)ISO7816Parser.INS.READ_BINARY, (byte)(offset >> 8), (byte)(offset), 0x00, (byte)length, null));
                 return (CByte)ans.Data;
             }
             else
@@ -136,13 +137,13 @@ namespace Ixrora.Policy.Smartcard.Shared
                 for (; i + MAX_BLOCK_LENGTH - offset < length; i += MAX_BLOCK_LENGTH)
                 {
                     IAPDUAnswer ans = null;
-                    TESTANS(ans = RunCommand(0x00, 0xB0, (byte)(i >> 8), (byte)(i), 0x00, (byte)MAX_BLOCK_LENGTH, null));
+                    TESTANS(ans = RunCommand(0x00, (byte)ISO7816Parser.INS.READ_BINARY, (byte)(i >> 8), (byte)(i), 0x00, (byte)MAX_BLOCK_LENGTH, null));
                     res += ans.Data;
                 }
                 if (i < offset + length)
                 {
                     IAPDUAnswer ans = null;
-                    TESTANS(ans = RunCommand(0x00, 0xB0, (byte)(i >> 8), (byte)(i), 0x00, (byte)(offset + length - i), null));
+                    TESTANS(ans = RunCommand(0x00, (byte)ISO7816Parser.INS.READ_BINARY, (byte)(i >> 8), (byte)(i), 0x00, (byte)(offset + length - i), null));
                     res += ans.Data;
                 }
 
@@ -254,19 +255,16 @@ namespace Ixrora.Policy.Smartcard.Shared
         /// <param name="app">Тип приложения</param>
         public virtual void SelectApplication(PolicyApplication app)
         {
-            Boolean IsDF = true;
             // Root is always reselected first, so the result does not depend on earlier
             // selections. Root itself needs no further step.
-            SelectFile(FOMS_ROOT, IsDF);
+            SelectFile(FOMS_ROOT, true);
             switch (app)
             {
                 case PolicyApplication.INS:
-                    IsDF = true;
-                    SelectFile(FOMS_INS, IsDF);
+                    SelectFile(FOMS_INS, true);
                     break;
                 case PolicyApplication.ID:
-                    IsDF = true;
-                    SelectFile(FOMS_ID, IsDF);
+                    SelectFile(FOMS_ID, true);
                     break;
 
                 default: break;
@@ -280,20 +278,20 @@ namespace Ixrora.Policy.Smartcard.Shared
         {
             // Assumes a one-byte tag at offset 0 and reads the length byte at offset 1. A zero
             // length gives an empty array.
-            int LengthByteCount = BinaryRead(1, 1)[0];
-            if (LengthByteCount == 0)
+            int ObjectLength = BinaryRead(1, 1)[0];
+            if (ObjectLength == 0)
                 return new byte[] { };
 
             // Short form: total = L + 2. Long form, for example 82 01 2C: the length is 300 and
             // the total is 300 + 2 + 2 = 304 bytes.
-            int LengthBytes = (LengthByteCount & 0x80) == 0x80 ? LengthByteCount & ~0x80 : 0;
+            int LengthBytes = (ObjectLength & 0x80) == 0x80 ? ObjectLength & ~0x80 : 0;
             if (LengthBytes > 0)
             {
-                LengthByteCount = GetFileLength((byte[])BinaryRead(2, (Int16)LengthBytes));
+                ObjectLength = GetFileLength((byte[])BinaryRead(2, (Int16)LengthBytes));
             }
-            LengthByteCount += LengthBytes + 2;
+            ObjectLength += LengthBytes + 2;
 
-            return (byte[])BinaryRead(0, (Int16)LengthByteCount);
+            return (byte[])BinaryRead(0, (Int16)ObjectLength);
         }
 
         /// <summary>
