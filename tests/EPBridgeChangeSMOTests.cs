@@ -18,7 +18,7 @@ using Xunit;
 
 namespace Security.Tests
 {
-    /// <summary>003 EP_Bridge.changeSMO on pcscd: the virtual policy card in "Virtual PCD 00 00" and
+    /// <summary>EP_Bridge.changeSMO on pcscd: the virtual policy card in "Virtual PCD 00 00" and
     /// the virtual security module card in "Virtual PCD 00 01" (PIN 1111 and 1234).</summary>
     public class EPBridgeChangeSMOTests
     {

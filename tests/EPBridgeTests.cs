@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Security.Tests
 {
-    /// <summary>003 EP_Bridge on pcscd with the virtual OMS policy card in "Virtual PCD 00 00"
+    /// <summary>EP_Bridge on pcscd with the virtual OMS policy card in "Virtual PCD 00 00"
     /// (stubs/PolicyCard, card.txt) and "Virtual PCD 2 00 01" left empty.</summary>
     public class EPBridgeTests
     {

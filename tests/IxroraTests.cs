@@ -108,7 +108,7 @@ namespace Security.Tests
 
         /// <summary>
         /// The policy card's current insurer record (longer than one 220-byte read) is read and
-        /// decoded by 013's PolicySmartcardBase.
+        /// decoded by PolicySmartcardBase.
         /// </summary>
         [Fact]
         public void PolicyCardReadsCurrentSmo()
@@ -133,7 +133,7 @@ namespace Security.Tests
             data[10] ^= 1;
             Assert.False(CryptoAPI.VerifyDetachedCMS(cms, data));
 
-            // The insurer record's own check (011's PolicySignature) over the same signature.
+            // The insurer record's own check (PolicySignature) over the same signature.
             SMOInformation smo = Smo(0);
             smo.EDS = new SMOInformationEDS { Signature = cms, Certificate = cert.RawData };
             Assert.True(smo.VerifyEDS());
@@ -159,7 +159,7 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// Mutual authentication of 010's PolicySmartcard through 011's PolicyCryptoHW2: what goes to
+        /// Mutual authentication of PolicySmartcard through PolicyCryptoHW2: what goes to
         /// the security module and to the policy card, and the session it opens.
         /// </summary>
         [Fact]

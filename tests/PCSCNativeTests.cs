@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Security.Tests
 {
-    /// <summary>017 on pcscd (through the Winscard shim) with the virtual OMS policy card in "Virtual PCD 00 00".</summary>
+    /// <summary>SmartCard.PCSC.Native on pcscd (through the Winscard shim) with the virtual OMS policy card in "Virtual PCD 00 00".</summary>
     public class PCSCNativeTests
     {
         [Fact]

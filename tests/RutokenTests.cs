@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Security.Tests
 {
-    // Rutoken_Bridge (021) over the stand-in PKCS#11 module stubs/rutoken: two tokens, slots 0 and 1,
+    // Rutoken_Bridge over the stand-in PKCS#11 module stubs/rutoken: two tokens, slots 0 and 1,
     // serials 3A5B0001/3A5B0002, PINs 12345671/12345672, keys "key2001" and "key2012" with certificates.
     public class RutokenTests
     {

@@ -1,5 +1,5 @@
 // Stand-in for BXPanel, the class of the LED board maker's SDK (a vendor device library that is
-// not here). Only the members 007 (BXPanel_Lib) calls. It keeps the screens, programs and areas
+// not here). Only the members BXPanel_Lib calls. It keeps the screens, programs and areas
 // the calls build, answers with error codes as the SDK does, and on "send data to panel" sends
 // each area's text, font, size and the screen's light to the board at the screen's network IP and
 // port over TCP: lines "key=value", a frame ends with a line "."; the board answers "OK".
@@ -13,7 +13,7 @@ using System.Text;
 
 public class BXPanel
 {
-    // SDK error codes (BXPanel_Envelope.GetErrorMessage in 007 names them).
+    // SDK error codes (BXPanel_Envelope.GetErrorMessage in BXPanel_Lib names them).
     const int OK = 0, NoScreen = 247, ScreenExists = 248, NoProgram = 249, NoArea = 250,
         BadParameter = 251, NotInitialized = 252, NetworkError = 253, NoAnswer = 254;
     // SendScreenInfo commands.

@@ -1,6 +1,6 @@
 // Stand-in for the CAPICOM part of CryptoPro's CAdESCOM COM server: the parent interfaces that
 // CADESCOM_Lib's own CAPICOM declarations name and nobody declares, and the classes behind them
-// (certificate collection, private key). Included into CADESCOM_Lib's build (001); the store and
+// (certificate collection, private key). Included into CADESCOM_Lib's build; the store and
 // signing classes are in CAdESCOM.cs beside this file.
 using System.Collections;
 using System.Collections.Generic;

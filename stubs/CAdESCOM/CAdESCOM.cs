@@ -1,6 +1,6 @@
 // Stand-in for CryptoPro's CAdESCOM COM server (CPStore, CPCertificate, CPSigner, CadesSignedData and
 // the parent interfaces of CADESCOM_Lib's own ICPSignedData5 and ICPSigner6). Included into
-// CADESCOM_Lib's build (001), because the classes implement 001's own interfaces.
+// CADESCOM_Lib's build, because the classes implement its own interfaces.
 // The "My" store lists the certificates of the software key containers of the CryptoPro.Sharpei
 // stand-in (stubs/CryptoProSharpei/KeyContainers.cs); SignCades makes a CMS SignedData with the
 // signer's certificate and a signing-certificate-v2 attribute, that is CAdES-BES, through

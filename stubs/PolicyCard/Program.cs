@@ -1,9 +1,9 @@
 // Stand-in for an OMS policy smart card (a device): a virtual card in a vsmartcard-vpcd reader
 // of pcscd. It connects to vpcd's socket (127.0.0.1:35963 = "Virtual PCD 00 00") and answers
-// the ISO 7816-4 APDUs that 013/010 (PolicySmartcardBase, PolicySmartcard) and 015 (ISO7816Card)
+// the ISO 7816-4 APDUs that PolicySmartcardBase, PolicySmartcard and ISO7816Card
 // send: SELECT (DF by name, EF by id), READ BINARY, UPDATE BINARY, GET DATA, PUT DATA, VERIFY,
 // GET CHALLENGE. Its files come from a data file (card.txt: one line per DF, EF and data object,
-// BER-encoded as 012 decodes them); the card works on a copy of it, so writes stay for the
+// BER-encoded as Ixrora.Policy.Smartcard.Data decodes them); the card works on a copy of it, so writes stay for the
 // card's life. Unknown commands get the status word a card gives (6D00, 6E00, 6A82, ...).
 // With the security module card (stubs/SecurityModule, keys from its keys.txt and SmCrypto.cs) it
 // does mutual authentication (82 00 00) and then secure messaging (CLA 0C); insurer records

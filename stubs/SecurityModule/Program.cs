@@ -1,6 +1,6 @@
 // Stand-in for the insurer's security module card (a device) that authorises writes to OMS policy
 // cards: a virtual card in a vsmartcard-vpcd reader of pcscd (127.0.0.1:35964 = "Virtual PCD 00 01").
-// It answers what 011 (PolicyAuthenticationCard, PolicyCryptoHW2) sends it: SELECT of the parent
+// It answers what PolicyAuthenticationCard and PolicyCryptoHW2 send it: SELECT of the parent
 // DF and of its application, MANAGE SECURITY ENVIRONMENT, VERIFY (PIN, tries), key diversification
 // by the policy card's serial number (2A 05 0C), GET CHALLENGE, the session key (4A), the check of
 // the policy card's answer (82 05 01), and on that session key MAC (2A 03 09), encryption (2A 07 06)

@@ -1,6 +1,6 @@
 // Stand-in for System.Security.Cryptography.X509Certificates.X509Certificate2UI (System.Security.dll):
 // Mono's SelectFromCollection throws NotImplementedException and a service has no desktop for the
-// dialog. 003 (PC_C_Lib) compiles this file in place of System.Security's type. It picks as a user
+// dialog. PC_C_Lib compiles this file in place of System.Security's type. It picks as a user
 // would: the first certificate of the collection that has a private key; an empty collection when
 // there is none (the same as a cancelled dialog).
 namespace System.Security.Cryptography.X509Certificates

@@ -1,5 +1,5 @@
 // Stand-in for pcsc-sharp (namespace PCSC): the enums, the error helper, the exception and the
-// protocol control structures that 006 PCSC_Lib uses, with pcsc-lite's values.
+// protocol control structures that PCSC_Lib uses, with pcsc-lite's values.
 using System;
 using System.Runtime.InteropServices;
 

@@ -1,9 +1,9 @@
 /*
- * Stand-in for Windows' Winscard.dll: the PC/SC functions that 017 SmartCard.PCSC.Native
+ * Stand-in for Windows' Winscard.dll: the PC/SC functions that SmartCard.PCSC.Native
  * imports, with Windows' ABI (32-bit DWORD and LONG, 8-byte SCARD_IO_REQUEST, 36-byte ATR in
  * SCARD_READERSTATE, SCARD_CTL_CODE control codes), handed on to pcsclite (libpcsclite.so.1),
  * whose ABI on 64-bit Linux differs (64-bit DWORD, 16-byte SCARD_IO_REQUEST, 33-byte ATR).
- * Reader names are 8-bit here: Mono marshals 017's strings, its Ansi char[] and the LPTStr
+ * Reader names are 8-bit here: Mono marshals SmartCard.PCSC.Native's strings, its Ansi char[] and the LPTStr
  * field of SCARD_READERSTATE as UTF-8, even under CharSet.Unicode.
  * Mono loads it for "Winscard.dll" through SmartCard.PCSC.Native.dll.config.
  *
@@ -141,7 +141,7 @@ WLONG SCardConnect(HCTX ctx, const char *reader, WDWORD share, WDWORD protocols,
 }
 
 /* pcscd can hold a disconnect back for good (it waits on the reader for another handle), and
- * 017 disconnects in its handles' finalizer: a stuck finalizer stops Mono's AppDomain unload and
+ * SmartCard.PCSC.Native disconnects in its handles' finalizer: a stuck finalizer stops Mono's AppDomain unload and
  * exit. Windows' SCardDisconnect returns, so here the disconnect runs on its own thread and the
  * call returns after at most two seconds; the handle is released when pcscd gets to it. */
 struct disconnect {
