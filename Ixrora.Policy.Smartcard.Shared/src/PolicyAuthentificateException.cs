@@ -7,7 +7,7 @@ namespace Ixrora.Policy.Smartcard.Shared
     /// </summary>
     public class PolicyAuthentificateException : PolicyCardException
     {
-        public PolicyAuthentificateException(Exception innerEXception) :
-            base("Ошибка аутентификации карты полиса ОМС", innerEXception) { }
+        public PolicyAuthentificateException(Exception innerException) :
+            base("Ошибка аутентификации карты полиса ОМС", innerException) { }
     }
 }
